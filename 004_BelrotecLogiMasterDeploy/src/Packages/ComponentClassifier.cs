@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+namespace Belrotec.LogiMaster.Deploy.Packages;
+
+/// <summary>
+/// 组件识别（spec §4.3）。消歧顺序固定：先认三类按名字识别的组件，
+/// 再认带 Blazor 启动文件的 WebAssembly 宿主，再认 Blazor 服务端宿主，仍未识别则按 Web 处理并给出警告。
+/// </summary>
+public static class ComponentClassifier
+{
+    /// <summary>
+    /// Name suffixes are compared case-insensitively, without ".dll". They win over folder
+    /// evidence, so "X.HttpApi.Host" is WebApi even with Blazor boot files.
+    /// </summary>
+    public static ComponentKind Classify(
+        string entryDll, bool hasBlazorBoot, bool hasFrameworkDir, string frameworkName,
+        List<string> warnings)
+    {
+        var baseName = entryDll.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)
+            ? entryDll[..^4]
+            : entryDll;
+
+        if (baseName.EndsWith(".DbMigrator", StringComparison.OrdinalIgnoreCase))
+        {
+            return ComponentKind.Migrator;
+        }
+
+        if (baseName.EndsWith(".AuthServer", StringComparison.OrdinalIgnoreCase))
+        {
+            return ComponentKind.Auth;
+        }
+
+        if (baseName.EndsWith(".HttpApi.Host", StringComparison.OrdinalIgnoreCase))
+        {
+            return ComponentKind.WebApi;
+        }
+
+        // 带 Blazor 启动文件即为 WebAssembly 宿主（spec §4.3）
+        if (hasBlazorBoot)
+        {
+            return ComponentKind.BlazorWasm;
+        }
+
+        // .Blazor / .Blazor.Server.Host / .Blazor.Server：不带 wwwroot/_framework/ 的服务端宿主（spec §4.3 ③）
+        if (!hasFrameworkDir
+            && (baseName.EndsWith(".Blazor", StringComparison.OrdinalIgnoreCase)
+                || baseName.EndsWith(".Blazor.Server.Host", StringComparison.OrdinalIgnoreCase)
+                || baseName.EndsWith(".Blazor.Server", StringComparison.OrdinalIgnoreCase)))
+        {
+            return ComponentKind.BlazorIwa;
+        }
+
+        // Only the fall-through to Web adds a warning.
+        warnings.Add(frameworkName == "Microsoft.AspNetCore.App"
+            ? "无法从入口程序集名识别类型，按 Web 宿主处理，请手工选择组件"
+            : "非 Web 程序，请手工确认组件类型");
+        return ComponentKind.Web;
+    }
+
+    /// <summary>合并部署的补丁顺序键（spec §3.2）：Migrator &lt; Auth &lt; WebApi &lt; Blazor &lt; Web。</summary>
+    public static int DeployOrder(ComponentKind kind) => kind switch
+    {
+        ComponentKind.Migrator => 0,
+        ComponentKind.Auth => 10,
+        ComponentKind.WebApi => 20,
+        ComponentKind.BlazorIwa => 30,
+        ComponentKind.BlazorWasm => 30,
+        _ => 40
+    };
+}
