@@ -37,7 +37,7 @@ public class ShellChannelFactory : IShellChannelFactory, ISingletonDependency
                 server,
                 _platforms.Get(RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? OsFamily.Windows : OsFamily.Linux),
                 _options.Value),
-            ChannelKind.SshScp => new SshShellChannel(
+            ChannelKind.Ssh => new SshShellChannel(
                 server,
                 _platforms.Get(server.Os),
                 _knownHosts,

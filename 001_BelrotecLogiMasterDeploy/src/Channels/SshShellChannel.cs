@@ -319,7 +319,7 @@ public class SshShellChannel : IShellChannel
         {
             var total = new FileInfo(localPath).Length;
             using var localStream = File.OpenRead(localPath);
-            _sftp.UploadFile(localStream, SftpPath(remotePath), overwrite: true, uploadCallback: uploaded =>
+            _sftp.UploadFile(localStream, SftpPath(remotePath), canOverride: true, uploadCallback: uploaded =>
             {
                 SafeReport(progress, new TransferProgress((long)uploaded, total));
                 // Throwing inside the callback aborts a transfer already in progress. The Task.Run
@@ -335,7 +335,7 @@ public class SshShellChannel : IShellChannel
         return Task.Run(() =>
         {
             using var localStream = new MemoryStream(new UTF8Encoding(false).GetBytes(content));
-            _sftp.UploadFile(localStream, SftpPath(remotePath), overwrite: true);
+            _sftp.UploadFile(localStream, SftpPath(remotePath), canOverride: true);
         }, cancellationToken);
     }
 

@@ -80,7 +80,7 @@ public class PostgreSqlLinuxBackup : IDatabaseBackupStrategy, ITransientDependen
     /// reports the tool the backup will actually pick.
     /// </summary>
     public string ToolCheckScript(CommandContext context) =>
-        BackupScriptHelpers.LinuxToolCheck(context.Server.ContainerName(Prerequisite.PostgreSql), ImagePattern, "pg_dump", Globs, supportsFC: true);
+        BackupScriptHelpers.LinuxToolCheck(context.Server.ContainerName(Prerequisite.PostgreSql), ImagePattern, "pg_dump", Globs, includeKube: true);
 
     /// <summary>
     /// The script is the resolver prefix followed by the runner. All command variants are built
@@ -103,7 +103,7 @@ public class PostgreSqlLinuxBackup : IDatabaseBackupStrategy, ITransientDependen
         // unchanged.
         var native = $"PGPASSWORD={Q(c.Password ?? string.Empty)} \"$tool\" -h {Q(c.Host)} -p {c.Port} -U {Q(c.User)} -Fc -d {Q(c.Database)} -f {Q(outputPath)}";
 
-        return BackupScriptHelpers.ResolveLinuxTool(context.Server.ContainerName(Prerequisite.PostgreSql), ImagePattern, "pg_dump", Globs, supportsFC: true)
+        return BackupScriptHelpers.ResolveLinuxTool(context.Server.ContainerName(Prerequisite.PostgreSql), ImagePattern, "pg_dump", Globs, includeKube: true)
                + BackupScriptHelpers.RunLinuxTool("pg_dump", docker, native, kube);
     }
 }
@@ -176,7 +176,7 @@ public class MySqlLinuxBackup : IDatabaseBackupStrategy, ITransientDependency
     public string FileExtension => ".sql.gz";
 
     public string ToolCheckScript(CommandContext context) =>
-        BackupScriptHelpers.LinuxToolCheck(context.Server.ContainerName(Prerequisite.MySql), ImagePattern, "mysqldump", Globs, supportsFC: false);
+        BackupScriptHelpers.LinuxToolCheck(context.Server.ContainerName(Prerequisite.MySql), ImagePattern, "mysqldump", Globs, includeKube: false);
 
     public string BackupScript(CommandContext context, DatabaseConnection c, string outputPath)
     {
@@ -193,7 +193,7 @@ public class MySqlLinuxBackup : IDatabaseBackupStrategy, ITransientDependency
         var native = $"\"$tool\" -h {Q(c.Host)} -P {c.Port} {base_} | gzip > {Q(outputPath)}";
 
         // Only docker and host commands are supplied here, with no kubectl variant.
-        return BackupScriptHelpers.ResolveLinuxTool(context.Server.ContainerName(Prerequisite.MySql), ImagePattern, "mysqldump", Globs, supportsFC: false)
+        return BackupScriptHelpers.ResolveLinuxTool(context.Server.ContainerName(Prerequisite.MySql), ImagePattern, "mysqldump", Globs, includeKube: false)
                + BackupScriptHelpers.RunLinuxTool("mysqldump", docker, native);
     }
 }

@@ -9,7 +9,7 @@ namespace Belrotec.LogiMaster.Deploy.Installers;
 public sealed record InstallOptionSpec(
     string Key,
     string LabelKey,
-    string DefaultValue,
+    string? DefaultValue,
     bool IsSecret = false,
     bool IsRequired = true);
 

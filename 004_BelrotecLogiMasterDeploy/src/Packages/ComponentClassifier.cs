@@ -22,23 +22,23 @@ public static class ComponentClassifier
 
         if (baseName.EndsWith(".DbMigrator", StringComparison.OrdinalIgnoreCase))
         {
-            return ComponentKind.Migrator;
+            return ComponentKind.DbMigrator;
         }
 
         if (baseName.EndsWith(".AuthServer", StringComparison.OrdinalIgnoreCase))
         {
-            return ComponentKind.Auth;
+            return ComponentKind.AuthServer;
         }
 
         if (baseName.EndsWith(".HttpApi.Host", StringComparison.OrdinalIgnoreCase))
         {
-            return ComponentKind.WebApi;
+            return ComponentKind.HttpApiHost;
         }
 
         // 带 Blazor 启动文件即为 WebAssembly 宿主（spec §4.3）
         if (hasBlazorBoot)
         {
-            return ComponentKind.BlazorWasm;
+            return ComponentKind.BlazorWebAssemblyHost;
         }
 
         // .Blazor / .Blazor.Server.Host / .Blazor.Server：不带 wwwroot/_framework/ 的服务端宿主（spec §4.3 ③）
@@ -47,24 +47,24 @@ public static class ComponentClassifier
                 || baseName.EndsWith(".Blazor.Server.Host", StringComparison.OrdinalIgnoreCase)
                 || baseName.EndsWith(".Blazor.Server", StringComparison.OrdinalIgnoreCase)))
         {
-            return ComponentKind.BlazorIwa;
+            return ComponentKind.BlazorServer;
         }
 
         // Only the fall-through to Web adds a warning.
         warnings.Add(frameworkName == "Microsoft.AspNetCore.App"
             ? "无法从入口程序集名识别类型，按 Web 宿主处理，请手工选择组件"
             : "非 Web 程序，请手工确认组件类型");
-        return ComponentKind.Web;
+        return ComponentKind.Unknown;
     }
 
     /// <summary>合并部署的补丁顺序键（spec §3.2）：Migrator &lt; Auth &lt; WebApi &lt; Blazor &lt; Web。</summary>
     public static int DeployOrder(ComponentKind kind) => kind switch
     {
-        ComponentKind.Migrator => 0,
-        ComponentKind.Auth => 10,
-        ComponentKind.WebApi => 20,
-        ComponentKind.BlazorIwa => 30,
-        ComponentKind.BlazorWasm => 30,
+        ComponentKind.DbMigrator => 0,
+        ComponentKind.AuthServer => 10,
+        ComponentKind.HttpApiHost => 20,
+        ComponentKind.BlazorServer => 30,
+        ComponentKind.BlazorWebAssemblyHost => 30,
         _ => 40
     };
 }

@@ -162,7 +162,7 @@ public class PackageAnalyzer : IPackageAnalyzer, ITransientDependency
                 var kind = ComponentClassifier.Classify(
                     assemblyEntry.Name, hasBlazorBoot, hasFrameworkDir, frameworkName, warnings);
 
-                if (kind == ComponentKind.Migrator
+                if (kind == ComponentKind.DbMigrator
                     && !dirEntries.Any(e => e.Name.Equals(
                         "appsettings.Production.json", StringComparison.OrdinalIgnoreCase)))
                 {

@@ -16,7 +16,7 @@ public class PackagePreparer : ITransientDependency
         => Task.Run(() =>
         {
             Directory.CreateDirectory(outputDirectory);
-            var suffix = format == PackageTransportFormat.ZipFile ? ".zip" : ".tar.gz";
+            var suffix = format == PackageTransportFormat.Zip ? ".zip" : ".tar.gz";
             var output = Path.Combine(outputDirectory, $"{Guid.NewGuid():N}{suffix}");
             // The trailing slash stops "api" from also matching "api2/…". For example,
             // "api/bin/x.dll" becomes "bin/x.dll". An empty RelativeDir keeps every file.
@@ -31,7 +31,7 @@ public class PackagePreparer : ITransientDependency
             // This runs before any output file is created.
             LegacyZip.EnsureReadableNames(Path.GetFileName(zipPath), entries);
 
-            if (format == PackageTransportFormat.ZipFile)
+            if (format == PackageTransportFormat.Zip)
                 WriteZip(output, entries, prefix, cancellationToken);
             else
                 WriteTarGz(output, entries, prefix, cancellationToken);

@@ -60,4 +60,5 @@ public class BackupPipelineBuilder : IPipelineBuilder<BackupRequest>, ITransient
                 : string.Empty,
         };
     }
+    public Pipeline Build(BackupRequest request, CommandContext context) => throw new System.NotImplementedException(); // TEMPBUILD
 }

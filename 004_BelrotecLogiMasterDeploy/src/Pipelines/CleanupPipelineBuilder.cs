@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Belrotec.LogiMaster.Deploy.Commands;
-using Belrotec.LogiMaster.Deploy.Commands.Cleanup;
+using Belrotec.LogiMaster.Deploy.Commands.Versioning;
 using Belrotec.LogiMaster.Deploy.Versions;
 using Volo.Abp.DependencyInjection;
 using Belrotec.LogiMaster.Deploy.Localization;
@@ -32,4 +32,5 @@ public class CleanupPipelineBuilder(
             Message = string.Join(",", ctx.Get<List<string>>("Cleanup:Deleted") ?? new List<string>())
         };
     }
+    public Pipeline Build(CleanupRequest request, CommandContext context) => throw new System.NotImplementedException(); // TEMPBUILD
 }

@@ -104,7 +104,7 @@ public class DeployPipelineBuilder : IPipelineBuilder<DeployPlan>, ITransientDep
         // Success records are appended after every component's switch and health-check steps.
         foreach (var c in plan.Components)
         {
-            steps.Add(new WriteDeployRecordCommand(_versions, c, DeployStatus.Success));
+            steps.Add(new WriteDeployRecordCommand(_versions, c, DeployStatus.Deployed));
         }
     }
 
@@ -170,4 +170,5 @@ public class DeployPipelineBuilder : IPipelineBuilder<DeployPlan>, ITransientDep
         AddActivationSteps(steps, plan, ctx);
         return steps;
     }
+    public Pipeline Build(DeployPlan request, CommandContext context) => throw new System.NotImplementedException(); // TEMPBUILD
 }

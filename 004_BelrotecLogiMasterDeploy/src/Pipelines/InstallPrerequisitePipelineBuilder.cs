@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Belrotec.LogiMaster.Deploy.Commands;
-using Belrotec.LogiMaster.Deploy.Commands.Installers;
+using Belrotec.LogiMaster.Deploy.Commands.Install;
 using Belrotec.LogiMaster.Deploy.Installers;
 using Belrotec.LogiMaster.Deploy.Packages;
 using Belrotec.LogiMaster.Deploy.Packages.Catalog;
@@ -45,4 +45,5 @@ public class InstallPrerequisitePipelineBuilder(
         ctx.Set("FailedError", messages.Localize(ex));
         return Task.CompletedTask;
     }
+    public Pipeline Build(InstallRequest request, CommandContext context) => throw new System.NotImplementedException(); // TEMPBUILD
 }

@@ -26,4 +26,5 @@ public class ProbePipelineBuilder(
     /// Each call builds a new command bound to a single prerequisite.
     /// </summary>
     private ProbePrerequisiteCommand CreateProbeCommand(Prerequisite p) => new(registry, checker, p);
+    public Pipeline Build(ProbeRequest request, CommandContext context) => throw new System.NotImplementedException(); // TEMPBUILD
 }

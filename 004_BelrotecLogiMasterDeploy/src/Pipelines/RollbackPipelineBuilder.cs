@@ -2,7 +2,7 @@ using System.Threading.Tasks;
 using Belrotec.LogiMaster.Deploy.Commands;
 using Belrotec.LogiMaster.Deploy.Commands.Common;
 using Belrotec.LogiMaster.Deploy.Commands.Deploy;
-using Belrotec.LogiMaster.Deploy.Commands.Rollback;
+using Belrotec.LogiMaster.Deploy.Commands.Versioning;
 using Belrotec.LogiMaster.Deploy.Health;
 using Belrotec.LogiMaster.Deploy.Packages;
 using Belrotec.LogiMaster.Deploy.Pointers;
@@ -61,4 +61,5 @@ public class RollbackPipelineBuilder(
         ctx.Set("FailedError", messages.Localize(ex));
         return Task.CompletedTask;
     }
+    public Pipeline Build(RollbackRequest request, CommandContext context) => throw new System.NotImplementedException(); // TEMPBUILD
 }

@@ -131,18 +131,18 @@ public class ExternalServiceChecker : ITransientDependency
 
         var (native, dockerExec) = prerequisite switch
         {
-            Prerequisite.Postgres => (
+            Prerequisite.PostgreSql => (
                 $"PGPASSWORD={q(password)} psql -h {q(host)} -p {port} -U {q(user)} -d postgres -tAc 'select version()'",
                 $"docker exec -e PGPASSWORD={q(password)} {q(container)} psql -h {q(host)} -p {containerPort} -U {q(user)} -d postgres -tAc 'select version()'"),
-            Prerequisite.Mysql => (
+            Prerequisite.MySql => (
                 $"MYSQL_PWD={q(password)} mysql --protocol=tcp -h {q(host)} -P {port} -u{q(user)} -N -e 'select version()'",
                 $"docker exec -e MYSQL_PWD={q(password)} {q(container)} mysql --protocol=tcp -h {q(host)} -P {containerPort} -u{q(user)} -N -e 'select version()'"),
             _ /* Redis */ => BuildRedis(),
         };
         // The client name drives "command -v". Any kind other than Postgres or Mysql is treated as
         // Redis.
-        return Wrap(prerequisite == Prerequisite.Postgres ? "psql"
-            : prerequisite == Prerequisite.Mysql ? "mysql" : "redis-cli",
+        return Wrap(prerequisite == Prerequisite.PostgreSql ? "psql"
+            : prerequisite == Prerequisite.MySql ? "mysql" : "redis-cli",
             native, q(container), dockerExec);
 
         (string, string) BuildRedis()
@@ -167,11 +167,11 @@ public class ExternalServiceChecker : ITransientDependency
         // fallback.
         var (locate, environment, arguments) = prerequisite switch
         {
-            Prerequisite.Postgres => (
+            Prerequisite.PostgreSql => (
                 "Get-ChildItem 'C:\\PostgreSQL\\*\\bin\\psql.exe', \"$env:ProgramFiles\\PostgreSQL\\*\\bin\\psql.exe\" -ErrorAction SilentlyContinue | Select-Object -First 1",
                 "$env:PGPASSWORD = " + q(password) + "; ",
                 $"-h {q(host)} -p {port} -U {q(user)} -d postgres -tAc 'select version()'"),
-            Prerequisite.Mysql => (
+            Prerequisite.MySql => (
                 "Get-ChildItem 'C:\\mysql*\\bin\\mysql.exe', \"$env:ProgramFiles\\MySQL\\*\\bin\\mysql.exe\" -ErrorAction SilentlyContinue | Select-Object -First 1",
                 "$env:MYSQL_PWD = " + q(password) + "; ",
                 $"--protocol=tcp -h {q(host)} -P {port} -u{q(user)} -N -e 'select version()'"),

@@ -35,9 +35,9 @@ public abstract class ScriptProbeBase : IEnvironmentProbe
             new ShellRequest(
                 Script: script,
                 Timeout: ProbeTimeout,
-                RequiresElevation: ShouldUseElevation(context),
-                Description: $"Probe:{Prerequisite}"),
-            onCommand: null,
+                UseElevation: ShouldUseElevation(context),
+                CommandName: $"Probe:{Prerequisite}"),
+            progress: null,
             cancellationToken);
 
         // PowerShell 偶发会输出 NUL 字符，先清理再判断是否有效结果

@@ -104,7 +104,7 @@ public class ServerEntry
         {
             // A missing or unparsable version falls back to 9.0, so the default runtime is assumed
             // rather than failing.
-            var version = System.Version.TryParse(GetPrerequisite(Prerequisite.DotNetRuntime).Version, out var v)
+            var version = System.Version.TryParse(GetPrerequisite(Prerequisite.DotnetRuntime).Version, out var v)
                 ? v
                 : System.Version.Parse("9.0");
             // Build and revision are dropped, so "8.0.11" gives 8.0. The clamp keeps Minor from
@@ -131,8 +131,8 @@ public class ServerEntry
     /// <summary>数据库/缓存在平台上的默认容器名。</summary>
     public static string DefaultContainerName(Prerequisite prerequisite) => prerequisite switch
     {
-        Prerequisite.Postgres => "logimaster-postgres",
-        Prerequisite.Mysql => "logimaster-mysql",
+        Prerequisite.PostgreSql => "logimaster-postgres",
+        Prerequisite.MySql => "logimaster-mysql",
         Prerequisite.Redis => "logimaster-redis",
         _ => "logimaster-" + prerequisite.ToString().ToLowerInvariant(),
     };

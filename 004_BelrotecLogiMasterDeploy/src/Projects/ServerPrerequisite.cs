@@ -27,25 +27,25 @@ public class ServerPrerequisite
     public string? Database { get; set; }
 
     /// <summary>这一项需要填安装目录。</summary>
-    public static bool HasInstallDir(Prerequisite p) => p == Prerequisite.Dotnet;
+    public static bool HasInstallDir(Prerequisite p) => p == Prerequisite.DotnetRuntime;
 
     /// <summary>这一项需要填版本号。</summary>
-    public static bool HasVersion(Prerequisite p) => p == Prerequisite.Dotnet;
+    public static bool HasVersion(Prerequisite p) => p == Prerequisite.DotnetRuntime;
 
     /// <summary>这一项需要填地址和端口。</summary>
     public static bool HasEndpoint(Prerequisite p) =>
-        p is Prerequisite.Postgres or Prerequisite.MySql or Prerequisite.Redis;
+        p is Prerequisite.PostgreSql or Prerequisite.MySql or Prerequisite.Redis;
 
     /// <summary>这一项需要填账户和口令。</summary>
     public static bool HasUser(Prerequisite p) =>
-        p is Prerequisite.Postgres or Prerequisite.MySql;
+        p is Prerequisite.PostgreSql or Prerequisite.MySql;
 
     /// <summary>
     /// Null for kinds that have no endpoint.
     /// </summary>
     public static int? DefaultPort(Prerequisite p) => p switch
     {
-        Prerequisite.Postgres => 5432,
+        Prerequisite.PostgreSql => 5432,
         Prerequisite.MySql => 3306,
         Prerequisite.Redis => 6379,
         _ => null,
@@ -53,7 +53,7 @@ public class ServerPrerequisite
 
     public static string? DefaultUser(Prerequisite p) => p switch
     {
-        Prerequisite.Postgres => "postgres",
+        Prerequisite.PostgreSql => "postgres",
         Prerequisite.MySql => "root",
         _ => null,
     };

@@ -16,7 +16,7 @@ public class DockerRuntimeImageResolver(IPackageCatalog catalog) : ITransientDep
     {
         var prefix = RequiredVersion(server) + ".";
         var entry = catalog.For(Prerequisite.DotnetRuntime, OsFamily.Linux, "x64")
-            .Where(e => e.InstallKind == InstallKind.ImageImport && e.Args.Count > 0)
+            .Where(e => e.InstallKind == InstallKind.DockerImage && e.Args.Count > 0)
             .FirstOrDefault(e => e.Version.StartsWith(prefix, StringComparison.Ordinal));
         return entry?.Args[0];
     }

@@ -1,6 +1,5 @@
 using System.Text;
 using Belrotec.LogiMaster.Deploy.Channels;
-using Belrotec.LogiMaster.Deploy.Channels.Ssh;
 using Belrotec.LogiMaster.Deploy.Commands;
 using Volo.Abp.DependencyInjection;
 
@@ -66,7 +65,7 @@ public class DockerServiceManager(DockerRuntimeImageResolver images) : IServiceM
         script.Append($"if [ -f {Quote(unit)} ]; then systemctl disable --now {Quote(d.ServiceName)} >/dev/null 2>&1 || true; rm -f {Quote(unit)}; systemctl daemon-reload; echo 'SYSTEMD_UNIT_REMOVED '{Quote(unit)}; fi");
 
         var result = await context.Channel.RunAsync(new ShellRequest(script.ToString(),
-            Timeout: TimeSpan.FromMinutes(2), UseSudo: context.Server.UseSudo, "EnsureService"), progress, cancellationToken);
+            Timeout: TimeSpan.FromMinutes(2), UseElevation: context.Server.UseSudo, "EnsureService"), progress, cancellationToken);
         if (!result.IsSuccess)
         {
             throw new ChannelCommandFailedException(result.ExitCode, "docker create " + d.ServiceName);
@@ -90,7 +89,7 @@ public class DockerServiceManager(DockerRuntimeImageResolver images) : IServiceM
 
         var result = await context.Channel.RunAsync(new ShellRequest(
             $"docker start {context.Platform.Quote(serviceName)} >/dev/null",
-            Timeout: TimeSpan.FromMinutes(2), UseSudo: context.Server.UseSudo, "StartService"), progress, cancellationToken);
+            Timeout: TimeSpan.FromMinutes(2), UseElevation: context.Server.UseSudo, "StartService"), progress, cancellationToken);
         if (!result.IsSuccess || !await TryWaitForStableRunningAsync(
                 context, serviceName, TimeSpan.FromSeconds(60), cancellationToken))
         {
@@ -110,11 +109,11 @@ public class DockerServiceManager(DockerRuntimeImageResolver images) : IServiceM
         // --time 秒后 SIGKILL，给 ASP.NET Core 的优雅关闭留余量
         var result = await context.Channel.RunAsync(new ShellRequest(
             $"docker stop --time {(int)Math.Ceiling(timeout.TotalSeconds)} {context.Platform.Quote(serviceName)} >/dev/null",
-            Timeout: timeout + TimeSpan.FromMinutes(1), UseSudo: context.Server.UseSudo, "StopService"), progress, cancellationToken);
+            Timeout: timeout + TimeSpan.FromMinutes(1), UseElevation: context.Server.UseSudo, "StopService"), progress, cancellationToken);
         if (!await TryWaitForStateAsync(context, serviceName, TimeSpan.FromSeconds(90), cancellationToken,
                 ServiceState.Stopped, ServiceState.Failed))
         {
-            throw new ServiceStopFailedException(serviceName, result.ExitCode);
+            throw new ServiceStopTimeoutException(serviceName);
         }
     }
 
@@ -131,7 +130,7 @@ public class DockerServiceManager(DockerRuntimeImageResolver images) : IServiceM
         var script = "if ! command -v docker >/dev/null 2>&1; then exit 0; fi\n" +
                      RemoveManagedContainerScript(context, serviceName, failIfForeign: false);
         await context.Channel.RunAsync(new ShellRequest(script,
-            Timeout: TimeSpan.FromMinutes(2), UseSudo: context.Server.UseSudo, "RemoveService"), progress, cancellationToken);
+            Timeout: TimeSpan.FromMinutes(2), UseElevation: context.Server.UseSudo, "RemoveService"), progress, cancellationToken);
     }
 
     public virtual async Task<string> TailLogAsync(CommandContext context, string serviceName, string component, int lines, CancellationToken cancellationToken)
@@ -141,7 +140,7 @@ public class DockerServiceManager(DockerRuntimeImageResolver images) : IServiceM
         var script = $"echo '===== docker logs '{Quote(serviceName)}' ====='; docker logs --tail {lines} --timestamps {Quote(serviceName)} 2>&1 || true\n" +
                      $"f=$(ls -t {Quote(logDir)}/*.txt 2>/dev/null | head -n1 || true); if [ -n \"$f\" ]; then echo \"===== $f =====\"; tail -n {lines} \"$f\"; fi";
         var result = await context.Channel.RunAsync(new ShellRequest(script,
-            Timeout: TimeSpan.FromSeconds(60), UseSudo: context.Server.UseSudo, "TailLog"), null, cancellationToken);
+            Timeout: TimeSpan.FromSeconds(60), UseElevation: context.Server.UseSudo, "TailLog"), null, cancellationToken);
         return result.Stdout;
     }
 
@@ -216,7 +215,7 @@ public class DockerServiceManager(DockerRuntimeImageResolver images) : IServiceM
                      $"if s=$(docker inspect -f {Quote(InspectFormat)} {Quote(serviceName)} 2>/dev/null); then echo \"STATE|$s\"; " +
                      "elif docker info >/dev/null 2>&1; then echo NOTINSTALLED; else echo NODAEMON; fi";
         var result = await context.Channel.RunAsync(new ShellRequest(script,
-            Timeout: TimeSpan.FromSeconds(60), UseSudo: context.Server.UseSudo, "ServiceStatus"), null, cancellationToken);
+            Timeout: TimeSpan.FromSeconds(60), UseElevation: context.Server.UseSudo, "ServiceStatus"), null, cancellationToken);
         var state = result.Stdout.Trim();
         return DockerContainerState.Parse(state);
     }
@@ -242,7 +241,7 @@ public class DockerServiceManager(DockerRuntimeImageResolver images) : IServiceM
         var serviceState = state.Status switch
         {
             "running" => ServiceState.Running,
-            "restarting" => ServiceState.Restarting,
+            "restarting" => ServiceState.Starting,
             "created" or "paused" => ServiceState.Stopped,
             "exited" when state.ExitCode is 0 or 130 or 143 => ServiceState.Stopped,   // 130/143 为正常结束信号 SIGINT/SIGTERM
             "exited" => ServiceState.Failed,

@@ -38,7 +38,7 @@ public class NssmServiceManager : IServiceManager, ITransientDependency
         var script = "$s = Get-Service -Name " + context.Platform.Quote(serviceName) + " -ErrorAction SilentlyContinue; " +
                      "if ($s) { @{ state = $s.Status.ToString(); start = $s.StartType.ToString() } | ConvertTo-Json -Compress } else { Write-Output 'NOTINSTALLED' }";
         var result = await context.Channel.RunAsync(
-            new ShellRequest(script, timeout: TimeSpan.FromSeconds(60), asSuperUser: false, stepName: "ServiceStatus"), cancellationToken: cancellationToken);
+            new ShellRequest(script, Timeout: TimeSpan.FromSeconds(60), UseElevation: false, CommandName: "ServiceStatus"), cancellationToken: cancellationToken);
         var stdout = NssmOutputSanitizer.Clean(result.Stdout).Trim();
         // A failed channel call yields Unknown with stderr, checked before NOTINSTALLED so partial
         // output is never trusted.
@@ -63,8 +63,8 @@ public class NssmServiceManager : IServiceManager, ITransientDependency
             {
                 "Running" => ServiceState.Running,
                 "Stopped" => ServiceState.Stopped,
-                "StartPending" => ServiceState.StartPending,
-                "StopPending" => ServiceState.StopPending,
+                "StartPending" => ServiceState.Starting,
+                "StopPending" => ServiceState.Stopping,
                 _ => ServiceState.Unknown,
             };
             // Detail reads like "Running, Automatic".
@@ -122,7 +122,7 @@ public class NssmServiceManager : IServiceManager, ITransientDependency
 
         var result = await context.Channel.RunAsync(new ShellRequest(
             string.Join(Environment.NewLine, lines),
-            timeout: TimeSpan.FromMinutes(2), asSuperUser: false, stepName: "EnsureService"), progress, cancellationToken);
+            Timeout: TimeSpan.FromMinutes(2), UseElevation: false, CommandName: "EnsureService"), progress, cancellationToken);
         if (!result.IsSuccess)
         {
             // Any failing line exits with its own code, which is carried into the exception.
@@ -145,7 +145,7 @@ public class NssmServiceManager : IServiceManager, ITransientDependency
         // A non-zero NSSM exit code fails the script so the check below can throw before polling.
         var script = WinScript.Native(context, context.Layout.NssmExecutable, "start " + context.Platform.Quote(serviceName)) + "; if ($LASTEXITCODE -ne 0) { exit $LASTEXITCODE }";
         var result = await context.Channel.RunAsync(new ShellRequest(
-            script, timeout: TimeSpan.FromMinutes(2), asSuperUser: false, stepName: "StartService"), progress, cancellationToken);
+            script, Timeout: TimeSpan.FromMinutes(2), UseElevation: false, CommandName: "StartService"), progress, cancellationToken);
         if (!result.IsSuccess)
         {
             throw new ServiceStartFailedException(serviceName);
@@ -170,7 +170,7 @@ public class NssmServiceManager : IServiceManager, ITransientDependency
         // Exits 0 whatever NSSM returns; whether the stop worked is decided only by polling below.
         var script = WinScript.Native(context, context.Layout.NssmExecutable, "stop " + context.Platform.Quote(serviceName)) + "; exit 0";
         await context.Channel.RunAsync(new ShellRequest(
-            script, timeout: TimeSpan.FromMinutes(2), asSuperUser: false, stepName: "StopService"), progress, cancellationToken);
+            script, Timeout: TimeSpan.FromMinutes(2), UseElevation: false, CommandName: "StopService"), progress, cancellationToken);
 
         if (!await TryWaitForStateAsync(context, serviceName, ServiceState.Stopped, timeout, cancellationToken))
         {
@@ -179,7 +179,7 @@ public class NssmServiceManager : IServiceManager, ITransientDependency
             // doubled to fit the WQL string literal.
             var kill = "$p = (Get-CimInstance Win32_Service -Filter \"Name='" + serviceName.Replace("'", "''") + "'\").ProcessId; if ($p) { & taskkill.exe /F /PID $p | Out-Null }; exit 0";
             await context.Channel.RunAsync(new ShellRequest(
-                kill, timeout: TimeSpan.FromSeconds(60), asSuperUser: false, stepName: "StopService"), progress, cancellationToken);
+                kill, Timeout: TimeSpan.FromSeconds(60), UseElevation: false, CommandName: "StopService"), progress, cancellationToken);
             // After the kill, allows 30 s more before giving up.
             if (!await TryWaitForStateAsync(context, serviceName, ServiceState.Stopped, TimeSpan.FromSeconds(30), cancellationToken))
             {
@@ -206,7 +206,7 @@ public class NssmServiceManager : IServiceManager, ITransientDependency
         await StopAsync(context, serviceName, TimeSpan.FromSeconds(60), progress, cancellationToken);
         var script = WinScript.Native(context, context.Layout.NssmExecutable, "remove " + context.Platform.Quote(serviceName) + " confirm") + "; if ($LASTEXITCODE -ne 0) { exit $LASTEXITCODE }";
         var result = await context.Channel.RunAsync(new ShellRequest(
-            script, timeout: TimeSpan.FromMinutes(1), asSuperUser: false, stepName: "RemoveService"), progress, cancellationToken);
+            script, Timeout: TimeSpan.FromMinutes(1), UseElevation: false, CommandName: "RemoveService"), progress, cancellationToken);
         if (!result.IsSuccess)
         {
             throw new ChannelCommandFailedException(result.ExitCode, "nssm remove " + serviceName);
@@ -224,7 +224,7 @@ public class NssmServiceManager : IServiceManager, ITransientDependency
             $"foreach ($f in @('stdout.log','stderr.log')) {{ $p = Join-Path {serviceLogDir} $f; if (Test-Path -LiteralPath $p) {{ Write-Output \"===== $f =====\"; Get-Content -LiteralPath $p -Tail {lines} -Encoding UTF8 }} }}; " +
             $"if (Test-Path -LiteralPath {appLogDir}) {{ $latest = Get-ChildItem -LiteralPath {appLogDir} -Filter *.txt | Sort-Object LastWriteTime -Descending | Select-Object -First 1; if ($latest) {{ Write-Output \"===== $($latest.Name) =====\"; Get-Content -LiteralPath $latest.FullName -Tail {lines} -Encoding UTF8 }} }}";
         var result = await context.Channel.RunAsync(new ShellRequest(
-            script, timeout: TimeSpan.FromSeconds(60), asSuperUser: false, stepName: "TailLog"), cancellationToken: cancellationToken);
+            script, Timeout: TimeSpan.FromSeconds(60), UseElevation: false, CommandName: "TailLog"), cancellationToken: cancellationToken);
         // Returns whatever was printed, even if the script failed.
         return result.Stdout;
     }

@@ -66,7 +66,7 @@ public class SystemdServiceManager : IServiceManager, ITransientDependency
             $"if [ ! -f {context.Platform.Quote(SystemdUnitRenderer.UnitPath(serviceName))} ]; then echo NOTINSTALLED; exit 0; fi\n" +
             $"a=$(systemctl is-active {quoted} 2>/dev/null || true); e=$(systemctl is-enabled {quoted} 2>/dev/null || true); echo \"ACTIVE=$a|ENABLED=$e\"";
         var result = await context.Channel.RunAsync(new ShellRequest(
-            script, timeout: TimeSpan.FromSeconds(60), asSuperUser: false, stepName: "ServiceStatus"), cancellationToken: cancellationToken);
+            script, Timeout: TimeSpan.FromSeconds(60), UseElevation: false, CommandName: "ServiceStatus"), cancellationToken: cancellationToken);
         // The exit code is not checked; output without an ACTIVE value maps to Unknown.
         var stdout = result.Stdout.Trim();
         if (stdout.StartsWith("NOTINSTALLED"))
@@ -79,8 +79,8 @@ public class SystemdServiceManager : IServiceManager, ITransientDependency
         {
             "active" => ServiceState.Running,
             "inactive" => ServiceState.Stopped,
-            "activating" => ServiceState.StartPending,
-            "deactivating" => ServiceState.StopPending,
+            "activating" => ServiceState.Starting,
+            "deactivating" => ServiceState.Stopping,
             "failed" => ServiceState.Failed,
             _ => ServiceState.Unknown,
         };
@@ -105,8 +105,8 @@ public class SystemdServiceManager : IServiceManager, ITransientDependency
             $"systemctl daemon-reload && systemctl enable {q(definition.ServiceName)} >/dev/null 2>&1\n" +
             $"if command -v docker >/dev/null 2>&1 && [ \"$(docker inspect -f {q(ManagedLabelFormat)} {q(definition.ServiceName)} 2>/dev/null)\" = \"1\" ]; then docker rm -f {q(definition.ServiceName)} >/dev/null; echo {q("removed docker container " + definition.ServiceName)}; fi";
         var result = await context.Channel.RunAsync(new ShellRequest(
-            script, timeout: TimeSpan.FromMinutes(2),
-            asSuperUser: context.Server.UseSudo, stepName: "EnsureService"), progress, cancellationToken);
+            script, Timeout: TimeSpan.FromMinutes(2),
+            UseElevation: context.Server.UseSudo, CommandName: "EnsureService"), progress, cancellationToken);
         if (!result.IsSuccess)
         {
             throw new ChannelCommandFailedException(result.ExitCode, "install unit " + definition.ServiceName);
@@ -137,8 +137,8 @@ public class SystemdServiceManager : IServiceManager, ITransientDependency
 
         var script = "systemctl start " + context.Platform.Quote(serviceName);
         var result = await context.Channel.RunAsync(new ShellRequest(
-            script, timeout: TimeSpan.FromMinutes(2),
-            asSuperUser: context.Server.UseSudo, stepName: "StartService"), progress, cancellationToken);
+            script, Timeout: TimeSpan.FromMinutes(2),
+            UseElevation: context.Server.UseSudo, CommandName: "StartService"), progress, cancellationToken);
         if (!result.IsSuccess)
         {
             throw new ServiceStartFailedException(serviceName);
@@ -166,8 +166,8 @@ public class SystemdServiceManager : IServiceManager, ITransientDependency
             var legacy = $"if command -v docker >/dev/null 2>&1 && [ \"$(docker inspect -f {q(ManagedLabelFormat)} {q(serviceName)} 2>/dev/null)\" = \"1\" ]; then docker stop -t {(int)Math.Max(1, timeout.TotalSeconds)} {q(serviceName)} >/dev/null 2>&1 || true; echo CONTAINER_STOPPED; fi";
             // The channel timeout adds 30 s so it outlasts docker's own grace period.
             var legacyResult = await context.Channel.RunAsync(new ShellRequest(
-                legacy, timeout: timeout + TimeSpan.FromSeconds(30),
-                asSuperUser: context.Server.UseSudo, stepName: "StopService"), progress, cancellationToken);
+                legacy, Timeout: timeout + TimeSpan.FromSeconds(30),
+                UseElevation: context.Server.UseSudo, CommandName: "StopService"), progress, cancellationToken);
             progress.Report(CommandOutput.Info(
                 legacyResult.Stdout.Contains("CONTAINER_STOPPED")
                     ? $"服务 {serviceName} 未安装，已停止旧的 Docker 容器 {serviceName}"
@@ -185,8 +185,8 @@ public class SystemdServiceManager : IServiceManager, ITransientDependency
         // "|| true" ignores stop errors; the outcome is judged by polling.
         var script = "systemctl stop " + context.Platform.Quote(serviceName) + " || true";
         await context.Channel.RunAsync(new ShellRequest(
-            script, timeout: timeout + TimeSpan.FromSeconds(30),
-            asSuperUser: context.Server.UseSudo, stepName: "StopService"), progress, cancellationToken);
+            script, Timeout: timeout + TimeSpan.FromSeconds(30),
+            UseElevation: context.Server.UseSudo, CommandName: "StopService"), progress, cancellationToken);
 
         // Failed also counts as stopped here, since the process is no longer running.
         if (!await TryWaitForStateAsync(context, serviceName, ServiceState.Stopped, timeout, cancellationToken, ServiceState.Failed))
@@ -213,8 +213,8 @@ public class SystemdServiceManager : IServiceManager, ITransientDependency
         var script =
             $"systemctl disable --now {q(serviceName)} >/dev/null 2>&1 || true; rm -f {q(SystemdUnitRenderer.UnitPath(serviceName))}; systemctl daemon-reload";
         await context.Channel.RunAsync(new ShellRequest(
-            script, timeout: TimeSpan.FromMinutes(2),
-            asSuperUser: context.Server.UseSudo, stepName: "RemoveService"), progress, cancellationToken);
+            script, Timeout: TimeSpan.FromMinutes(2),
+            UseElevation: context.Server.UseSudo, CommandName: "RemoveService"), progress, cancellationToken);
     }
 
     public async Task<string> TailLogAsync(
@@ -226,8 +226,8 @@ public class SystemdServiceManager : IServiceManager, ITransientDependency
             $"echo {q("===== journalctl -u " + serviceName + " =====")}; journalctl -u {q(serviceName)} -n {lines} --no-pager -o short-iso 2>&1 || true\n" +
             $"f=$(ls -t {q(appLogDir)}/*.txt 2>/dev/null | head -n1 || true); if [ -n \"$f\" ]; then echo \"===== $f =====\"; tail -n {lines} \"$f\"; fi";
         var result = await context.Channel.RunAsync(new ShellRequest(
-            script, timeout: TimeSpan.FromSeconds(60),
-            asSuperUser: context.Server.UseSudo, stepName: "TailLog"), cancellationToken: cancellationToken);
+            script, Timeout: TimeSpan.FromSeconds(60),
+            UseElevation: context.Server.UseSudo, CommandName: "TailLog"), cancellationToken: cancellationToken);
         return result.Stdout;
     }
 

@@ -21,7 +21,7 @@ public class EnsureNssmCommand(
         // The probe is always asked for the Windows family, whatever the server.
         var probe = await registry.GetProbe(Prerequisite.Nssm, OsFamily.Windows)
             .ProbeAsync(context, cancellationToken);
-        if (probe.Status == ProbeStatus.Ok)
+        if (probe.Status == ProbeStatus.Installed)
         {
             progress.Report(CommandOutput.Info($"nssm {probe.Version} 已就位", Name));
             return;

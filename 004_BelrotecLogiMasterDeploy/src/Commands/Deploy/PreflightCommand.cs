@@ -35,7 +35,7 @@ public class PreflightCommand(IPrerequisiteRegistry registry) : DeployCommandBas
         context.Set(ContextKeys.Probe(Prerequisite.DotnetRuntime), dotnet);
         // If the probe is not Ok or has no detail, the list is empty, so any package with a
         // framework requirement fails below.
-        var runtimes = dotnet.Status == ProbeStatus.Ok && dotnet.Detail is not null
+        var runtimes = dotnet.Status == ProbeStatus.Installed && dotnet.Detail is not null
             ? ParseRuntimes(dotnet.Detail)
             : [];
 
@@ -74,9 +74,9 @@ public class PreflightCommand(IPrerequisiteRegistry registry) : DeployCommandBas
     /// <summary>Docker 逃生口就绪检查（测试可覆盖）。</summary>
     protected virtual async Task EnsureDockerReadyAsync(CommandContext context, IProgress<CommandOutput> progress, CancellationToken cancellationToken)
     {
-        var docker = await registry.GetProbe(Prerequisite.DockerEngine, context.Server).ProbeAsync(context, cancellationToken);
-        context.Set(ContextKeys.Probe(Prerequisite.DockerEngine), docker);
-        if (docker.Status != ProbeStatus.Ok)
+        var docker = await registry.GetProbe(Prerequisite.Docker, context.Server).ProbeAsync(context, cancellationToken);
+        context.Set(ContextKeys.Probe(Prerequisite.Docker), docker);
+        if (docker.Status != ProbeStatus.Installed)
         {
             throw new ServiceDockerUnavailableException($"{docker.Status} {docker.Detail}".Trim());
         }

@@ -23,10 +23,10 @@ public class WriteDeployRecordCommand(
 
         // Only a predecessor that is still Success is flipped. Failed or rolled-back records keep
         // their status.
-        if (status == DeployStatus.Success && component.PreviousStamp is not null)
+        if (status == DeployStatus.Deployed && component.PreviousStamp is not null)
         {
             var previous = await versions.ReadDeployRecordAsync(context, component.Name, component.PreviousStamp, cancellationToken);
-            if (previous is { Status: DeployStatus.Success })
+            if (previous is { Status: DeployStatus.Deployed })
             {
                 previous.Status = DeployStatus.Superseded;
                 await versions.WriteDeployRecordAsync(context, previous, cancellationToken);
@@ -121,7 +121,7 @@ public class WriteDeployRecordCommand(
 
         // Only Success and RolledBack set a finish time; other statuses leave it as it was. The
         // duration is rounded to 0.1 s, so 83.46 s becomes 83.5.
-        if (status is DeployStatus.Success or DeployStatus.RolledBack)
+        if (status is DeployStatus.Deployed or DeployStatus.RolledBack)
         {
             record.FinishedAtUtc = DateTimeOffset.UtcNow;
             record.DurationSeconds = Math.Round((record.FinishedAtUtc.Value - record.StartedAtUtc).TotalSeconds, 1);

@@ -195,7 +195,7 @@ public class UploadToStagingCommand : DeployCommandBase
     {
         // Compensation removes only the main package; helper uploads stay in staging.
         if (context.Get<string>("Install:RemoteFile") is { } remote)
-            return context.Channel.DeleteAsync(remote, useElevation: false, cancellationToken);
+            return context.Channel.DeleteAsync(remote, recursive: false, cancellationToken);
         return Task.CompletedTask;
     }
 }
@@ -236,7 +236,7 @@ public class VerifyPrerequisiteCommand : DeployCommandBase
             // observation even when verification fails.
             context.Set(ContextKeys.Probe(_prerequisite), last);
 
-            if (last.Status == ProbeStatus.Present)
+            if (last.Status == ProbeStatus.Installed)
             {
                 progress.Report(CommandOutput.Info($"{_prerequisite} 已就绪：{last.Version} {last.Detail}".Trim(), Name));
                 return;
@@ -263,7 +263,7 @@ public class CleanupStagingCommand : DeployCommandBase
         {
             // Keys holding a non-string or null value are skipped.
             if (context.Items[key] is not string remote) continue;
-            try { await context.Channel.DeleteAsync(remote, useElevation: false, cancellationToken); }
+            try { await context.Channel.DeleteAsync(remote, recursive: false, cancellationToken); }
             catch { /* see above */ }
         }
     }

@@ -185,7 +185,7 @@ public class ApplyPatchFilesCommand : DeployCommandBase
 
             // The Staged record is written only once every file has been verified.
             component.IsStaged = true;
-            await WriteDeployRecordCommand.WriteAsync(_versions, context, component, DeployStatus.Staged, cancellationToken: cancellationToken);
+            await WriteDeployRecordCommand.WriteAsync(_versions, context, component, DeployStatus.Staged, failedStep: null, error: null, cancellationToken);
         }
     }
 

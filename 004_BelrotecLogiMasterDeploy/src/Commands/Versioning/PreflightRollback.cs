@@ -31,7 +31,7 @@ public class PreflightRollbackCommand(
 
         var record = await versions.ReadDeployRecordAsync(context, component.Name, targetStamp, cancellationToken)
             ?? throw new VersionNotFoundException(targetStamp);
-        if (record.Status == DeployStatus.failed && !allowFailedTarget)
+        if (record.Status == DeployStatus.Failed && !allowFailedTarget)
         {
             throw new VersionRollbackTargetFailedException(targetStamp);
         }
@@ -72,7 +72,7 @@ public class WriteRollbackRecordsCommand(IRemoteVersionStore versions, Component
         var target = await versions.ReadDeployRecordAsync(context, component.Name, targetStamp, cancellationToken);
         if (target is not null)
         {
-            target.Status = DeployStatus.success;
+            target.Status = DeployStatus.Deployed;
             target.PreviousStamp = component.PreviousStamp;
             target.FailedStep = null;
             target.Error = null;
@@ -88,7 +88,7 @@ public class WriteRollbackRecordsCommand(IRemoteVersionStore versions, Component
             var old = await versions.ReadDeployRecordAsync(context, component.Name, previous, cancellationToken);
             if (old is not null)
             {
-                old.Status = DeployStatus.superseded;
+                old.Status = DeployStatus.Superseded;
                 await versions.WriteDeployRecordAsync(context, old, cancellationToken);
             }
         }

@@ -30,11 +30,11 @@ public class PostgreSqlContainerInstaller : ContainerInstallerBase, ITransientDe
     /// </summary>
     public override IReadOnlyList<InstallOptionSpec> OptionSpecs { get; } =
     [
-        new("Password", "Install.Password", Secret: true),
+        new("Password", "Install.Password", null, IsSecret: true),
         new("Port", "Install.Port", DefaultValue: "5432"),
         new("DataDir", "Install.DataDir", DefaultValue: "/data/postgres"),
         new("ContainerName", "Install.ContainerName", DefaultValue: "logimaster-postgres"),
-        new("OpenFirewall", "Install.OpenFirewall", DefaultValue: "true", Visible: false),
+        new("OpenFirewall", "Install.OpenFirewall", DefaultValue: "true", IsRequired: false),
     ];
 }
 
@@ -61,12 +61,12 @@ public class MySqlContainerInstaller : ContainerInstallerBase, ITransientDepende
 
     public override IReadOnlyList<InstallOptionSpec> OptionSpecs { get; } =
     [
-        new("Password", "Install.Password", Secret: true),
+        new("Password", "Install.Password", null, IsSecret: true),
         new("Port", "Install.Port", DefaultValue: "3306"),
         new("DataDir", "Install.DataDir", DefaultValue: "/data/mysql"),
         new("ContainerName", "Install.ContainerName", DefaultValue: "logimaster-mysql"),
         new("LowerCaseTableNames", "Install.LowerCaseTableNames", DefaultValue: "1"),
-        new("OpenFirewall", "Install.OpenFirewall", DefaultValue: "true", Visible: false),
+        new("OpenFirewall", "Install.OpenFirewall", DefaultValue: "true", IsRequired: false),
     ];
 }
 
@@ -93,9 +93,9 @@ public class RedisContainerInstaller : ContainerInstallerBase, ITransientDepende
     public override IReadOnlyList<InstallOptionSpec> OptionSpecs { get; } =
     [
         new("Port", "Install.Port", DefaultValue: "6379"),
-        new("Password", "Install.PasswordOptional", Secret: true, Visible: false),
+        new("Password", "Install.PasswordOptional", null, IsSecret: true, IsRequired: false),
         new("DataDir", "Install.DataDir", DefaultValue: "/data/redis"),
         new("ContainerName", "Install.ContainerName", DefaultValue: "logimaster-redis"),
-        new("OpenFirewall", "Install.OpenFirewall", DefaultValue: "true", Visible: false),
+        new("OpenFirewall", "Install.OpenFirewall", DefaultValue: "true", IsRequired: false),
     ];
 }

@@ -34,7 +34,7 @@ public class DotnetRuntimeDockerInstaller : IPrerequisiteInstaller, ITransientDe
                     // fails when the loaded archive did not provide this tag.
                     return $"docker load -i {Q(c.Require<string>("Install:RemoteFile"))}\n" +
                            $"docker image inspect --format '{{{{.Id}}}}' {Q(image)}";
-                }, TimeSpan.FromMinutes(10), retryable: true),
+                }, TimeSpan.FromMinutes(10)),
         };
     }
 

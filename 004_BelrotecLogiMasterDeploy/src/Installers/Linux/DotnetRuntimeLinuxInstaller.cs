@@ -40,7 +40,7 @@ public class DotnetRuntimeLinuxInstaller : IPrerequisiteInstaller, ITransientDep
 
     public IReadOnlyList<IDeployCommand> BuildSteps(InstallRequest request, CommandContext context) => new IDeployCommand[]
     {
-        new ScriptCommand("EnsureLibIcu", _ => EnsureLibIcuScript, TimeSpan.FromMinutes(10), retryable: true),
+        new ScriptCommand("EnsureLibIcu", _ => EnsureLibIcuScript, TimeSpan.FromMinutes(10)),
         new ScriptCommand("ExtractRuntime",
             c =>
             {
@@ -59,7 +59,7 @@ public class DotnetRuntimeLinuxInstaller : IPrerequisiteInstaller, ITransientDep
                 return $"mkdir -p {Q(installDir)} && tar -xzf {Q(c.Require<string>("Install:RemoteFile"))} -C {Q(installDir)} && " +
                        $"ln -sfn {Q(dotnet)} {Q("/usr/bin/dotnet")} && " +
                        $"printf 'export DOTNET_ROOT=%s\\nexport PATH=$PATH:$DOTNET_ROOT\\n' {Q(installDir)} > /etc/profile.d/dotnet.sh && chmod 644 /etc/profile.d/dotnet.sh && {Q(dotnet)} --list-runtimes";
-            }, TimeSpan.FromMinutes(10), retryable: true),
+            }, TimeSpan.FromMinutes(10)),
     };
 
     /// <summary>

@@ -52,7 +52,7 @@ public class DotnetRuntimeWindowsInstaller : IPrerequisiteInstaller, ITransientD
                            WinScript.RunInstaller(c, c.Require<string>(InstallKeys.HelperRemote(helperId)),
                                DefaultArgs, DefaultExitCodes);
                 },
-                TimeSpan.FromMinutes(15), retryable: true));
+                TimeSpan.FromMinutes(15)));
         }
 
         // Package arguments and exit codes replace the defaults as a whole and are never merged
@@ -62,7 +62,7 @@ public class DotnetRuntimeWindowsInstaller : IPrerequisiteInstaller, ITransientD
             c => WinScript.RunInstaller(c, c.Require<string>("Install:RemoteFile"),
                 request.Package.Args.Count > 0 ? request.Package.Args : DefaultArgs,
                 request.Package.SuccessExitCodes.Count > 0 ? request.Package.SuccessExitCodes : DefaultExitCodes),
-            TimeSpan.FromMinutes(15), retryable: true));
+            TimeSpan.FromMinutes(15)));
         return list;
     }
 

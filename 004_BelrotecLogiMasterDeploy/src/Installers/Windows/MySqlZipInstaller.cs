@@ -59,7 +59,7 @@ public class MySqlZipInstaller : IPrerequisiteInstaller, ITransientDependency
         {
             new ScriptCommand("EnsureVcRedist",
                 c => WinScript.EnsureVcRedist(c, c.Require<string>(InstallKeys.HelperRemote(PostgreSqlEdbInstaller.VcRedistCatalogId))),
-                TimeSpan.FromMinutes(10), retryable: true),
+                TimeSpan.FromMinutes(10)),
             new ScriptCommand("ExtractMySql",
                 c => $"if (Test-Path -LiteralPath {WinScript.Q(c, bin + "/mysqld.exe")}) {{ Write-Output 'already extracted'; exit 0 }}; " +
                      $"$tmp = Join-Path $env:TEMP ('mysql-' + [guid]::NewGuid().ToString('N')); New-Item -ItemType Directory -Force -Path $tmp | Out-Null; " +
@@ -67,18 +67,17 @@ public class MySqlZipInstaller : IPrerequisiteInstaller, ITransientDependency
                      $"$tar = Join-Path $env:SystemRoot 'System32\\tar.exe'; & $tar -xf {WinScript.Q(c, c.Require<string>("Install:RemoteFile"))} -C $tmp; if ($LASTEXITCODE -ne 0) {{ exit $LASTEXITCODE }}; " +
                      $"$root = Get-ChildItem -Path $tmp -Directory | Select-Object -First 1; New-Item -ItemType Directory -Force -Path {WinScript.Q(c, Path.GetDirectoryName(installDir.Replace('/', '\\')) ?? "C:\\")} | Out-Null; " +
                      $"Move-Item -Path $root.FullName -Destination {WinScript.Q(c, installDir)}; Remove-Item $tmp -Recurse -Force -ErrorAction SilentlyContinue",
-                TimeSpan.FromMinutes(10), retryable: true),
+                TimeSpan.FromMinutes(10)),
             new WriteRemoteTextCommand("WriteMyIni", installDir + "/my.ini", c => MyIni(), "644"),
             new ScriptCommand("InitializeData",
                 c => "if (Test-Path -LiteralPath " + WinScript.Q(c, dataDir + "/mysql") + ") { Write-Output 'data dir already initialized'; exit 0 }; " +
                      WinScript.Native(c, bin + "/mysqld.exe",
                          "--defaults-file=" + WinScript.Q(c, installDir + "/my.ini") + " --initialize-insecure --console")
                      + $"; exit $LASTEXITCODE",
-                TimeSpan.FromMinutes(10), retryable: true),
+                TimeSpan.FromMinutes(10)),
             new ScriptCommand("RegisterService",
                 c => $"if (-not (Get-Service -Name 'MySQL80' -ErrorAction SilentlyContinue)) {{ & {WinScript.Q(c, bin + "/mysqld.exe")} --install MySQL80 --defaults-file={WinScript.Q(c, installDir + "/my.ini")} | Out-String | Write-Output; if ($LASTEXITCODE -ne 0) {{ exit $LASTEXITCODE }} }}; " +
-                     $"Set-Service -Name 'MySQL80' -StartupType Automatic; Start-Service -Name 'MySQL80'; Write-Output 'service started'",
-                retryable: true),
+                     $"Set-Service -Name 'MySQL80' -StartupType Automatic; Start-Service -Name 'MySQL80'; Write-Output 'service started'"),
             new ScriptCommand("SetRootPassword",
                 c =>
                 {
@@ -91,7 +90,7 @@ public class MySqlZipInstaller : IPrerequisiteInstaller, ITransientDependency
                          + WinScript.Native(c, bin + "/mysql.exe",
                              $"-uroot -p'{password}' --port={port} -e \"SELECT 1\"")
                          + "; if ($LASTEXITCODE -eq 0) { Write-Output 'root password already set'; exit 0 } else { Write-Error 'cannot connect to MySQL to set the root password'; exit 1 }";
-                }, retryable: true),
+                }),
         };
         // The firewall rule is added last, after the service has been started.
         if (request.Flag("OpenFirewall", true))
@@ -107,7 +106,7 @@ public class MySqlZipInstaller : IPrerequisiteInstaller, ITransientDependency
     /// </summary>
     public IReadOnlyList<InstallOptionSpec> OptionSpecs { get; } = new[]
     {
-        new InstallOptionSpec("Password", "Install.Password", null, Sensitive: true),
+        new InstallOptionSpec("Password", "Install.Password", null, IsSecret: true),
         new InstallOptionSpec("Port", "Install.Port", "3306"),
         new InstallOptionSpec("InstallDir", "Install.InstallDir", "C:/mysql"),
         new InstallOptionSpec("DataDir", "Install.DataDir", "D:/mysqldata"),

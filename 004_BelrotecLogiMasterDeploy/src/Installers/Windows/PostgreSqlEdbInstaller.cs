@@ -42,7 +42,7 @@ public class PostgreSqlEdbInstaller : IPrerequisiteInstaller, ITransientDependen
         {
             new ScriptCommand("EnsureVcRedist",
                 c => WinScript.EnsureVcRedist(c, c.Require<string>(InstallKeys.HelperRemote(VcRedistCatalogId))),
-                TimeSpan.FromMinutes(10), retryable: true),
+                TimeSpan.FromMinutes(10)),
             new ScriptCommand("RunEdbInstaller",
                 c =>
                 {
@@ -66,7 +66,7 @@ public class PostgreSqlEdbInstaller : IPrerequisiteInstaller, ITransientDependen
                         },
                         new[] { 0 });
                 },
-                TimeSpan.FromMinutes(25), retryable: true),
+                TimeSpan.FromMinutes(25)),
             new ScriptCommand("AllowRemoteConnections",
                 c =>
                 {
@@ -76,7 +76,7 @@ public class PostgreSqlEdbInstaller : IPrerequisiteInstaller, ITransientDependen
                            $"$conf = Join-Path {WinScript.Q(c, dataDir)} 'postgresql.conf'; " +
                            $"(Get-Content $conf) -replace \"^#?listen_addresses\\s*=.*\", \"listen_addresses = '*'\" | Set-Content -Encoding ascii $conf; " +
                            $"Restart-Service -Name 'postgresql-x64-16'; Write-Output 'listen_addresses=* applied'";
-                }, retryable: true),
+                }),
         };
         // Opening the firewall defaults to on, and the rule is added after the server is
         // configured.
@@ -93,7 +93,7 @@ public class PostgreSqlEdbInstaller : IPrerequisiteInstaller, ITransientDependen
     /// </summary>
     public IReadOnlyList<InstallOptionSpec> OptionSpecs { get; } = new[]
     {
-        new InstallOptionSpec("Password", "Install.Password", null, Sensitive: true),
+        new InstallOptionSpec("Password", "Install.Password", null, IsSecret: true),
         new InstallOptionSpec("Port", "Install.Port", "5432"),
         new InstallOptionSpec("InstallDir", "Install.InstallDir", @"C:/PostgreSQL/16"),
         new InstallOptionSpec("DataDir", "Install.DataDir", @"D:/pgdata"),

@@ -46,15 +46,13 @@ public class RedisWindowsInstaller : IPrerequisiteInstaller, ITransientDependenc
         {
             new ScriptCommand("ExtractRedis",
                 c => $"New-Item -ItemType Directory -Force -Path {WinScript.Q(c, installDir + "/data")} | Out-Null; " +
-                     $"$tar = Join-Path $env:SystemRoot 'System32\\tar.exe'; & $tar -xf {WinScript.Q(c, c.Require<string>("Install:RemoteFile"))} -C {WinScript.Q(c, installDir)}; exit $LASTEXITCODE",
-                retryable: true),
+                     $"$tar = Join-Path $env:SystemRoot 'System32\\tar.exe'; & $tar -xf {WinScript.Q(c, c.Require<string>("Install:RemoteFile"))} -C {WinScript.Q(c, installDir)}; exit $LASTEXITCODE"),
             new WriteRemoteTextCommand("WriteRedisConf", installDir + "/redis.service.conf", c => RedisConf(), "644"),
             new ScriptCommand("RegisterService",
                 // The service is only installed when it doesn't exist yet, so a re-run doesn't fail on "already exists".
                 c => $"if (-not (Get-Service -Name 'Redis' -ErrorAction SilentlyContinue)) {{ & {WinScript.Q(c, installDir + "/redis-server.exe")} --service-install {WinScript.Q(c, installDir + "/redis.service.conf")} --service-name Redis --loglevel notice | Out-String | Write-Output; if ($LASTEXITCODE -ne 0) {{ exit $LASTEXITCODE }} }}; " +
                      // Starting an already running service is not an error here; the exit code is deliberately ignored.
-                     $"& {WinScript.Q(c, installDir + "/redis-server.exe")} --service-start --service-name Redis | Out-String | Write-Output; Start-Service -Name 'Redis' -ErrorAction SilentlyContinue; exit 0",
-                retryable: true),
+                     $"& {WinScript.Q(c, installDir + "/redis-server.exe")} --service-start --service-name Redis | Out-String | Write-Output; Start-Service -Name 'Redis' -ErrorAction SilentlyContinue; exit 0"),
         };
         // Opening the firewall defaults to on, and the rule is added after the service has been
         // started.
@@ -69,7 +67,7 @@ public class RedisWindowsInstaller : IPrerequisiteInstaller, ITransientDependenc
     public IReadOnlyList<InstallOptionSpec> OptionSpecs { get; } = new[]
     {
         new InstallOptionSpec("Port", "Install.Port", "6379"),
-        new InstallOptionSpec("Password", "Install.PasswordOptional", null, Sensitive: true, IsRequired: false),
+        new InstallOptionSpec("Password", "Install.PasswordOptional", null, IsSecret: true, IsRequired: false),
         new InstallOptionSpec("InstallDir", "Install.InstallDir", "C:/Redis"),
         new InstallOptionSpec("MaxMemory", "Install.MaxMemory", "512mb", IsRequired: false),
         new InstallOptionSpec("OpenFirewall", "Install.OpenFirewall", "true", IsRequired: false),

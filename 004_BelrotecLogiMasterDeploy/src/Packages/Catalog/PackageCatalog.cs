@@ -153,14 +153,14 @@ public static class PackageCatalogExtensions
     {
         var all = catalog.For(prerequisite, server.Os);
         // Only the .NET runtime varies by hosting mode.
-        if (prerequisite != Prerequisite.DotNetRuntime)
+        if (prerequisite != Prerequisite.DotnetRuntime)
         {
             return all;
         }
 
-        var wantsImage = server.EffectiveServiceHost == ServiceHostKind.Image;
+        var wantsImage = server.EffectiveServiceHost == ServiceHostKind.Docker;
         // Image-hosted servers get only HyperVVmFixed entries. All other servers get every entry
         // except those.
-        return all.Where(e => (e.InstallKind == InstallKind.HyperVVmFixed) == wantsImage).ToList();
+        return all.Where(e => (e.InstallKind == InstallKind.DockerImage) == wantsImage).ToList();
     }
 }

@@ -26,7 +26,7 @@ public class DotnetRuntimeDockerProbe : ScriptProbeBase, ITransientDependency
 
     public override Prerequisite Prerequisite => Prerequisite.DotnetRuntime;
     public override OsFamily Family => OsFamily.Linux;
-    public override ServiceHostKind? ServiceHost => ServiceHostKind.DockerContainer;
+    public override ServiceHostKind? ServiceHost => ServiceHostKind.Docker;
 
     /// <summary>需要启动一次容器，超时给够。</summary>
     protected override TimeSpan ProbeTimeout => TimeSpan.FromMinutes(2);
