@@ -43,7 +43,7 @@ public class PackageAppService(IPackageAnalyzer analyzer) : DeployAppServiceBase
                     EntryDll = c.EntryDll,
                     Kind = c.Kind,
                     FrameworkName = c.FrameworkName,
-                    FrameworkVersion = c.FrameworkVersion.ToString(),
+                    FrameworkVersion = c.FrameworkVersion?.ToString(),
                     SizeBytes = c.SizeBytes,
                     EntryDllLastWrite = c.EntryDllLastWrite,
                     Warnings = [.. c.Warnings],

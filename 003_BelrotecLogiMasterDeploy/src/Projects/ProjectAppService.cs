@@ -183,7 +183,7 @@ public static class ServerInputMapper
     /// </summary>
     public static ServerEntry ToEntity(SaveServerInput input)
     {
-        // Non-Linux servers always get WinServiceBat, whatever ServiceHost was sent. Prerequisites
+        // Non-Linux servers always get Native, whatever ServiceHost was sent. Prerequisites
         // keep only the first entry per Kind. An empty prerequisite password becomes null, but a
         // whitespace one is kept as sent. ComponentUrls keys become case-insensitive, so "Api" and
         // "api" both in the input make the constructor throw.
@@ -202,7 +202,7 @@ public static class ServerInputMapper
             PrivateKeyPassphrase = input.PrivateKeyPassphrase,
             DeployRoot = input.DeployRoot,
             UseSudo = input.UseSudo,
-            ServiceHost = input.Os == OsFamily.Linux ? input.ServiceHost : ServiceHostKind.WinServiceBat,
+            ServiceHost = input.Os == OsFamily.Linux ? input.ServiceHost : ServiceHostKind.Native,
             AppSettingsName = Trim(input.AppSettingsName),
             Prerequisites = input.Prerequisites.GroupBy(p => p.Kind)
                 .Select(g => g.First())

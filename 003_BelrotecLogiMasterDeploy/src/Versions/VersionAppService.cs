@@ -104,7 +104,7 @@ public class VersionAppService : DeployAppServiceBase, IVersionAppService
         var component = project.FindComponent(input.ComponentId) ?? throw new ProjectNoComponentException();
         // Version migrator components are refused outright, before any connection or run log is
         // created.
-        if (component.Kind == ComponentKind.VersionMigrator)
+        if (component.Kind == ComponentKind.DbMigrator)
             throw new Commands.Versioning.VersionMigratorRollbackException(component.Name);
         // The operation name doubles as the run log label, so each component's rollbacks are
         // labelled "rollback-" plus its name.
