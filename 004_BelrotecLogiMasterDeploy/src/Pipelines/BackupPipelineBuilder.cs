@@ -60,5 +60,33 @@ public class BackupPipelineBuilder : IPipelineBuilder<BackupRequest>, ITransient
                 : string.Empty,
         };
     }
-    public Pipeline Build(BackupRequest request, CommandContext context) => throw new System.NotImplementedException(); // TEMPBUILD
+
+    /// <summary>
+    /// 连接后逐库备份（步骤按 ctx 在执行时展开），要求时再拉回本机；收尾写一条 backup 历史。
+    /// </summary>
+    public Pipeline Build(BackupRequest request, CommandContext context)
+    {
+        var steps = new List<IDeployCommand>
+        {
+            new Commands.Common.ConnectAndProbeOsCommand(),
+            new DeferredCommand("Backup", Steps),
+        };
+        if (request.Download)
+        {
+            steps.Add(new DownloadBackupCommand(_paths));
+        }
+
+        return new Pipeline("Backup", steps,
+            [new Commands.Deploy.AppendHistoryCommand(_versions, "backup", HistoryEvent)],
+            OnFailure,
+            _messages.Localize);
+    }
+
+    /// <summary>把服务器上已有的一份备份拉回本机（只读，不写历史）。</summary>
+    public Pipeline BuildDownload(DownloadBackupRequest request, CommandContext context)
+        => new("DownloadBackup",
+            [new Commands.Common.ConnectAndProbeOsCommand(), new DownloadBackupCommand(_paths, request.RemoteFile)],
+            null,
+            OnFailure,
+            _messages.Localize);
 }

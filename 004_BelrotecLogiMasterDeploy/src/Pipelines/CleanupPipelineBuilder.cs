@@ -32,5 +32,12 @@ public class CleanupPipelineBuilder(
             Message = string.Join(",", ctx.Get<List<string>>("Cleanup:Deleted") ?? new List<string>())
         };
     }
-    public Pipeline Build(CleanupRequest request, CommandContext context) => throw new System.NotImplementedException(); // TEMPBUILD
+
+    /// <summary>连接后按保留数清理旧版本与孤儿包，收尾写一条 cleanup 历史。</summary>
+    public Pipeline Build(CleanupRequest request, CommandContext context)
+        => new("Cleanup",
+            [new Commands.Common.ConnectAndProbeOsCommand(), new CleanupVersionsCommand(versions, request.KeepCount)],
+            [new Commands.Deploy.AppendHistoryCommand(versions, "cleanup", CreateHistory)],
+            OnStepFailed,
+            messages.Localize);
 }

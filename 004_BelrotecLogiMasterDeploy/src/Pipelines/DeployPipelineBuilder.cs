@@ -170,5 +170,57 @@ public class DeployPipelineBuilder : IPipelineBuilder<DeployPlan>, ITransientDep
         AddActivationSteps(steps, plan, ctx);
         return steps;
     }
-    public Pipeline Build(DeployPlan request, CommandContext context) => throw new System.NotImplementedException(); // TEMPBUILD
+
+    /// <summary>
+    /// 全量部署：计划先放进 ctx（"DeployPlan"），连接、建部署树、读磁盘余量、预检（Windows 另备 nssm），
+    /// 再逐组件切包 → 上传 → 校验 → 解压 → 覆盖 shared → 站点配置 → 属主 → 写 staged 记录，
+    /// 最后执行激活段，收尾写 deploy 历史。
+    /// </summary>
+    public Pipeline Build(DeployPlan request, CommandContext context)
+    {
+        context.Set(DeployContextKeys.Plan, request);
+        var steps = new List<IDeployCommand>
+        {
+            new Commands.Common.ConnectAndProbeOsCommand(),
+            new Commands.Common.EnsureLayoutCommand(),
+            new Commands.Common.ProbeDiskCommand(),
+            new PreflightCommand(_registry),
+        };
+        if (context.Platform.Family == OsFamily.Windows)
+        {
+            steps.Add(new EnsureNssmCommand(_paths, _registry, _catalog, _downloader));
+        }
+
+        foreach (var c in request.Components)
+        {
+            steps.Add(new PreparePackageCommand(_preparer, c));
+            steps.Add(new UploadPackageCommand(c));
+            steps.Add(new VerifyRemoteChecksumCommand(c));
+            steps.Add(new ExtractPackageCommand(c));
+            steps.Add(new OverlaySharedConfigCommand(c));
+            steps.Add(new ApplySiteAppSettingsCommand(c.Name));
+            steps.Add(new EnsureVersionOwnerCommand(c.Name));
+            steps.Add(new WriteDeployRecordCommand(_versions, c, DeployStatus.Staged));
+        }
+
+        steps.Add(new DeferredCommand("Activate", ActivationSteps));
+        return new Pipeline("Deploy", steps, FinallySteps(request, "deploy"), OnFailure, _messages.Localize);
+    }
+
+    /// <summary>
+    /// 增量补丁：计划在运行时由 ResolvePatchTargets 求出并放进 ctx，ApplyPatchFiles 逐组件暂存，
+    /// 之后与全量部署相同的激活段与收尾。
+    /// </summary>
+    public Pipeline BuildPatch(PatchSet patch, IReadOnlyCollection<string>? limitToComponents, CommandContext context)
+        => new("Patch",
+            [
+                new Commands.Common.ConnectAndProbeOsCommand(),
+                new Commands.Patch.ResolvePatchTargetsCommand(_pointers, _versions, patch, limitToComponents),
+                new Commands.Patch.ApplyPatchFilesCommand(_versions),
+                new DeferredCommand("Activate", ActivationSteps),
+            ],
+            // The plan does not exist yet; the history factory reads it from ctx at run time.
+            FinallySteps(null!, "patch"),
+            OnFailure,
+            _messages.Localize);
 }

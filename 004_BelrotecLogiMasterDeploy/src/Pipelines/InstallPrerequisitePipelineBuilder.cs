@@ -45,5 +45,25 @@ public class InstallPrerequisitePipelineBuilder(
         ctx.Set("FailedError", messages.Localize(ex));
         return Task.CompletedTask;
     }
-    public Pipeline Build(InstallRequest request, CommandContext context) => throw new System.NotImplementedException(); // TEMPBUILD
+
+    /// <summary>
+    /// 下载安装包（及辅助包）→ 上传到 staging → 安装器自己的步骤 → 用真实探针验证；
+    /// 收尾清掉 staging 里的上传并写一条 install 历史。
+    /// </summary>
+    public Pipeline Build(InstallRequest request, CommandContext context)
+    {
+        var installer = registry.GetInstaller(request.Prerequisite, context.Server);
+        var steps = new List<IDeployCommand>
+        {
+            new Commands.Common.ConnectAndProbeOsCommand(),
+            new DownloadPackageCommand(downloader, catalog, request, installer),
+            new UploadToStagingCommand(request, installer),
+        };
+        steps.AddRange(installer.BuildSteps(request, context));
+        steps.Add(new VerifyPrerequisiteCommand(registry, request.Prerequisite));
+        return new Pipeline("Install:" + request.Prerequisite, steps,
+            [new CleanupStagingCommand(), new Commands.Deploy.AppendHistoryCommand(versions, "install", ctx => CreateHistory(request, ctx))],
+            OnStepFailed,
+            messages.Localize);
+    }
 }

@@ -61,5 +61,36 @@ public class RollbackPipelineBuilder(
         ctx.Set("FailedError", messages.Localize(ex));
         return Task.CompletedTask;
     }
-    public Pipeline Build(RollbackRequest request, CommandContext context) => throw new System.NotImplementedException(); // TEMPBUILD
+
+    /// <summary>
+    /// 回滚单个组件：预检目标版本 → 停服务 → 切指针 → 起服务 → 健康检查 → 改写两份部署记录；
+    /// 非服务组件只切指针、写记录。收尾写一条 rollback 历史。
+    /// </summary>
+    public Pipeline Build(RollbackRequest request, CommandContext context)
+    {
+        // EntryDll is left null here; PreflightRollback fills it from the target's record.
+        var component = new ComponentDeployment(request.Component, null, null);
+        var steps = new List<IDeployCommand>
+        {
+            new ConnectAndProbeOsCommand(),
+            new PreflightRollbackCommand(versions, pointers, component, request.TargetStamp, request.AllowFailedTarget),
+        };
+        if (component.IsService)
+        {
+            steps.Add(new StopServiceCommand(services, component));
+        }
+
+        steps.Add(new RollbackSwitchPointerCommand(pointers, component, request.TargetStamp));
+        if (component.IsService)
+        {
+            steps.Add(new StartServiceCommand(services, component));
+            steps.Add(new HealthCheckCommand(health, component));
+        }
+
+        steps.Add(new WriteRollbackRecordsCommand(versions, component, request.TargetStamp));
+        return new Pipeline("Rollback", steps,
+            [new AppendHistoryCommand(versions, "rollback", ctx => CreateHistory(request, ctx))],
+            OnStepFailed,
+            messages.Localize);
+    }
 }
