@@ -112,9 +112,9 @@ public class ExternalServiceChecker : ITransientDependency
         // exactly, else prints NOCLIENT. Every branch exits 0, so the outcome is read from the
         // stdout markers and only the first output line is kept.
         string Wrap(string client, string nativeCmd, string container, string dockerCmd) =>
-            $"if command -v {client} >/dev/null 2>&1; then out=$({nativeCmd} 2>&1); rc=$?; " +
+            $"if command -v {client} >/dev/null 2>&1; then out=$({nativeCmd} 2>&1) && rc=0 || rc=$?; " +
             $"elif command -v docker >/dev/null 2>&1 && docker ps --format '{{{{.Names}}}}' | grep -qx {container}; " +
-            $"then out=$({dockerCmd} 2>&1); rc=$?; " +
+            $"then out=$({dockerCmd} 2>&1) && rc=0 || rc=$?; " +
             "else echo NOCLIENT; exit 0; fi; " +
             "if [ $rc -eq 0 ]; then echo \"AUTH_OK|VERSION=$(echo \"$out\" | head -n1)\"; " +
             "else echo \"AUTH_FAIL|$(echo \"$out\" | head -n1)\"; fi; exit 0";

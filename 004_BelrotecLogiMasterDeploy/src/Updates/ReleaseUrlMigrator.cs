@@ -13,14 +13,14 @@ public static class ReleaseUrlMigrator
         }
 
         var normalized = url.Trim();
-        if (string.Equals(normalized, "https://old-cdn.example/client/latest.json", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(normalized, DeployConsts.Releases.LegacyClientManifestUrl, StringComparison.OrdinalIgnoreCase))
         {
-            return "https://new-cdn.example/deploy/client/latest.json";
+            return DeployConsts.Releases.ClientManifestUrl;
         }
 
-        if (normalized.StartsWith("https://old-cdn.example/packages/", StringComparison.OrdinalIgnoreCase))
+        if (normalized.StartsWith(DeployConsts.Releases.LegacyPackagesBaseUrl, StringComparison.OrdinalIgnoreCase))
         {
-            return "https://new-cdn.example/deploy/packages/" + normalized["https://old-cdn.example/packages/".Length..];
+            return DeployConsts.Releases.PackagesBaseUrl + normalized[DeployConsts.Releases.LegacyPackagesBaseUrl.Length..];
         }
 
         return url;

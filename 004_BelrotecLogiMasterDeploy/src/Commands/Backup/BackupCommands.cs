@@ -40,9 +40,12 @@ public static class BackupSteps
         // stores, and verify needs the file that backup stores.
         foreach (var prerequisite in context.Server.DatabasePrerequisites)
         {
-            // Every database prerequisite must map to a DatabaseKind. A null result makes .Value
-            // throw InvalidOperationException.
-            var kind = DatabaseKinds.FromPrerequisite(prerequisite.Kind)!.Value;
+            // Redis has an endpoint but no DatabaseKind, so it is skipped: there is nothing to dump.
+            if (DatabaseKinds.FromPrerequisite(prerequisite.Kind) is not { } kind)
+            {
+                continue;
+            }
+
             steps.Add(new ResolveDatabaseConnectionCommand(kind));
             steps.Add(new EnsureBackupToolCommand(strategies, kind));
             steps.Add(new BackupDatabaseCommand(strategies, kind));

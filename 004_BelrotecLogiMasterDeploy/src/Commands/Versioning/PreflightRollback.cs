@@ -120,7 +120,7 @@ public class CleanupVersionsCommand(IRemoteVersionStore versions, int keepCount)
                 var dir = context.Layout.VersionDir(component.Name, info.Stamp);
                 // Failure is read from the script result rather than an exception, so one failed
                 // removal does not stop the loop.
-                var remove = await RunScriptAsync(context, context.Platform.RemoveDirectoryScript(dir), progress, cancellationToken);
+                var remove = await RunScriptAsync(context, context.Platform.RemoveDirectoryScript(dir), progress, cancellationToken, throwOnError: false);
                 if (remove.IsSuccess)
                 {
                     deleted.Add(component.Name + "/" + info.Stamp);
