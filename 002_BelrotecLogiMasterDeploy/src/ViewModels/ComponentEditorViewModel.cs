@@ -32,7 +32,7 @@ public partial class ComponentEditorViewModel : ViewModelBase
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsService))]
-    private ComponentKind _kind = ComponentKind.DotNetApi;
+    private ComponentKind _kind = ComponentKind.HttpApiHost;
 
     [ObservableProperty] private string _name = string.Empty;
     [ObservableProperty] private string _entryDllPattern = string.Empty;

@@ -54,19 +54,18 @@ public partial class ServerEditorViewModel : ViewModelBase
 
     /// <summary>可安装软件按当前系统类型过滤后的编辑条目。</summary>
     public IEnumerable<PrerequisiteOption> VisiblePrerequisites =>
-        Prerequisites.Where(p => p.Kind != Prerequisite.Pm2 || Os == OsFamily.Linux);
+        Prerequisites.Where(p => p.Kind != Prerequisite.Docker || Os == OsFamily.Linux);
 
     /// <summary>按全部软件类型刷新可安装软件条目，并保留已存在的自定义内容。</summary>
     private void LoadPrerequisites(IEnumerable<ServerPrerequisiteDto> existing)
     {
-        // ToDictionary throws if existing holds two entries of the same Kind. Entries whose Kind
-        // is None are ignored, because no option is built for None.
+        // ToDictionary throws if existing holds two entries of the same Kind.
         var existingByKind = existing.ToDictionary(p => p.Kind, p => p);
         Prerequisites.Clear();
-        foreach (var kind in Enum.GetValues<Prerequisite>().Where(k => k != Prerequisite.None))
+        foreach (var kind in Enum.GetValues<Prerequisite>())
         {
-            // There is exactly one option per non-None kind. A kind without saved data gets null
-            // and starts from the option's own defaults.
+            // There is exactly one option per kind. A kind without saved data gets null and
+            // starts from the option's own defaults.
             Prerequisites.Add(new PrerequisiteOption(kind, existingByKind.GetValueOrDefault(kind)));
         }
 
@@ -166,19 +165,19 @@ public partial class ServerEditorViewModel : ViewModelBase
     private bool _useSudo;
 
     [ObservableProperty]
-    private ServiceHostKind _serviceHost = ServiceHostKind.PackageDir;
+    private ServiceHostKind _serviceHost = ServiceHostKind.Native;
 
     partial void OnServiceHostChanged(ServiceHostKind value)
     {
-        // 选用 PM2 托管服务时，预选 PM2 这项配置。
-        if (value == ServiceHostKind.Pm2)
+        // 选用 Docker 托管服务时，预选 Docker 这项配置。
+        if (value == ServiceHostKind.Docker)
         {
-            var pm2 = Prerequisites.FirstOrDefault(p => p.Kind == Prerequisite.Pm2);
-            // This only selects. Switching ServiceHost away from Pm2 never clears the PM2
+            var docker = Prerequisites.FirstOrDefault(p => p.Kind == Prerequisite.Docker);
+            // This only selects. Switching ServiceHost away from Docker never clears the Docker
             // selection.
-            if (pm2 != null && !pm2.IsSelected)
+            if (docker != null && !docker.IsSelected)
             {
-                pm2.IsSelected = true;
+                docker.IsSelected = true;
             }
         }
     }
@@ -293,9 +292,9 @@ public partial class ServerEditorViewModel : ViewModelBase
             AppSettingsName = string.IsNullOrWhiteSpace(dto.AppSettingsName) ? "Production" : dto.AppSettingsName,
         };
         vm.LoadPrerequisites(dto.Prerequisites);
-        // Must follow LoadPrerequisites. Setting Pm2 selects the PM2 option, and a later
+        // Must follow LoadPrerequisites. Setting Docker selects the Docker option, and a later
         // LoadPrerequisites would clear and rebuild the list, dropping that selection. When
-        // dto.ServiceHost equals the default PackageDir, no change fires and the loaded selection
+        // dto.ServiceHost equals the default Native, no change fires and the loaded selection
         // stands.
         vm.ServiceHost = dto.ServiceHost;
         return vm;
@@ -317,7 +316,7 @@ public partial class ServerEditorViewModel : ViewModelBase
         PrivateKeyPassphrase = PrivateKeyPassphrase,
         DeployRoot = DeployRoot,
         UseSudo = UseSudo,
-        ServiceHost = Os == OsFamily.Linux ? ServiceHost : ServiceHostKind.PackageDir,
+        ServiceHost = Os == OsFamily.Linux ? ServiceHost : ServiceHostKind.Native,
         AppSettingsName = AppSettingsName,
         Prerequisites = [.. VisiblePrerequisites.Where(p => p.IsSelected).Select(p => p.ToDto())],
         ComponentUrls = existing?.ComponentUrls ?? [],

@@ -66,9 +66,10 @@ public partial class VersionsTabViewModel : ViewModelBase
         foreach (var row in components
             .SelectMany((component, order) => component.Versions.Select(v =>
                 {
-                    // Components that are missing from the page's list are treated as services.
+                    // Components that are missing from the page's list take the kind the server
+                    // reports for them.
                     var kind = _page.Components.FirstOrDefault(c => c.Id == component.ComponentId)
-                        ?.Kind ?? ComponentKind.Service;
+                        ?.Kind ?? component.Kind;
                     return (order, row: new VersionRow(component, v, kind));
                 }))
             .OrderByDescending(x => x.row.Stamp, StringComparer.Ordinal)
@@ -103,10 +104,10 @@ public partial class VersionsTabViewModel : ViewModelBase
         if (!_dialogs.Confirm(string.Format(L["Versions.RollbackConfirm"], row.Component, row.Stamp)))
             return;
 
-        // Targets whose deployment ended in Error need a second confirmation. Declining it cancels
+        // Targets whose deployment ended in Failed need a second confirmation. Declining it cancels
         // the whole rollback.
         var allowFailedTarget = false;
-        if (row.Dto.Status == DeployStatus.Error)
+        if (row.Dto.Status == DeployStatus.Failed)
         {
             allowFailedTarget = _dialogs.Confirm(
                 string.Format(L["Versions.RollbackFailedTargetConfirm"], row.Stamp));

@@ -16,8 +16,8 @@ public sealed class VersionRow(ComponentVersionsDto component, VersionDto dto, C
 
     public ComponentKind ComponentKind { get; } = kind;
 
-    /// <summary>Кнопка отката выключена для текущей версии и для JAR.</summary>
-    public bool CanRollback => !Dto.IsCurrent && ComponentKind != ComponentKind.Jar;
+    /// <summary>Кнопка отката выключена для текущей версии и для мигратора БД.</summary>
+    public bool CanRollback => !Dto.IsCurrent && ComponentKind != ComponentKind.DbMigrator;
 
     public string Stamp => Dto.Stamp;
     /// <summary>

@@ -3,7 +3,6 @@ using LogiMaster.Deploy;
 using Belrotec.LogiMaster.Deploy.Services;
 using Belrotec.LogiMaster.Deploy.ViewModels;
 using Volo.Abp.DependencyInjection;
-using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
 
 namespace Belrotec.LogiMaster.Deploy.Views;

@@ -40,6 +40,10 @@ public class ServerPrerequisite
     public static bool HasUser(Prerequisite p) =>
         p is Prerequisite.PostgreSql or Prerequisite.MySql;
 
+    /// <summary>这一项可以填要创建的数据库名。</summary>
+    public static bool HasDatabase(Prerequisite p) =>
+        p is Prerequisite.PostgreSql or Prerequisite.MySql;
+
     /// <summary>
     /// Null for kinds that have no endpoint.
     /// </summary>
