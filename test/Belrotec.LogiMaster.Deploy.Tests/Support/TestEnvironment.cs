@@ -1,0 +1,39 @@
+using System.Runtime.CompilerServices;
+
+namespace Belrotec.LogiMaster.Deploy.Tests.Support;
+
+/// <summary>
+/// Set once for the whole test process, before any test runs: ABP telemetry off, the repository's
+/// stubs/bin (the systemctl, journalctl and docker stand-ins) first on PATH, since the Local
+/// channel runs bash with this process's environment, and the stand-ins' state in one temporary
+/// folder of this run.
+/// </summary>
+internal static class TestEnvironment
+{
+    /// <summary>The repository root (the folder that holds LogiMaster.Deploy.sln).</summary>
+    public static string RepositoryRoot { get; } = FindRepositoryRoot();
+
+    /// <summary>This run's temporary folder for the stand-ins' state.</summary>
+    public static string StateDirectory { get; } = Directory.CreateTempSubdirectory("lm-standins-").FullName;
+
+    [ModuleInitializer]
+    internal static void Initialize()
+    {
+        Environment.SetEnvironmentVariable("Abp__Telemetry__IsEnabled", "false");
+        Environment.SetEnvironmentVariable("PATH",
+            Path.Combine(RepositoryRoot, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("SYSTEMCTL_STATE_DIR", Path.Combine(StateDirectory, "systemctl"));
+        Environment.SetEnvironmentVariable("DOCKER_STANDIN_STATE", Path.Combine(StateDirectory, "docker"));
+    }
+
+    private static string FindRepositoryRoot()
+    {
+        var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        while (directory is not null && !File.Exists(Path.Combine(directory.FullName, "LogiMaster.Deploy.sln")))
+        {
+            directory = directory.Parent;
+        }
+
+        return directory?.FullName ?? throw new InvalidOperationException("LogiMaster.Deploy.sln not found above " + AppContext.BaseDirectory);
+    }
+}
