@@ -52,9 +52,9 @@ public class LocalShellChannel : IShellChannel
             // Oversized script: write it to a file and execute that instead of one unbounded
             // command line.
             tempScript = Path.Combine(Path.GetTempPath(), $"logimaster-deploy-{Guid.NewGuid():N}{_platform.ScriptFileExtension}");
-            // The script file is written as UTF-8 with a byte-order mark, while the text uploads
-            // below write none.
-            await File.WriteAllTextAsync(tempScript, wrapped, new UTF8Encoding(true), cancellationToken);
+            // On Windows the script file is written as UTF-8 with a byte-order mark; bash would read
+            // a mark as part of the first command, so Linux gets none, like the text uploads below.
+            await File.WriteAllTextAsync(tempScript, wrapped, new UTF8Encoding(_platform.Family == OsFamily.Windows), cancellationToken);
             invocation = _platform.BuildFileInvocation(tempScript.Replace('\\', '/'), request.UseElevation);
         }
 
