@@ -110,11 +110,12 @@ public class ExternalServiceChecker : ITransientDependency
     {
         // Prefers the native client, then docker exec into a running container whose name matches
         // exactly, else prints NOCLIENT. Every branch exits 0, so the outcome is read from the
-        // stdout markers and only the first output line is kept.
+        // stdout markers and only the first output line is kept. The braces let 2>&1 take in the
+        // error output of every command of a list (Redis runs two), where a refused login is told.
         string Wrap(string client, string nativeCmd, string container, string dockerCmd) =>
-            $"if command -v {client} >/dev/null 2>&1; then out=$({nativeCmd} 2>&1) && rc=0 || rc=$?; " +
+            $"if command -v {client} >/dev/null 2>&1; then out=$({{ {nativeCmd}; }} 2>&1) && rc=0 || rc=$?; " +
             $"elif command -v docker >/dev/null 2>&1 && docker ps --format '{{{{.Names}}}}' | grep -qx {container}; " +
-            $"then out=$({dockerCmd} 2>&1) && rc=0 || rc=$?; " +
+            $"then out=$({{ {dockerCmd}; }} 2>&1) && rc=0 || rc=$?; " +
             "else echo NOCLIENT; exit 0; fi; " +
             "if [ $rc -eq 0 ]; then echo \"AUTH_OK|VERSION=$(echo \"$out\" | head -n1)\"; " +
             "else echo \"AUTH_FAIL|$(echo \"$out\" | head -n1)\"; fi; exit 0";

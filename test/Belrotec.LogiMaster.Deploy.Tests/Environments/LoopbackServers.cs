@@ -1,0 +1,78 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+
+namespace Belrotec.LogiMaster.Deploy.Tests.Environments;
+
+/// <summary>
+/// The database servers of this machine on loopback: PostgreSQL and MariaDB as <c>.ci/run</c> starts
+/// them (ports 5432 and 3306), where the tests create their logins as the servers' superusers over
+/// the local sockets; Redis is started per test on a free port with a password.
+/// </summary>
+internal static class LoopbackServers
+{
+    /// <summary>Runs each statement on its own (CREATE DATABASE refuses a transaction block) as the postgres user.</summary>
+    public static void Postgres(params string[] statements)
+        => Run("runuser", ["-u", "postgres", "--", "psql", "-v", "ON_ERROR_STOP=1", "-q", .. statements.SelectMany(s => new[] { "-c", s })]);
+
+    /// <summary>Runs SQL as MariaDB's root over its socket.</summary>
+    public static void MariaDb(string sql) => Run("mysql", ["-e", sql]);
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>A redis-server on 127.0.0.1:<paramref name="port"/> that wants <paramref name="password"/>; disposing stops it.</summary>
+    public static IDisposable StartRedis(int port, string password)
+    {
+        var process = Process.Start(new ProcessStartInfo("redis-server",
+            ["--port", port.ToString(), "--bind", "127.0.0.1", "--requirepass", password, "--save", "", "--appendonly", "no"])
+        {
+            RedirectStandardOutput = true,
+        })!;
+        process.BeginOutputReadLine();
+        WaitForPort(port);
+        return new Stopper(process);
+    }
+
+    public static void WaitForPort(int port)
+    {
+        for (var waited = 0; ; waited += 100)
+        {
+            try
+            {
+                using var client = new TcpClient();
+                client.Connect(IPAddress.Loopback, port);
+                return;
+            }
+            catch (SocketException) when (waited < 10_000)
+            {
+                Thread.Sleep(100);
+            }
+        }
+    }
+
+    public static string Run(string file, IEnumerable<string> args)
+    {
+        using var process = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var stdout = process.StandardOutput.ReadToEndAsync();
+        var stderr = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        return process.ExitCode == 0 ? stdout.Result : throw new InvalidOperationException($"{file} exited with {process.ExitCode}: {stderr}");
+    }
+
+    private sealed class Stopper(Process process) : IDisposable
+    {
+        public void Dispose()
+        {
+            process.Kill();
+            process.WaitForExit();
+            process.Dispose();
+        }
+    }
+}
