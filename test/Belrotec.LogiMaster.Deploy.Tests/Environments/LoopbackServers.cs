@@ -1,6 +1,8 @@
 using System.Diagnostics;
+using System.Formats.Tar;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 
 namespace Belrotec.LogiMaster.Deploy.Tests.Environments;
 
@@ -40,6 +42,19 @@ internal static class LoopbackServers
         return new Stopper(process);
     }
 
+    /// <summary>A `docker save`-style archive of an empty image tagged <paramref name="tag"/>, as the docker stand-in loads it.</summary>
+    public static string WriteImage(string path, string tag)
+    {
+        using var tar = new TarWriter(File.Create(path));
+        foreach (var (name, text) in new[] { ("config.json", """{"config":{}}"""),
+                     ("manifest.json", $$"""[{"Config":"config.json","RepoTags":["{{tag}}"],"Layers":[]}]""") })
+        {
+            tar.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, name) { DataStream = new MemoryStream(Encoding.UTF8.GetBytes(text)) });
+        }
+
+        return path;
+    }
+
     public static void WaitForPort(int port)
     {
         for (var waited = 0; ; waited += 100)
@@ -57,13 +72,13 @@ internal static class LoopbackServers
         }
     }
 
-    public static string Run(string file, IEnumerable<string> args)
+    public static string Run(string file, IEnumerable<string> args, bool check = true)
     {
         using var process = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true })!;
         var stdout = process.StandardOutput.ReadToEndAsync();
         var stderr = process.StandardError.ReadToEnd();
         process.WaitForExit();
-        return process.ExitCode == 0 ? stdout.Result : throw new InvalidOperationException($"{file} exited with {process.ExitCode}: {stderr}");
+        return process.ExitCode == 0 || !check ? stdout.Result : throw new InvalidOperationException($"{file} exited with {process.ExitCode}: {stderr}");
     }
 
     private sealed class Stopper(Process process) : IDisposable

@@ -1,6 +1,4 @@
-using System.Formats.Tar;
 using System.Net;
-using System.Text;
 using Belrotec.LogiMaster.Deploy.Environments;
 using Belrotec.LogiMaster.Deploy.Prerequisites;
 using Belrotec.LogiMaster.Deploy.Projects;
@@ -18,15 +16,7 @@ public class PrerequisiteAppServiceTests : DeployTestBase
     public async Task Installs_the_redis_container_from_a_catalog_package_served_on_loopback()
     {
         // The package: a `docker save`-style archive of the image redis:7.4.1, served over HTTP on loopback.
-        var image = Path.Combine(Paths.BaseDirectory, "redis-7.4.1.tar");
-        using (var tar = new TarWriter(File.Create(image)))
-        {
-            foreach (var (name, text) in new[] { ("config.json", """{"config":{"Cmd":["redis-server"]}}"""),
-                         ("manifest.json", """[{"Config":"config.json","RepoTags":["redis:7.4.1"],"Layers":[]}]""") })
-            {
-                tar.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, name) { DataStream = new MemoryStream(Encoding.UTF8.GetBytes(text)) });
-            }
-        }
+        var image = LoopbackServers.WriteImage(Path.Combine(Paths.BaseDirectory, "redis-7.4.1.tar"), "redis:7.4.1");
 
         var httpPort = LoopbackServers.FreePort();
         using var http = new HttpListener { Prefixes = { $"http://127.0.0.1:{httpPort}/" } };
@@ -81,7 +71,7 @@ public class PrerequisiteAppServiceTests : DeployTestBase
         }
         finally
         {
-            LoopbackServers.Run("docker", ["rm", "-f", container]);
+            LoopbackServers.Run("docker", ["rm", "-f", container], check: false);
         }
 
         var unknown = await Assert.ThrowsAnyAsync<BusinessException>(() => prerequisites.InstallAsync(project.Id, serverId,
