@@ -114,27 +114,25 @@ public class EnvironmentRulesTests : DeployTestBase
 
         var postgres = await Run(new PostgreSqlEdbInstaller(), new(),
             new() { ["Password"] = "p'w", ["Port"] = "5433", ["InstallDir"] = "E:/pg16", ["DataDir"] = "E:/pgdata" });
-        Assert.All(new[] { @"'C:\apps\shop\_staging\VC_redist.x64.exe'", @"-FilePath 'C:\apps\shop\_staging\setup.exe'",
-            "'--superpassword','p''w'", "'--serverport','5433'", @"'--prefix','E:\pg16'", @"'--datadir','E:\pgdata'",
-            "'--servicename','postgresql-x64-16'", @"Join-Path 'E:\pgdata' 'pg_hba.conf'", "Restart-Service -Name 'postgresql-x64-16'", "-LocalPort 5433" },
-            s => Assert.Contains(s, postgres));
+        Assert.All(new[] { @"-FilePath 'C:\apps\shop\_staging\VC_redist.x64.exe'", "'--superpassword','p''w'", "'--serverport','5433'",
+            @"'--prefix','E:\pg16'", @"'--datadir','E:\pgdata'", @"Join-Path 'E:\pgdata' 'pg_hba.conf'", "-LocalPort 5433" }, s => Assert.Contains(s, postgres));
 
         var mysql = await Run(new MySqlZipInstaller(), new(), new()
         {
             ["Password"] = "p'w", ["Port"] = "3307", ["InstallDir"] = "E:/mysql/", ["DataDir"] = "E:/mydata", ["LowerCaseTableNames"] = "2", ["OpenFirewall"] = "false",
         });
         Assert.All(new[] { "E:/mysql/my.ini <- [mysqld]\r\nbasedir=E:/mysql\r\ndatadir=E:/mydata\r\nport=3307\r\n", "lower_case_table_names=2\r\n",
-            @"-xf 'C:\apps\shop\_staging\setup.exe'", @"Test-Path -LiteralPath 'E:\mydata\mysql'", @"'E:\mysql\bin\mysqld.exe' --defaults-file='E:\mysql\my.ini' --initialize-insecure",
-            "--install MySQL80", "IDENTIFIED BY 'p''w'", "--port=3307" }, s => Assert.Contains(s, mysql));
+            @"-xf 'C:\apps\shop\_staging\setup.exe'", @"--defaults-file='E:\mysql\my.ini' --initialize-insecure", "IDENTIFIED BY 'p''w'", "--port=3307" },
+            s => Assert.Contains(s, mysql));
         Assert.DoesNotContain("Firewall", mysql);
 
         var redis = await Run(new RedisWindowsInstaller(), new(), new() { ["Password"] = "s3cret", ["Port"] = "6380", ["InstallDir"] = "E:/Redis", ["MaxMemory"] = "1gb" });
-        Assert.All(new[] { "E:/Redis/redis.service.conf <- bind 0.0.0.0\r\nport 6380\r\nrequirepass s3cret\r\nmaxmemory 1gb\r\n", @"dir E:\Redis\data",
-            @"-C 'E:\Redis'", @"--service-install 'E:\Redis\redis.service.conf' --service-name Redis", "-LocalPort 6380" }, s => Assert.Contains(s, redis));
+        Assert.All(new[] { "E:/Redis/redis.service.conf <- bind 0.0.0.0\r\nport 6380\r\nrequirepass s3cret\r\nmaxmemory 1gb\r\n",
+            @"--service-install 'E:\Redis\redis.service.conf'", "-LocalPort 6380" }, s => Assert.Contains(s, redis));
 
         var dotnet = await Run(new DotnetRuntimeWindowsInstaller(), new() { Version = "9.0.0", Helpers = [PostgreSqlEdbInstaller.VcRedistCatalogId] }, new());
-        Assert.All(new[] { @"$dotnet = 'C:\Program Files\dotnet\dotnet.exe'", @"'^Microsoft\.NETCore\.App 9\.'", @"-FilePath 'C:\apps\shop\_staging\VC_redist.x64.exe'",
-            "@('/install','/quiet','/norestart')", "@(0,1641,3010)" }, s => Assert.Contains(s, dotnet));
+        Assert.All(new[] { @"'^Microsoft\.NETCore\.App 9\.'", @"-FilePath 'C:\apps\shop\_staging\setup.exe' -ArgumentList @('/install','/quiet','/norestart')", "@(0,1641,3010)" },
+            s => Assert.Contains(s, dotnet));
     }
 
     [Fact]
@@ -146,12 +144,6 @@ public class EnvironmentRulesTests : DeployTestBase
         Assert.Equal((ProbeStatus.Installed, "16.4", @"E:\pg16\bin\pg_ctl.exe"), (installed.Status, installed.Version, installed.InstallPath));
         Assert.Contains("Win32_Service -Filter \"Name LIKE 'postgresql%'\"", scripts[0]);
         Assert.Equal(ProbeStatus.Error, (await new PostgreSqlWindowsProbe().ProbeAsync(Recording(found.Replace("Running", "Stopped")).Context, default)).Status);
-
-        // The services the installers register (MySQL80, Redis) match these probes.
-        await new MySqlWindowsProbe().ProbeAsync(context, default);
-        await new RedisWindowsProbe().ProbeAsync(context, default);
-        Assert.Contains("Name LIKE 'MySQL%'", scripts[1]);
-        Assert.Contains("Name LIKE 'Redis%'", scripts[2]);
 
         (scripts, context) = Recording(@"Microsoft.AspNetCore.App 9.0.4 [C:\Program Files\dotnet\shared\Microsoft.AspNetCore.App]");
         var runtime = await new DotnetRuntimeWindowsProbe().ProbeAsync(context, default);

@@ -32,14 +32,28 @@ internal static class LoopbackServers
     /// <summary>A redis-server on 127.0.0.1:<paramref name="port"/> that wants <paramref name="password"/>; disposing stops it.</summary>
     public static IDisposable StartRedis(int port, string password)
     {
-        var process = Process.Start(new ProcessStartInfo("redis-server",
-            ["--port", port.ToString(), "--bind", "127.0.0.1", "--requirepass", password, "--save", "", "--appendonly", "no"])
+        var process = Process.Start("redis-server", ["--port", port.ToString(), "--bind", "127.0.0.1", "--requirepass", password, "--save", "", "--logfile", "/dev/null"]);
+        for (var waited = 0; !Connects(port); waited += 100)
         {
-            RedirectStandardOutput = true,
-        })!;
-        process.BeginOutputReadLine();
-        WaitForPort(port);
+            Assert.True(waited < 10_000, "redis-server did not start");
+            Thread.Sleep(100);
+        }
+
         return new Stopper(process);
+    }
+
+    private static bool Connects(int port)
+    {
+        try
+        {
+            using var client = new TcpClient();
+            client.Connect(IPAddress.Loopback, port);
+            return true;
+        }
+        catch (SocketException)
+        {
+            return false;
+        }
     }
 
     /// <summary>A `docker save`-style archive of an empty image tagged <paramref name="tag"/>, as the docker stand-in loads it.</summary>
@@ -53,23 +67,6 @@ internal static class LoopbackServers
         }
 
         return path;
-    }
-
-    public static void WaitForPort(int port)
-    {
-        for (var waited = 0; ; waited += 100)
-        {
-            try
-            {
-                using var client = new TcpClient();
-                client.Connect(IPAddress.Loopback, port);
-                return;
-            }
-            catch (SocketException) when (waited < 10_000)
-            {
-                Thread.Sleep(100);
-            }
-        }
     }
 
     public static string Run(string file, IEnumerable<string> args, bool check = true)
