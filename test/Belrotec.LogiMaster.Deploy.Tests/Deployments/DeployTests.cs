@@ -1,0 +1,61 @@
+using System.Text.Json;
+using Belrotec.LogiMaster.Deploy.Deployments;
+using Belrotec.LogiMaster.Deploy.Tests.Support;
+using Volo.Abp;
+
+namespace Belrotec.LogiMaster.Deploy.Tests.Deployments;
+
+/// <summary>Full packages and patches deployed through IDeploymentAppService to this machine.</summary>
+public class DeployTests() : DeployScenarioBase("dpl")
+{
+    [Fact]
+    public async Task Deploys_a_full_package_and_the_service_answers()
+    {
+        var result = await DeployAsync(new DateTime(2024, 3, 15, 10, 20, 30));
+
+        Assert.True(result.IsSuccess, result.Error);
+        Assert.Equal("20240315-102030", result.Stamp);
+        Assert.True(File.Exists(result.RunLogFile));
+        await AssertDeployedAsync(result.Stamp);
+        var history = await File.ReadAllLinesAsync(Path.Combine(DeployRoot, Code, "history.jsonl"));
+        Assert.Contains(history, l => l.Contains("\"operation\":\"deploy\"") && l.Contains(result.Stamp) && l.Contains("\"result\":\"success\""));
+    }
+
+    [Fact]
+    public async Task Refuses_a_package_whose_part_maps_to_no_component()
+    {
+        var error = await Assert.ThrowsAnyAsync<BusinessException>(() => DeployAsync(new DateTime(2024, 3, 15), "worker"));
+
+        Assert.Equal(DeployErrorCodes.Package.NoComponentFound, error.Code);
+        Assert.False(Directory.Exists(Path.Combine(DeployRoot, Code)));
+    }
+
+    [Fact]
+    public async Task Applies_a_patch_into_a_new_version_and_restarts_the_service()
+    {
+        var baseStamp = await DeployOkAsync(new DateTime(2024, 3, 15, 10, 20, 30));
+        var patch = Path.Combine(NewFolder(), "web.config");
+        await File.WriteAllTextAsync(patch, "<configuration><!-- patched --></configuration>");
+        File.SetLastWriteTime(patch, new DateTime(2024, 3, 16, 8, 0, 0));
+
+        var result = await Get<IDeploymentAppService>().PatchAsync(Project.Id, ServerId, new PatchInput { Paths = [patch] });
+
+        Assert.True(result.IsSuccess, $"{result.FailedStep}: {result.Error}");
+        Assert.Equal("20240316-080000", result.Stamp);
+        Assert.Contains("patched", await File.ReadAllTextAsync(Path.Combine(ApiRoot, "versions", result.Stamp, "web.config")));
+        Assert.DoesNotContain("patched", await File.ReadAllTextAsync(Path.Combine(ApiRoot, "versions", baseStamp, "web.config")));
+        await AssertDeployedAsync(result.Stamp);
+    }
+
+    /// <summary>The version folder, current on it, pointer.json, a Deployed record and the running service.</summary>
+    private async Task AssertDeployedAsync(string stamp)
+    {
+        Assert.True(File.Exists(Path.Combine(ApiRoot, "versions", stamp, TestAppPackage.EntryDll)));
+        Assert.Equal(Path.Combine(ApiRoot, "versions", stamp), Path.GetFullPath(Path.Combine(ApiRoot, new DirectoryInfo(Path.Combine(ApiRoot, "current")).LinkTarget!)));
+        using var pointer = JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(ApiRoot, "pointer.json")));
+        Assert.Equal(stamp, pointer.RootElement.GetProperty("current").GetString());
+        using var record = JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(ApiRoot, "versions", stamp, "deploy.json")));
+        Assert.Equal("Deployed", record.RootElement.GetProperty("status").GetString());
+        Assert.Equal("ok", await HealthAsync());
+    }
+}
