@@ -1,9 +1,9 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using Belrotec.LogiMaster.Deploy.Deployments;
 using Belrotec.LogiMaster.Deploy.Packages;
 using Belrotec.LogiMaster.Deploy.Projects;
+using Belrotec.LogiMaster.Deploy.Services;
 using Belrotec.LogiMaster.Deploy.Tests.Support;
 
 namespace Belrotec.LogiMaster.Deploy.Tests.Deployments;
@@ -24,6 +24,8 @@ public abstract class DeployScenarioBase : DeployTestBase
     protected int Port { get; } = FreePort();
     protected string Code { get; }
     protected string DeployRoot { get; private set; } = null!;
+
+    private string UnitFile => $"/etc/systemd/system/{Code.ToLowerInvariant()}-api.service";
 
     /// <summary>The component folder on the server: DeployRoot/code/api.</summary>
     protected string ApiRoot => Path.Combine(DeployRoot, Code, "api");
@@ -102,9 +104,14 @@ public abstract class DeployScenarioBase : DeployTestBase
 
     public override async Task DisposeAsync()
     {
-        var unit = $"{Code.ToLowerInvariant()}-api";
-        Process.Start("systemctl", ["stop", unit])!.WaitForExit();
-        File.Delete($"/etc/systemd/system/{unit}.service");
+        // Stopped through the app, over the channel that started it (commands run over SSH keep
+        // the stand-in's state elsewhere).
+        if (File.Exists(UnitFile))
+        {
+            await Get<IServiceControlAppService>().ControlAsync(Project.Id, ServerId, Api.Id, ServiceOperation.Stop);
+            File.Delete(UnitFile);
+        }
+
         foreach (var root in _roots)
         {
             Directory.Delete(root, true);

@@ -44,18 +44,20 @@ public class DeployTests() : DeployScenarioBase("dpl")
         Assert.Equal("20240316-080000", result.Stamp);
         Assert.Contains("patched", await File.ReadAllTextAsync(Path.Combine(ApiRoot, "versions", result.Stamp, "web.config")));
         Assert.DoesNotContain("patched", await File.ReadAllTextAsync(Path.Combine(ApiRoot, "versions", baseStamp, "web.config")));
-        await AssertDeployedAsync(result.Stamp);
+        var record = await AssertDeployedAsync(result.Stamp);
+        Assert.Equal(baseStamp, record.GetProperty("patch").GetProperty("baseStamp").GetString());
     }
 
     /// <summary>The version folder, current on it, pointer.json, a Deployed record and the running service.</summary>
-    private async Task AssertDeployedAsync(string stamp)
+    private async Task<JsonElement> AssertDeployedAsync(string stamp)
     {
         Assert.True(File.Exists(Path.Combine(ApiRoot, "versions", stamp, TestAppPackage.EntryDll)));
         Assert.Equal(Path.Combine(ApiRoot, "versions", stamp), Path.GetFullPath(Path.Combine(ApiRoot, new DirectoryInfo(Path.Combine(ApiRoot, "current")).LinkTarget!)));
         using var pointer = JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(ApiRoot, "pointer.json")));
         Assert.Equal(stamp, pointer.RootElement.GetProperty("current").GetString());
-        using var record = JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(ApiRoot, "versions", stamp, "deploy.json")));
-        Assert.Equal("Deployed", record.RootElement.GetProperty("status").GetString());
+        var record = JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(ApiRoot, "versions", stamp, "deploy.json"))).RootElement;
+        Assert.Equal((stamp, "Deployed"), (record.GetProperty("stamp").GetString(), record.GetProperty("status").GetString()));
         Assert.Equal("ok", await HealthAsync());
+        return record;
     }
 }

@@ -27,7 +27,8 @@ public class ServiceControlTests() : DeployScenarioBase("svc")
         Assert.All(history, h => Assert.Equal("api", h.Component));
 
         var tail = await services.TailLogAsync(Project.Id, ServerId, Api.Id, 50);
-        Assert.Contains($"http://127.0.0.1:{Port}", tail);
+        Assert.Contains($"{status.ServiceName}[", tail); // the journal's lines
+        Assert.Contains($"Now listening on: http://127.0.0.1:{Port}", tail);
     }
 
     private async Task<string?> WaitForHealthAsync()

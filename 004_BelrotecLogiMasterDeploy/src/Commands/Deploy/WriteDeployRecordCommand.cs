@@ -49,8 +49,10 @@ public class WriteDeployRecordCommand(
     {
         var plan = context.Require<DeployPlan>("DeployPlan");
         // An existing record for this stamp is reused, so the fields set at the first write, such
-        // as start time and package details, survive later writes.
-        var record = await versions.ReadDeployRecordAsync(context, component.Name, plan.Stamp, cancellationToken)
+        // as start time and package details, survive later writes. A patch version starts as a copy
+        // of current, whose deploy.json names the base stamp; that one is not reused.
+        var record = (await versions.ReadDeployRecordAsync(context, component.Name, plan.Stamp, cancellationToken) is { } existing
+                         && existing.Stamp == plan.Stamp ? existing : null)
                       ?? new DeployRecord
                       {
                           Stamp = plan.Stamp,
