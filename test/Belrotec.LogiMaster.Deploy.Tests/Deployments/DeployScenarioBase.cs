@@ -11,8 +11,9 @@ namespace Belrotec.LogiMaster.Deploy.Tests.Deployments;
 /// <summary>
 /// A project with one API component (the test app) on a free loopback port and one server set up as
 /// a user would: Local channel to this machine (or <see cref="ConfigureServer"/>), DeployRoot a
-/// temporary folder, the DotnetRuntime prerequisite where this machine has it. Afterwards the
-/// component's service is stopped and its unit file removed.
+/// temporary folder, the DotnetRuntime prerequisite naming this machine's runtime. Each test gets its
+/// own project code, since the units go to the real /etc/systemd/system; afterwards the component's
+/// service is stopped through the app and its unit file removed.
 /// </summary>
 public abstract class DeployScenarioBase : DeployTestBase
 {

@@ -46,13 +46,16 @@ public class DeployTests() : DeployScenarioBase("dpl")
         Assert.DoesNotContain("patched", await File.ReadAllTextAsync(Path.Combine(ApiRoot, "versions", baseStamp, "web.config")));
         var record = await AssertDeployedAsync(result.Stamp);
         Assert.Equal(baseStamp, record.GetProperty("patch").GetProperty("baseStamp").GetString());
+        // The app notes each start in Logs/ under the version it runs from (copied along from current).
+        var starts = await File.ReadAllLinesAsync(Directory.GetFiles(Path.Combine(ApiRoot, "versions", result.Stamp, "Logs")).Single());
+        Assert.Equal(2, starts.Length);
     }
 
     /// <summary>The version folder, current on it, pointer.json, a Deployed record and the running service.</summary>
     private async Task<JsonElement> AssertDeployedAsync(string stamp)
     {
         Assert.True(File.Exists(Path.Combine(ApiRoot, "versions", stamp, TestAppPackage.EntryDll)));
-        Assert.Equal(Path.Combine(ApiRoot, "versions", stamp), Path.GetFullPath(Path.Combine(ApiRoot, new DirectoryInfo(Path.Combine(ApiRoot, "current")).LinkTarget!)));
+        Assert.Equal(Path.Combine(ApiRoot, "versions", stamp), new DirectoryInfo(Path.Combine(ApiRoot, "current")).ResolveLinkTarget(true)!.FullName);
         using var pointer = JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(ApiRoot, "pointer.json")));
         Assert.Equal(stamp, pointer.RootElement.GetProperty("current").GetString());
         var record = JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(ApiRoot, "versions", stamp, "deploy.json"))).RootElement;
