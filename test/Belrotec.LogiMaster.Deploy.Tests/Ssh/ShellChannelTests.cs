@@ -2,48 +2,24 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using Belrotec.LogiMaster.Deploy.Channels;
-using Belrotec.LogiMaster.Deploy.Platforms;
 using Belrotec.LogiMaster.Deploy.Tests.Support;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
-using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.Extensions.Options;
-using Volo.Abp;
-using Volo.Abp.Modularity;
 
 namespace Belrotec.LogiMaster.Deploy.Tests.Ssh;
 
-/// <summary>
-/// Stands in for the application's host module: depends on the SSH module, as the UI module does,
-/// and points LocalPaths (known_hosts.json) at the folder given as configuration "LocalPaths".
-/// </summary>
-[DependsOn(typeof(LogiMasterDeploySshModule))]
-public class SshTestModule : AbpModule
-{
-    public override void ConfigureServices(ServiceConfigurationContext context)
-    {
-        context.Services.Replace(ServiceDescriptor.Singleton(new LocalPaths(context.Services.GetConfiguration()["LocalPaths"]!)));
-    }
-}
-
 /// <summary>The remote leg every job uses, over the local sshd and the Local channel of this host.</summary>
 [Collection(LocalSshServer.Collection)]
-public class ShellChannelTests(LocalSshServer sshd)
+public class ShellChannelTests(LocalSshServer sshd) : DeployTestBase
 {
     [Theory]
     [InlineData(ChannelKind.Ssh)]
     [InlineData(ChannelKind.Local)]
     public async Task Channel_from_the_module_runs_commands_and_moves_and_lists_files(ChannelKind kind)
     {
-        Environment.SetEnvironmentVariable("Abp__Telemetry__IsEnabled", "false");
         var folder = NewFolder();
-        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["LocalPaths"] = folder }).Build();
-        using var application = await AbpApplicationFactory.CreateAsync<SshTestModule>(o => o.Services.ReplaceConfiguration(configuration));
-        await application.InitializeAsync();
         var server = sshd.CreateServer();
         server.Channel = kind;
-        await using var channel = await application.ServiceProvider.GetRequiredService<IShellChannelFactory>().CreateAsync(server);
+        await using var channel = await Get<IShellChannelFactory>().CreateAsync(server);
         await channel.ConnectAsync();
 
         var result = await channel.RunAsync(new ShellRequest("echo out; echo err >&2; exit 3"));
@@ -67,17 +43,18 @@ public class ShellChannelTests(LocalSshServer sshd)
     [Fact]
     public async Task First_connection_pins_the_host_key_and_a_different_pin_is_refused()
     {
-        var paths = new LocalPaths(NewFolder());
-        await using (var first = await Factory(paths).CreateAsync(sshd.CreateServer()))
+        var key = $"127.0.0.1:{sshd.Port}";
+        await using (var first = await Get<IShellChannelFactory>().CreateAsync(sshd.CreateServer()))
         {
             await first.ConnectAsync();
         }
 
-        var key = $"127.0.0.1:{sshd.Port}";
-        Assert.Equal(sshd.HostKeyFingerprint, JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(paths.KnownHostsFile))![key]);
+        Assert.Equal(sshd.HostKeyFingerprint, JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Paths.KnownHostsFile))![key]);
 
-        File.WriteAllText(paths.KnownHostsFile, JsonSerializer.Serialize(new Dictionary<string, string> { [key] = "bm90IHRoaXMga2V5" }));
-        await using var second = await Factory(paths).CreateAsync(sshd.CreateServer());
+        // The store reads its file once per process: a new store sees the different pin.
+        File.WriteAllText(Paths.KnownHostsFile, JsonSerializer.Serialize(new Dictionary<string, string> { [key] = "bm90IHRoaXMga2V5" }));
+        var factory = ActivatorUtilities.CreateInstance<ShellChannelFactory>(Services, new KnownHostsStore(Paths));
+        await using var second = await factory.CreateAsync(sshd.CreateServer());
         await Assert.ThrowsAsync<ChannelHostKeyMismatchException>(() => second.ConnectAsync());
         Assert.False(second.IsConnected);
     }
@@ -100,15 +77,11 @@ public class ShellChannelTests(LocalSshServer sshd)
             listener.Stop();
         }
 
-        await using var channel = await Factory(new LocalPaths(NewFolder())).CreateAsync(server);
+        await using var channel = await Get<IShellChannelFactory>().CreateAsync(server);
         var error = await Assert.ThrowsAsync<ChannelConnectFailedException>(() => channel.ConnectAsync());
         Assert.Equal("127.0.0.1", error.Data["Host"]);
     }
 
     /// <summary>A fresh folder inside the server's, removed with it.</summary>
     private string NewFolder() => Directory.CreateDirectory(Path.Combine(sshd.Folder, Guid.NewGuid().ToString("N"))).FullName;
-
-    private static ShellChannelFactory Factory(LocalPaths paths) => new(
-        new PlatformResolver(new IPlatform[] { new LinuxPlatform(), new WindowsPlatform() }),
-        new KnownHostsStore(paths), Options.Create(new DeployOptions()), NullLoggerFactory.Instance);
 }

@@ -39,7 +39,7 @@ public sealed class LocalSshServer : IDisposable
         Port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
 
-        var stubs = Path.Combine(RepoRoot(), "stubs", "bin");
+        var stubs = Path.Combine(TestEnvironment.RepositoryRoot, "stubs", "bin");
         var config = Path.Combine(Folder, "sshd_config");
         File.WriteAllLines(config, new[]
         {
@@ -47,7 +47,9 @@ public sealed class LocalSshServer : IDisposable
             $"AuthorizedKeysFile {Path.Combine(Folder, "authorized_keys")}", "StrictModes no", "UsePAM no",
             "PubkeyAuthentication yes", "PasswordAuthentication yes", "KbdInteractiveAuthentication no", "PermitRootLogin yes",
             "Subsystem sftp /usr/lib/openssh/sftp-server",
-            $"SetEnv PATH={stubs}:/usr/local/sbin:/usr/local/bin:/usr/sbin:/usr/bin:/sbin:/bin",
+            $"SetEnv PATH={stubs}:/usr/local/sbin:/usr/local/bin:/usr/sbin:/usr/bin:/sbin:/bin"
+                + $" SYSTEMCTL_STATE_DIR={Environment.GetEnvironmentVariable("SYSTEMCTL_STATE_DIR")}"
+                + $" DOCKER_STANDIN_STATE={Environment.GetEnvironmentVariable("DOCKER_STANDIN_STATE")}",
         });
         if (Environment.UserName == "root")
         {
@@ -107,18 +109,6 @@ public sealed class LocalSshServer : IDisposable
         UseSudo = false,
         DeployRoot = Directory.CreateDirectory(Path.Combine(Folder, "deploy-" + Guid.NewGuid().ToString("N")[..8])).FullName,
     };
-
-    /// <summary>The checkout's root: the first folder above the test's base directory holding the solution file.</summary>
-    public static string RepoRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "LogiMaster.Deploy.sln")))
-        {
-            dir = dir.Parent ?? throw new InvalidOperationException("LogiMaster.Deploy.sln not found above " + AppContext.BaseDirectory);
-        }
-
-        return dir.FullName;
-    }
 
     public void Dispose()
     {
