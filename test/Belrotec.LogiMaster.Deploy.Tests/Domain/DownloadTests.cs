@@ -6,7 +6,11 @@ using Belrotec.LogiMaster.Deploy.Channels;
 using Belrotec.LogiMaster.Deploy.Packages;
 using Belrotec.LogiMaster.Deploy.Packages.Catalog;
 using Belrotec.LogiMaster.Deploy.Updates;
+using Belrotec.LogiMaster.Deploy.Tests.Support;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
+using Volo.Abp;
 
 namespace Belrotec.LogiMaster.Deploy.Tests.Domain;
 
@@ -99,9 +103,6 @@ public class DownloadTests : IDisposable
         await Assert.ThrowsAsync<PackageDownloadFailedException>(() => downloader.EnsureLocalAsync(missing, null, default));
     }
 
-    private UpdateChecker Checker(string manifestUrl)
-        => new(Options.Create(new DeployOptions { UpdateManifestUrl = manifestUrl }), new LocalPaths(_root));
-
     [Fact]
     public async Task Update_check_compares_versions_downloads_the_package_and_reports_failures()
     {
@@ -109,14 +110,20 @@ public class DownloadTests : IDisposable
         _files["client.zip"] = zip;
         _files["latest.json"] = Encoding.UTF8.GetBytes(
             $$"""{"version":"1.5.0","url":"{{_baseUrl}}client.zip","sha256":"{{Sha(zip)}}","sizeBytes":{{zip.Length}},"notes":"n"}""");
-        var checker = Checker(_baseUrl + "latest.json");
+        // As the program gets it: from the module graph, with the manifest URL from configuration "Deploy".
+        var configuration = new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["Deploy:UpdateManifestUrl"] = _baseUrl + "latest.json" }).Build();
+        using var application = await AbpApplicationFactory.CreateAsync<DeployTestModule>(o => o.Services.ReplaceConfiguration(configuration));
+        await application.InitializeAsync();
+        var checker = application.ServiceProvider.GetRequiredService<IUpdateChecker>();
+        var updates = application.ServiceProvider.GetRequiredService<LocalPaths>().UpdatesDirectory;
 
         var newer = await checker.CheckAsync(new Version(1, 4, 2));
         Assert.True(newer!.IsAvailable);
         Assert.Null(newer.Error);
         Assert.Equal("1.5.0", newer.Manifest!.Version);
         var path = await checker.DownloadAsync(newer.Manifest, Progress);
-        Assert.StartsWith(new LocalPaths(_root).UpdatesDirectory, path);
+        Assert.StartsWith(updates, path);
         Assert.Equal(zip, await File.ReadAllBytesAsync(path));
 
         var same = await checker.CheckAsync(new Version(1, 5, 0, 0));
@@ -126,9 +133,11 @@ public class DownloadTests : IDisposable
         newer.Manifest.Sha256 = Sha([9]);
         await Assert.ThrowsAsync<PackageCatalogChecksumMismatchException>(() => checker.DownloadAsync(newer.Manifest, null));
 
-        var unreachable = await Checker($"http://127.0.0.1:{FreePort()}/latest.json").CheckAsync(new Version(1, 0));
+        var unreachable = await new UpdateChecker(Options.Create(new DeployOptions { UpdateManifestUrl = $"http://127.0.0.1:{FreePort()}/latest.json" }), new LocalPaths(_root))
+            .CheckAsync(new Version(1, 0));
         Assert.False(unreachable!.IsAvailable);
         Assert.False(string.IsNullOrEmpty(unreachable.Error));
+        Directory.Delete(application.ServiceProvider.GetRequiredService<LocalPaths>().BaseDirectory, true);
     }
 
     [Fact]
