@@ -105,8 +105,7 @@ public abstract class DeployScenarioBase : DeployTestBase
 
     public override async Task DisposeAsync()
     {
-        // Stopped through the app, over the channel that started it (commands run over SSH keep
-        // the stand-in's state elsewhere).
+        // Stopped through the app, over the channel that started it.
         if (File.Exists(UnitFile))
         {
             await Get<IServiceControlAppService>().ControlAsync(Project.Id, ServerId, Api.Id, ServiceOperation.Stop);
