@@ -6,7 +6,7 @@ namespace Belrotec.LogiMaster.Deploy.Tests.Support;
 /// Set once for the whole test process, before any test runs: ABP telemetry off, the repository's
 /// stubs/bin (the systemctl, journalctl and docker stand-ins) first on PATH, since the Local
 /// channel runs bash with this process's environment, and the stand-ins' state in one temporary
-/// folder of this run.
+/// folder of this run, removed when the run ends.
 /// </summary>
 internal static class TestEnvironment
 {
@@ -24,6 +24,10 @@ internal static class TestEnvironment
             Path.Combine(RepositoryRoot, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Environment.SetEnvironmentVariable("SYSTEMCTL_STATE_DIR", Path.Combine(StateDirectory, "systemctl"));
         Environment.SetEnvironmentVariable("DOCKER_STANDIN_STATE", Path.Combine(StateDirectory, "docker"));
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(StateDirectory, true); } catch (IOException) { }
+        };
     }
 
     private static string FindRepositoryRoot()
