@@ -21,7 +21,7 @@ public class WriteDeployRecordCommand(
         // The current record is written before the predecessor is touched.
         await WriteAsync(versions, context, component, status, failedStep: null, error: null, cancellationToken);
 
-        // Only a predecessor that is still Success is flipped. Failed or rolled-back records keep
+        // Only a predecessor that is still Deployed is flipped. Failed or rolled-back records keep
         // their status.
         if (status == DeployStatus.Deployed && component.PreviousStamp is not null)
         {
@@ -121,7 +121,7 @@ public class WriteDeployRecordCommand(
             };
         }
 
-        // Only Success and RolledBack set a finish time; other statuses leave it as it was. The
+        // Only Deployed and RolledBack set a finish time; other statuses leave it as it was. The
         // duration is rounded to 0.1 s, so 83.46 s becomes 83.5.
         if (status is DeployStatus.Deployed or DeployStatus.RolledBack)
         {
