@@ -18,8 +18,8 @@ public class DeployExceptionLocalizerTests
         var localizer = application.ServiceProvider.GetRequiredService<DeployExceptionLocalizer>();
 
         var known = new BusinessException(DeployErrorCodes.Channel.ConnectFailed, "raw")
-            .WithData("Host", "10.0.0.5").WithData("Reason", "refused");
-        Assert.Equal("无法连接到 10.0.0.5：refused", localizer.Localize(known));
+            .WithData("Host", "build-host").WithData("Reason", "refused");
+        Assert.Equal("无法连接到 build-host：refused", localizer.Localize(known));
 
         var unknown = new BusinessException("Deploy:Nothing:0001", "raw message");
         Assert.Equal("raw message", localizer.Localize(unknown));
