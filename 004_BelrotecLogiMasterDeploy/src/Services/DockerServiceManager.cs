@@ -100,7 +100,8 @@ public class DockerServiceManager(DockerRuntimeImageResolver images) : IServiceM
     public virtual async Task StopAsync(CommandContext context, string serviceName, TimeSpan timeout,
         IProgress<CommandOutput> progress, CancellationToken cancellationToken)
     {
-        if ((await GetStatusAsync(context, serviceName, cancellationToken)).State is ServiceState.Stopped or ServiceState.Failed)
+        // 容器尚未创建（首次部署）同样无需停止
+        if ((await GetStatusAsync(context, serviceName, cancellationToken)).State is ServiceState.Stopped or ServiceState.Failed or ServiceState.NotInstalled)
         {
             progress.Report(CommandOutput.Info($"容器 {serviceName} 已停止", "StopService"));
             return;
