@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net.Http;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Belrotec.LogiMaster.Deploy.Channels;
@@ -31,7 +30,7 @@ public class PackageDownloader : IPackageDownloader
     {
         var target = Path.Combine(_paths.PackagesDirectory, entry.FileName);
         // An entry without a checksum takes whatever file is already there.
-        if (File.Exists(target) && (string.IsNullOrWhiteSpace(entry.Sha256) || await Sha256Async(target, cancellationToken) == Normalize(entry.Sha256)))
+        if (File.Exists(target) && (string.IsNullOrWhiteSpace(entry.Sha256) || PackageAnalyzer.Sha256Of(target) == Normalize(entry.Sha256)))
         {
             progress?.Report(CommandOutput.Info("使用本地已有的 " + entry.FileName, "Download"));
             return target;
@@ -87,7 +86,7 @@ public class PackageDownloader : IPackageDownloader
                 throw new PackageDownloadFailedException(url, ex.Message);
             }
 
-            if (!string.IsNullOrWhiteSpace(sha256) && await Sha256Async(temp, cancellationToken) != Normalize(sha256))
+            if (!string.IsNullOrWhiteSpace(sha256) && PackageAnalyzer.Sha256Of(temp) != Normalize(sha256))
             {
                 throw new PackageCatalogChecksumMismatchException(fileName);
             }
@@ -102,13 +101,6 @@ public class PackageDownloader : IPackageDownloader
                 File.Delete(temp);
             }
         }
-    }
-
-    /// <summary>Lower-case hex SHA-256 of a file.</summary>
-    public static async Task<string> Sha256Async(string file, CancellationToken cancellationToken)
-    {
-        await using var stream = File.OpenRead(file);
-        return Convert.ToHexStringLower(await SHA256.HashDataAsync(stream, cancellationToken));
     }
 
     private static string Normalize(string sha256) => sha256.Trim().ToLowerInvariant();
