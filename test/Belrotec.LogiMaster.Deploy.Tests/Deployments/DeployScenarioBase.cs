@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Belrotec.LogiMaster.Deploy.Deployments;
 using Belrotec.LogiMaster.Deploy.Packages;
 using Belrotec.LogiMaster.Deploy.Projects;
@@ -22,7 +20,7 @@ public abstract class DeployScenarioBase : DeployTestBase
     protected ProjectDto Project { get; private set; } = null!;
     protected Guid ServerId { get; private set; }
     protected ComponentDto Api => Project.Components.Single(c => c.Name == "api");
-    protected int Port { get; } = FreePort();
+    protected int Port { get; } = TestEnvironment.FreePort();
     protected string Code { get; }
     protected string DeployRoot { get; private set; } = null!;
 
@@ -118,14 +116,5 @@ public abstract class DeployScenarioBase : DeployTestBase
         }
 
         await base.DisposeAsync();
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

@@ -1,6 +1,7 @@
 using Belrotec.LogiMaster.Deploy.Projects;
 using Belrotec.LogiMaster.Deploy.Services;
 using Belrotec.LogiMaster.Deploy.Tests.Environments;
+using Belrotec.LogiMaster.Deploy.Tests.Support;
 
 namespace Belrotec.LogiMaster.Deploy.Tests.Deployments;
 
@@ -16,7 +17,7 @@ public class DockerDeployTests() : DeployScenarioBase("dkr")
         server.ServiceHost = ServiceHostKind.Docker;
         server.Prerequisites.Add(new ServerPrerequisiteDto { Kind = Prerequisite.Docker });
         var image = LoopbackServers.WriteImage(Path.Combine(NewFolder(), "aspnet.tar"), "mcr.microsoft.com/dotnet/aspnet:10.0.0");
-        LoopbackServers.Run("docker", ["load", "-i", image]);
+        TestEnvironment.Run("docker", ["load", "-i", image]);
     }
 
     [Fact]
@@ -27,7 +28,7 @@ public class DockerDeployTests() : DeployScenarioBase("dkr")
         {
             var stamp = await DeployOkAsync(new DateTime(2024, 3, 15, 10, 20, 30));
             Assert.Equal("ok", await HealthAsync());
-            Assert.Equal("running|logimaster.deploy=1", LoopbackServers.Run("docker", ["inspect", "-f", "{{.State.Status}}|logimaster.deploy={{index .Config.Labels \"logimaster.deploy\"}}", name]).Trim());
+            Assert.Equal("running|logimaster.deploy=1", TestEnvironment.Run("docker", ["inspect", "-f", "{{.State.Status}}|logimaster.deploy={{index .Config.Labels \"logimaster.deploy\"}}", name]).Trim());
 
             var services = Get<IServiceControlAppService>();
             var status = Assert.Single(await services.GetStatusAsync(Project.Id, ServerId));
@@ -38,7 +39,7 @@ public class DockerDeployTests() : DeployScenarioBase("dkr")
         }
         finally
         {
-            LoopbackServers.Run("docker", ["rm", "-f", name], check: false);
+            TestEnvironment.Run("docker", ["rm", "-f", name], check: false);
         }
     }
 }

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using Belrotec.LogiMaster.Deploy.Channels;
@@ -20,7 +19,7 @@ public class DownloadTests : IDisposable
     private readonly string _root = Directory.CreateTempSubdirectory("lm-dl-").FullName;
     private readonly Dictionary<string, byte[]> _files = new();
     private readonly HttpListener _listener = new();
-    private readonly string _baseUrl = $"http://127.0.0.1:{FreePort()}/";
+    private readonly string _baseUrl = $"http://127.0.0.1:{TestEnvironment.FreePort()}/";
     private readonly List<string> _requests = [];
     private readonly List<CommandOutput> _progress = [];
 
@@ -35,15 +34,6 @@ public class DownloadTests : IDisposable
     {
         _listener.Close();
         Directory.Delete(_root, true);
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 
     private async Task ServeAsync()
@@ -133,7 +123,7 @@ public class DownloadTests : IDisposable
         newer.Manifest.Sha256 = Sha([9]);
         await Assert.ThrowsAsync<PackageCatalogChecksumMismatchException>(() => checker.DownloadAsync(newer.Manifest, null));
 
-        var unreachable = await new UpdateChecker(Options.Create(new DeployOptions { UpdateManifestUrl = $"http://127.0.0.1:{FreePort()}/latest.json" }), new LocalPaths(_root))
+        var unreachable = await new UpdateChecker(Options.Create(new DeployOptions { UpdateManifestUrl = $"http://127.0.0.1:{TestEnvironment.FreePort()}/latest.json" }), new LocalPaths(_root))
             .CheckAsync(new Version(1, 0));
         Assert.False(unreachable!.IsAvailable);
         Assert.False(string.IsNullOrEmpty(unreachable.Error));

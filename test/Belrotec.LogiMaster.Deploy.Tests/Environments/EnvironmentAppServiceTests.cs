@@ -39,7 +39,7 @@ public class EnvironmentAppServiceTests(LocalSshServer sshd) : DeployTestBase
     {
         LoopbackServers.Postgres("DROP ROLE IF EXISTS lm_envcheck", "CREATE ROLE lm_envcheck LOGIN PASSWORD 'pg secret'");
         LoopbackServers.MariaDb("CREATE OR REPLACE USER 'lm_envcheck'@'%' IDENTIFIED BY 'my secret'");
-        var redisPort = LoopbackServers.FreePort();
+        var redisPort = TestEnvironment.FreePort();
         using var redis = LoopbackServers.StartRedis(redisPort, "redis secret");
         var project = await Get<IProjectAppService>().CreateAsync(new CreateProjectInput { Code = "env-check", DisplayName = "Env" });
         var server = LocalServer(Paths.BaseDirectory);
@@ -76,7 +76,7 @@ public class EnvironmentAppServiceTests(LocalSshServer sshd) : DeployTestBase
         [
             new() { Kind = Prerequisite.DotnetRuntime, InstallDir = "/usr/share/dotnet", Version = "10.0" },
             new() { Kind = Prerequisite.Docker },
-            new() { Kind = Prerequisite.Redis, Port = LoopbackServers.FreePort() },
+            new() { Kind = Prerequisite.Redis, Port = TestEnvironment.FreePort() },
         ];
         var serverId = (await projects.SaveServerAsync(project.Id, input)).Servers.Single().Id;
 

@@ -28,7 +28,7 @@ public class EnvironmentRulesTests : DeployTestBase
         await using var channel = new LocalShellChannel(server, linux, new DeployOptions());
         var context = Context(linux, server, channel);
         var strategy = new MySqlLinuxBackup();
-        LoopbackServers.Run("docker", ["load", "-i", LoopbackServers.WriteImage(Path.Combine(Paths.BaseDirectory, "mariadb.tar"), "mariadb:10.11")]);
+        TestEnvironment.Run("docker", ["load", "-i", LoopbackServers.WriteImage(Path.Combine(Paths.BaseDirectory, "mariadb.tar"), "mariadb:10.11")]);
         var tools = new List<string>();
         try
         {
@@ -36,7 +36,7 @@ public class EnvironmentRulesTests : DeployTestBase
             {
                 if (container is not null)
                 {
-                    LoopbackServers.Run("docker", ["run", "-d", "--name", container, "mariadb:10.11", "sleep", "300"]);
+                    TestEnvironment.Run("docker", ["run", "-d", "--name", container, "mariadb:10.11", "sleep", "300"]);
                 }
 
                 tools.Add((await channel.RunAsync(new ShellRequest(strategy.ToolCheckScript(context)))).Stdout.Trim());
@@ -51,7 +51,7 @@ public class EnvironmentRulesTests : DeployTestBase
         }
         finally
         {
-            LoopbackServers.Run("docker", ["rm", "-f", "lm-env-other", "lm-env-mysql"], check: false);
+            TestEnvironment.Run("docker", ["rm", "-f", "lm-env-other", "lm-env-mysql"], check: false);
         }
 
         Assert.EndsWith("/mysqldump", tools[0]);

@@ -3,6 +3,7 @@ using System.Formats.Tar;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Belrotec.LogiMaster.Deploy.Tests.Support;
 
 namespace Belrotec.LogiMaster.Deploy.Tests.Environments;
 
@@ -15,19 +16,10 @@ internal static class LoopbackServers
 {
     /// <summary>Runs each statement on its own (CREATE DATABASE refuses a transaction block) as the postgres user.</summary>
     public static void Postgres(params string[] statements)
-        => Run("runuser", ["-u", "postgres", "--", "psql", "-v", "ON_ERROR_STOP=1", "-q", .. statements.SelectMany(s => new[] { "-c", s })]);
+        => TestEnvironment.Run("runuser", ["-u", "postgres", "--", "psql", "-v", "ON_ERROR_STOP=1", "-q", .. statements.SelectMany(s => new[] { "-c", s })]);
 
     /// <summary>Runs SQL as MariaDB's root over its socket.</summary>
-    public static void MariaDb(string sql) => Run("mysql", ["-e", sql]);
-
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
+    public static void MariaDb(string sql) => TestEnvironment.Run("mysql", ["-e", sql]);
 
     /// <summary>A redis-server on 127.0.0.1:<paramref name="port"/> that wants <paramref name="password"/>; disposing stops it.</summary>
     public static IDisposable StartRedis(int port, string password)
@@ -67,15 +59,6 @@ internal static class LoopbackServers
         }
 
         return path;
-    }
-
-    public static string Run(string file, IEnumerable<string> args, bool check = true)
-    {
-        using var process = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        var stdout = process.StandardOutput.ReadToEndAsync();
-        var stderr = process.StandardError.ReadToEnd();
-        process.WaitForExit();
-        return process.ExitCode == 0 || !check ? stdout.Result : throw new InvalidOperationException($"{file} exited with {process.ExitCode}: {stderr}");
     }
 
     private sealed class Stopper(Process process) : IDisposable

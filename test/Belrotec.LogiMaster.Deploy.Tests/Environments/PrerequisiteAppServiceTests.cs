@@ -18,7 +18,7 @@ public class PrerequisiteAppServiceTests : DeployTestBase
         // The package: a `docker save`-style archive of the image redis:7.4.1, served over HTTP on loopback.
         var image = LoopbackServers.WriteImage(Path.Combine(Paths.BaseDirectory, "redis-7.4.1.tar"), "redis:7.4.1");
 
-        var httpPort = LoopbackServers.FreePort();
+        var httpPort = TestEnvironment.FreePort();
         using var http = new HttpListener { Prefixes = { $"http://127.0.0.1:{httpPort}/" } };
         http.Start();
         var served = Task.Run(async () =>
@@ -36,7 +36,7 @@ public class PrerequisiteAppServiceTests : DeployTestBase
 
         var projects = Get<IProjectAppService>();
         var project = await projects.CreateAsync(new CreateProjectInput { Code = "env-install", DisplayName = "Env" });
-        var redisPort = LoopbackServers.FreePort();
+        var redisPort = TestEnvironment.FreePort();
         var input = EnvironmentAppServiceTests.LocalServer(Path.Combine(Paths.BaseDirectory, "srv"));
         input.Prerequisites = [new() { Kind = Prerequisite.Redis, Port = redisPort, Password = "cache secret" }];
         var serverId = (await projects.SaveServerAsync(project.Id, input)).Servers.Single().Id;
@@ -71,7 +71,7 @@ public class PrerequisiteAppServiceTests : DeployTestBase
         }
         finally
         {
-            LoopbackServers.Run("docker", ["rm", "-f", container], check: false);
+            TestEnvironment.Run("docker", ["rm", "-f", container], check: false);
         }
 
         var unknown = await Assert.ThrowsAnyAsync<BusinessException>(() => prerequisites.InstallAsync(project.Id, serverId,

@@ -71,10 +71,7 @@ public class ShellChannelTests(LocalSshServer sshd) : DeployTestBase
         }
         else
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            server.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            server.Port = TestEnvironment.FreePort();
         }
 
         await using var channel = await Get<IShellChannelFactory>().CreateAsync(server);

@@ -28,16 +28,13 @@ public sealed class LocalSshServer : IDisposable
         UserName = Environment.UserName;
         PrivateKeyPath = Path.Combine(Folder, "id_ed25519");
         var hostKey = Path.Combine(Folder, "ssh_host_ed25519_key");
-        Run("ssh-keygen", "-q", "-t", "ed25519", "-N", "", "-f", hostKey);
-        Run("ssh-keygen", "-q", "-t", "ed25519", "-N", "", "-f", PrivateKeyPath);
+        TestEnvironment.Run("ssh-keygen", ["-q", "-t", "ed25519", "-N", "", "-f", hostKey]);
+        TestEnvironment.Run("ssh-keygen", ["-q", "-t", "ed25519", "-N", "", "-f", PrivateKeyPath]);
         File.Copy(PrivateKeyPath + ".pub", Path.Combine(Folder, "authorized_keys"));
         // "256 SHA256:<base64> comment (ED25519)": the same form SSH.NET reports as FingerPrintSHA256.
-        HostKeyFingerprint = Run("ssh-keygen", "-l", "-E", "sha256", "-f", hostKey + ".pub").Split(' ')[1]["SHA256:".Length..];
+        HostKeyFingerprint = TestEnvironment.Run("ssh-keygen", ["-l", "-E", "sha256", "-f", hostKey + ".pub"]).Split(' ')[1]["SHA256:".Length..];
 
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        Port = TestEnvironment.FreePort();
 
         var stubs = Path.Combine(TestEnvironment.RepositoryRoot, "stubs", "bin");
         var config = Path.Combine(Folder, "sshd_config");
@@ -130,14 +127,6 @@ public sealed class LocalSshServer : IDisposable
         catch (IOException)
         {
         }
-    }
-
-    private static string Run(string file, params string[] args)
-    {
-        using var process = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true })!;
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return process.ExitCode == 0 ? output : throw new InvalidOperationException($"{file} exited with {process.ExitCode}");
     }
 }
 

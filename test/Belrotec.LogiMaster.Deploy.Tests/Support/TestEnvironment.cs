@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 
 namespace Belrotec.LogiMaster.Deploy.Tests.Support;
@@ -28,6 +31,26 @@ internal static class TestEnvironment
         {
             try { Directory.Delete(StateDirectory, true); } catch (IOException) { }
         };
+    }
+
+    /// <summary>A port on 127.0.0.1 that nothing listens on at the moment.</summary>
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>Runs a program of this machine and returns its output; with <paramref name="check"/>, a failure throws with its error output.</summary>
+    public static string Run(string file, IEnumerable<string> args, bool check = true)
+    {
+        using var process = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var stdout = process.StandardOutput.ReadToEndAsync();
+        var stderr = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        return process.ExitCode == 0 || !check ? stdout.Result : throw new InvalidOperationException($"{file} exited with {process.ExitCode}: {stderr}");
     }
 
     private static string FindRepositoryRoot()
