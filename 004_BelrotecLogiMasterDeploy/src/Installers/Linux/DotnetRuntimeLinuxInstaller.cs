@@ -24,7 +24,7 @@ public class DotnetRuntimeLinuxInstaller : IPrerequisiteInstaller, ITransientDep
     /// installed library shows up in the cache.
     /// </summary>
     public const string EnsureLibIcuScript =
-        "if ldconfig -p 2>/dev/null | grep -q libicuuc; then echo 'libicu present'; exit 0; fi\n" +
+        "if ldconfig -p 2>/dev/null | grep libicuuc >/dev/null; then echo 'libicu present'; exit 0; fi\n" +
         "echo 'installing libicu'\n" +
         "if command -v dnf >/dev/null 2>&1; then dnf install -y libicu\n" +
         "elif command -v yum >/dev/null 2>&1; then yum install -y libicu\n" +
@@ -33,7 +33,7 @@ public class DotnetRuntimeLinuxInstaller : IPrerequisiteInstaller, ITransientDep
         "else echo 'no package manager found' >&2; exit 3\n" +
         "fi\n" +
         "ldconfig 2>/dev/null || true\n" +
-        "ldconfig -p | grep -q libicuuc || { echo 'libicu still missing: install it manually (offline: copy the distro package)' >&2; exit 4; }";
+        "ldconfig -p | grep libicuuc >/dev/null || { echo 'libicu still missing: install it manually (offline: copy the distro package)' >&2; exit 4; }";
 
     public Prerequisite Prerequisite => Prerequisite.DotnetRuntime;
     public OsFamily Family => OsFamily.Linux;

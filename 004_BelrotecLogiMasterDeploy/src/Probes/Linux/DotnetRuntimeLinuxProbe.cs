@@ -27,7 +27,9 @@ public class DotnetRuntimeLinuxProbe : ScriptProbeBase, ITransientDependency
                "if [ -n \"$c\" ] && [ -x \"$c\" ]; then found=$(readlink -f \"$c\"); break; fi; done; " +
                "if [ -n \"$found\" ]; then echo \"MISSING|FOUND=$found\"; else echo MISSING; fi; fi\n";
         // Printed on its own line after either branch, so the ICU marker is never the first line.
-        command += "if ldconfig -p 2>/dev/null | grep -q libicuuc; then echo ICU=1; else echo ICU=0; fi";
+        // grep reads all of ldconfig's output: with -q it stops at the first match, ldconfig can
+        // die of SIGPIPE, and under pipefail the check would then report ICU=0.
+        command += "if ldconfig -p 2>/dev/null | grep libicuuc >/dev/null; then echo ICU=1; else echo ICU=0; fi";
         return command;
     }
 
