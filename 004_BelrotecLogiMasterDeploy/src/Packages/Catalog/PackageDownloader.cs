@@ -57,6 +57,8 @@ public class PackageDownloader : IPackageDownloader
                 using var response = await Client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
                 response.EnsureSuccessStatusCode();
                 var total = response.Content.Headers.ContentLength;
+                // A line per 10 % when the size is known, else one per 10 MiB.
+                var step = total is > 0 ? total.Value / 10 : 10L << 20;
                 await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
                 await using (var file = File.Create(temp))
                 {
@@ -67,8 +69,6 @@ public class PackageDownloader : IPackageDownloader
                     {
                         await file.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
                         copied += read;
-                        // A line per 10 % when the size is known, else one per 10 MiB.
-                        var step = total is > 0 ? total.Value / 10 : 10L << 20;
                         if (copied - reported >= step)
                         {
                             reported = copied;
