@@ -68,10 +68,17 @@ public class PrerequisiteAppServiceTests : DeployTestBase
             var check = await Get<IEnvironmentAppService>().CheckServiceAsync(project.Id, input,
                 new ServerPrerequisiteDto { Kind = Prerequisite.Redis, Port = redisPort, Password = "cache secret" });
             Assert.True(check.IsAuthenticated, check.Detail);
+
+            // A rerun with the container present (and another listed after it) only starts it again.
+            TestEnvironment.Run("docker", ["create", "--name", container + "-other", "redis:7.4.1", "true"]);
+            var rerun = await prerequisites.InstallAsync(project.Id, serverId,
+                new InstallInput { Prerequisite = Prerequisite.Redis, CatalogId = CatalogId, Options = options });
+            Assert.True(rerun.IsSuccess, $"{rerun.FailedStep}: {rerun.Error}");
+            Assert.Contains("container existed, started", await File.ReadAllTextAsync(rerun.RunLogFile!));
         }
         finally
         {
-            TestEnvironment.Run("docker", ["rm", "-f", container], check: false);
+            TestEnvironment.Run("docker", ["rm", "-f", container, container + "-other"], check: false);
         }
 
         var unknown = await Assert.ThrowsAnyAsync<BusinessException>(() => prerequisites.InstallAsync(project.Id, serverId,
