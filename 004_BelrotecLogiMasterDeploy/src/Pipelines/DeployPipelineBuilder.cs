@@ -174,7 +174,7 @@ public class DeployPipelineBuilder : IPipelineBuilder<DeployPlan>, ITransientDep
     /// <summary>
     /// 全量部署：计划先放进 ctx（"DeployPlan"），连接、建部署树、读磁盘余量、预检（Windows 另备 nssm），
     /// 再逐组件切包 → 上传 → 校验 → 解压 → 覆盖 shared → 站点配置 → 属主 → 写 staged 记录，
-    /// 最后执行激活段，收尾写 deploy 历史。
+    /// 最后执行激活段（失败时由 <see cref="RollbackCommand"/> 退回上一版），收尾写 deploy 历史。
     /// </summary>
     public Pipeline Build(DeployPlan request, CommandContext context)
     {
@@ -203,6 +203,7 @@ public class DeployPipelineBuilder : IPipelineBuilder<DeployPlan>, ITransientDep
             steps.Add(new WriteDeployRecordCommand(_versions, c, DeployStatus.Staged));
         }
 
+        steps.Add(new RollbackCommand(_services, _pointers));
         steps.Add(new DeferredCommand("Activate", ActivationSteps));
         return new Pipeline("Deploy", steps, FinallySteps(request, "deploy"), OnFailure, _messages.Localize);
     }
@@ -217,6 +218,7 @@ public class DeployPipelineBuilder : IPipelineBuilder<DeployPlan>, ITransientDep
                 new Commands.Common.ConnectAndProbeOsCommand(),
                 new Commands.Patch.ResolvePatchTargetsCommand(_pointers, _versions, patch, limitToComponents),
                 new Commands.Patch.ApplyPatchFilesCommand(_versions),
+                new RollbackCommand(_services, _pointers),
                 new DeferredCommand("Activate", ActivationSteps),
             ],
             // The plan does not exist yet; the history factory reads it from ctx at run time.

@@ -101,6 +101,22 @@ public abstract class DeployScenarioBase : DeployTestBase
         }
     }
 
+    /// <summary><see cref="HealthAsync"/> until something answers, for up to 10 seconds.</summary>
+    protected async Task<string?> WaitForHealthAsync()
+    {
+        for (var i = 0; i < 50; i++)
+        {
+            if (await HealthAsync() is { } answer)
+            {
+                return answer;
+            }
+
+            await Task.Delay(200);
+        }
+
+        return null;
+    }
+
     public override async Task DisposeAsync()
     {
         // Stopped through the app, over the channel that started it.

@@ -1,6 +1,9 @@
 using System.Text.Json;
 using Belrotec.LogiMaster.Deploy.Deployments;
+using Belrotec.LogiMaster.Deploy.Projects;
+using Belrotec.LogiMaster.Deploy.Services;
 using Belrotec.LogiMaster.Deploy.Tests.Support;
+using Belrotec.LogiMaster.Deploy.Versions;
 using Volo.Abp;
 
 namespace Belrotec.LogiMaster.Deploy.Tests.Deployments;
@@ -49,6 +52,32 @@ public class DeployTests() : DeployScenarioBase("dpl")
         // The app notes each start in Logs/ under the version it runs from (copied along from current).
         var starts = await File.ReadAllLinesAsync(Directory.GetFiles(Path.Combine(ApiRoot, "versions", result.Stamp, "Logs")).Single());
         Assert.Equal(2, starts.Length);
+    }
+
+    [Fact]
+    public async Task Rolls_the_service_back_to_the_previous_build_when_the_health_check_fails()
+    {
+        var previous = await DeployOkAsync(new DateTime(2024, 3, 15, 10, 20, 30));
+        var projects = Get<IProjectAppService>();
+        await projects.UpdateAsync(Project.Id, new UpdateProjectInput
+        {
+            DisplayName = Code, Settings = new() { RetentionCount = 5, HealthTimeoutSeconds = 5, MigratorTimeoutMinutes = 30 },
+        });
+        await projects.SaveComponentAsync(Project.Id, new SaveComponentInput
+        {
+            Id = Api.Id, Name = "api", Kind = ComponentKind.HttpApiHost, Urls = $"http://127.0.0.1:{Port}", HealthPath = "/nope", Order = 20,
+        });
+
+        var result = await DeployAsync(new DateTime(2024, 3, 16, 8, 0, 0));
+
+        Assert.Equal((false, "HealthCheck:api"), (result.IsSuccess, result.FailedStep));
+        Assert.Equal("ok", await WaitForHealthAsync());
+        // The previous build was started again: its Logs/ holds a second start.
+        Assert.Equal(2, (await File.ReadAllLinesAsync(Directory.GetFiles(Path.Combine(ApiRoot, "versions", previous, "Logs")).Single())).Length);
+        var status = Assert.Single(await Get<IServiceControlAppService>().GetStatusAsync(Project.Id, ServerId));
+        Assert.Equal((ServiceState.Running, previous, DeployStatus.Deployed), (status.State, status.CurrentStamp, status.CurrentStatus));
+        using var failed = JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(ApiRoot, "versions", result.Stamp!, "deploy.json")));
+        Assert.Equal("Failed", failed.RootElement.GetProperty("status").GetString());
     }
 
     /// <summary>The version folder, current on it, pointer.json, a Deployed record and the running service.</summary>

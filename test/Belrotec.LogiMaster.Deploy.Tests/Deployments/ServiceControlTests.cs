@@ -30,19 +30,4 @@ public class ServiceControlTests() : DeployScenarioBase("svc")
         Assert.Contains($"{status.ServiceName}[", tail); // the journal's lines
         Assert.Contains($"Now listening on: http://127.0.0.1:{Port}", tail);
     }
-
-    private async Task<string?> WaitForHealthAsync()
-    {
-        for (var i = 0; i < 50; i++)
-        {
-            if (await HealthAsync() is { } answer)
-            {
-                return answer;
-            }
-
-            await Task.Delay(200);
-        }
-
-        return null;
-    }
 }
