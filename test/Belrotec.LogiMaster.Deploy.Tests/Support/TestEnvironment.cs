@@ -25,6 +25,8 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("Abp__Telemetry__IsEnabled", "false");
         Environment.SetEnvironmentVariable("PATH",
             Path.Combine(RepositoryRoot, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        // Readable by the non-root SSH user too (SudoSshDeployTests), whose unelevated status calls reach the stand-ins.
+        File.SetUnixFileMode(StateDirectory, (UnixFileMode)0b111_101_101);
         Environment.SetEnvironmentVariable("SYSTEMCTL_STATE_DIR", Path.Combine(StateDirectory, "systemctl"));
         Environment.SetEnvironmentVariable("DOCKER_STANDIN_STATE", Path.Combine(StateDirectory, "docker"));
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>

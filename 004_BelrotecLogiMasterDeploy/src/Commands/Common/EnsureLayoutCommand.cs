@@ -28,6 +28,13 @@ public class EnsureLayoutCommand : DeployCommandBase
             context.Platform.MkdirScript(layout.SharedDir),
         });
 
+        // Created with sudo, the tree belongs to root; a non-root login account writes into it over
+        // SFTP (packages, staging, history), so the project folder is handed to that account.
+        if (Deploy.EnsureVersionOwnerCommand.IsRequired(context))
+        {
+            script += Environment.NewLine + context.Platform.ChangeOwnerScript(layout.ProjectRoot, context.Server.RunAsUser);
+        }
+
         await RunScriptAsync(context, script, progress, cancellationToken, null, true, true);
     }
 }

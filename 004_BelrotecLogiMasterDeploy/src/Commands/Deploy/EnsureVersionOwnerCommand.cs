@@ -1,13 +1,13 @@
 using Belrotec.LogiMaster.Deploy.Channels;
-using Belrotec.LogiMaster.Deploy.Pipelines;
 
 namespace Belrotec.LogiMaster.Deploy.Commands.Deploy;
 
 /// <summary>
 /// 把版本目录的属主改成承载进程账户（Linux + 提权 + 非 root 账户部署）。
 /// 解压是用提权身份跑的，文件因此整棵归 root，未提权的服务账户读不到。
+/// 组件目录（首次解压时同样由 root 建出）一并交出：指针文件与部署记录经 SFTP 以登录账户写入。
 /// </summary>
-public class EnsureVersionOwnerCommand(string component, string? stamp = null) : DeployCommandBase
+public class EnsureVersionOwnerCommand(string component) : DeployCommandBase
 {
     public override string Name => "EnsureOwner:" + component;
 
@@ -23,8 +23,7 @@ public class EnsureVersionOwnerCommand(string component, string? stamp = null) :
             return;
         }
 
-        var plan = stamp ?? context.Require<DeployPlan>("DeployPlan").Stamp;
-        var target = context.Layout.VersionDir(component, plan);
+        var target = context.Layout.ComponentRoot(component);
 
         // This must run after extraction, which created the root-owned files. It has a 5-minute
         // timeout.

@@ -181,7 +181,7 @@ public class ApplyPatchFilesCommand : DeployCommandBase
 
             // Ownership is set after all elevated copies and uploads have written into the
             // directory.
-            await new EnsureVersionOwnerCommand(component.Name, plan.Stamp).ExecuteAsync(context, progress, cancellationToken);
+            await new EnsureVersionOwnerCommand(component.Name).ExecuteAsync(context, progress, cancellationToken);
 
             // The Staged record is written only once every file has been verified.
             component.IsStaged = true;
