@@ -10,7 +10,7 @@ namespace Belrotec.LogiMaster.Deploy.Tests.Deployments;
 /// A project with one API component (the test app) on a free loopback port and one server set up as
 /// a user would: Local channel to this machine (or <see cref="ConfigureServer"/>), DeployRoot a
 /// temporary folder, the DotnetRuntime prerequisite naming this machine's runtime. Each test gets its
-/// own project code, since the units go to the real /etc/systemd/system; afterwards the component's
+/// own project code, since the units go to the real /etc/systemd/system; afterwards each component's
 /// service is stopped through the app and its unit file removed.
 /// </summary>
 public abstract class DeployScenarioBase : DeployTestBase
@@ -23,8 +23,6 @@ public abstract class DeployScenarioBase : DeployTestBase
     protected int Port { get; } = TestEnvironment.FreePort();
     protected string Code { get; }
     protected string DeployRoot { get; private set; } = null!;
-
-    private string UnitFile => $"/etc/systemd/system/{Code.ToLowerInvariant()}-api.service";
 
     /// <summary>The component folder on the server: DeployRoot/code/api.</summary>
     protected string ApiRoot => Path.Combine(DeployRoot, Code, "api");
@@ -64,12 +62,12 @@ public abstract class DeployScenarioBase : DeployTestBase
     }
 
     /// <summary>
-    /// Zips the test app dated <paramref name="stamp"/> under <paramref name="folder"/> and deploys it
+    /// Zips the test app dated <paramref name="stamp"/> under <paramref name="folders"/> and deploys it
     /// as the deploy tab does: analysed first, the parts with a suggested component mapped to it.
     /// </summary>
-    protected async Task<DeployResultDto> DeployAsync(DateTime stamp, string folder = "api")
+    protected async Task<DeployResultDto> DeployAsync(DateTime stamp, params string[] folders)
     {
-        var zip = TestAppPackage.CreateZip(Path.Combine(NewFolder(), $"{Code}-{stamp:yyyyMMddHHmmss}.zip"), stamp, folder);
+        var zip = TestAppPackage.CreateZip(Path.Combine(NewFolder(), $"{Code}-{stamp:yyyyMMddHHmmss}.zip"), stamp, folders);
         var analysis = await Get<IPackageAppService>().AnalyzeAsync(Project.Id, new AnalyzePackageInput { Paths = [zip] });
         return await Get<IDeploymentAppService>().DeployAsync(Project.Id, ServerId, new DeployInput
         {
@@ -80,20 +78,20 @@ public abstract class DeployScenarioBase : DeployTestBase
     }
 
     /// <summary><see cref="DeployAsync"/> that must succeed; returns the stamp.</summary>
-    protected async Task<string> DeployOkAsync(DateTime stamp)
+    protected async Task<string> DeployOkAsync(DateTime stamp, params string[] folders)
     {
-        var result = await DeployAsync(stamp);
+        var result = await DeployAsync(stamp, folders);
         Assert.True(result.IsSuccess, $"{result.FailedStep}: {result.Error}\n{(result.RunLogFile is null ? null : File.ReadAllText(result.RunLogFile))}");
         return result.Stamp!;
     }
 
-    /// <summary>GET of the component's health path; null when nothing answers.</summary>
-    protected async Task<string?> HealthAsync()
+    /// <summary>GET of the app's health path on <paramref name="port"/> (api's by default); null when nothing answers.</summary>
+    protected async Task<string?> HealthAsync(int? port = null)
     {
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
         try
         {
-            return await http.GetStringAsync($"http://127.0.0.1:{Port}/health-status");
+            return await http.GetStringAsync($"http://127.0.0.1:{port ?? Port}/health-status");
         }
         catch (HttpRequestException)
         {
@@ -102,11 +100,11 @@ public abstract class DeployScenarioBase : DeployTestBase
     }
 
     /// <summary><see cref="HealthAsync"/> until something answers, for up to 10 seconds.</summary>
-    protected async Task<string?> WaitForHealthAsync()
+    protected async Task<string?> WaitForHealthAsync(int? port = null)
     {
         for (var i = 0; i < 50; i++)
         {
-            if (await HealthAsync() is { } answer)
+            if (await HealthAsync(port) is { } answer)
             {
                 return answer;
             }
@@ -120,10 +118,14 @@ public abstract class DeployScenarioBase : DeployTestBase
     public override async Task DisposeAsync()
     {
         // Stopped through the app, over the channel that started it.
-        if (File.Exists(UnitFile))
+        foreach (var component in (await Get<IProjectAppService>().GetAsync(Project.Id)).Components)
         {
-            await Get<IServiceControlAppService>().ControlAsync(Project.Id, ServerId, Api.Id, ServiceOperation.Stop);
-            File.Delete(UnitFile);
+            var unitFile = $"/etc/systemd/system/{Code.ToLowerInvariant()}-{component.Name}.service";
+            if (File.Exists(unitFile))
+            {
+                await Get<IServiceControlAppService>().ControlAsync(Project.Id, ServerId, component.Id, ServiceOperation.Stop);
+                File.Delete(unitFile);
+            }
         }
 
         foreach (var root in _roots)

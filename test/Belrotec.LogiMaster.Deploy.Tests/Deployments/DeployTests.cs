@@ -55,10 +55,15 @@ public class DeployTests() : DeployScenarioBase("dpl")
     }
 
     [Fact]
-    public async Task Rolls_the_service_back_to_the_previous_build_when_the_health_check_fails()
+    public async Task Rolls_every_service_back_to_the_previous_build_when_a_health_check_fails()
     {
-        var previous = await DeployOkAsync(new DateTime(2024, 3, 15, 10, 20, 30));
         var projects = Get<IProjectAppService>();
+        var webPort = TestEnvironment.FreePort();
+        await projects.SaveComponentAsync(Project.Id, new SaveComponentInput
+        {
+            Name = "web", Kind = ComponentKind.BlazorServer, EntryDllPattern = TestAppPackage.EntryDll, Urls = $"http://127.0.0.1:{webPort}", HealthPath = "/health-status", Order = 30,
+        });
+        var previous = await DeployOkAsync(new DateTime(2024, 3, 15, 10, 20, 30), "api", "web");
         await projects.UpdateAsync(Project.Id, new UpdateProjectInput
         {
             DisplayName = Code, Settings = new() { RetentionCount = 5, HealthTimeoutSeconds = 5, MigratorTimeoutMinutes = 30 },
@@ -68,14 +73,15 @@ public class DeployTests() : DeployScenarioBase("dpl")
             Id = Api.Id, Name = "api", Kind = ComponentKind.HttpApiHost, Urls = $"http://127.0.0.1:{Port}", HealthPath = "/nope", Order = 20,
         });
 
-        var result = await DeployAsync(new DateTime(2024, 3, 16, 8, 0, 0));
+        var result = await DeployAsync(new DateTime(2024, 3, 16, 8, 0, 0), "api", "web");
 
         Assert.Equal((false, "HealthCheck:api"), (result.IsSuccess, result.FailedStep));
-        Assert.Equal("ok", await WaitForHealthAsync());
+        Assert.Equal(("ok", "ok"), (await WaitForHealthAsync(), await WaitForHealthAsync(webPort)));
         // The previous build was started again: its Logs/ holds a second start.
         Assert.Equal(2, (await File.ReadAllLinesAsync(Directory.GetFiles(Path.Combine(ApiRoot, "versions", previous, "Logs")).Single())).Length);
-        var status = Assert.Single(await Get<IServiceControlAppService>().GetStatusAsync(Project.Id, ServerId));
-        Assert.Equal((ServiceState.Running, previous, DeployStatus.Deployed), (status.State, status.CurrentStamp, status.CurrentStatus));
+        var statuses = await Get<IServiceControlAppService>().GetStatusAsync(Project.Id, ServerId);
+        Assert.Equal(["api", "web"], statuses.Select(s => s.Name).Order());
+        Assert.All(statuses, s => Assert.Equal((ServiceState.Running, previous, DeployStatus.Deployed), (s.State, s.CurrentStamp, s.CurrentStatus)));
         using var failed = JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(ApiRoot, "versions", result.Stamp!, "deploy.json")));
         Assert.Equal("Failed", failed.RootElement.GetProperty("status").GetString());
     }

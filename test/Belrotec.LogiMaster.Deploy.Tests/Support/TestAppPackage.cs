@@ -15,14 +15,14 @@ public static class TestAppPackage
     public static string PublishDirectory => Path.Combine(AppContext.BaseDirectory, "TestApp");
 
     /// <summary>
-    /// Zips the published app into <paramref name="zipPath"/> under <paramref name="folder"/>
-    /// ("" = archive root). <paramref name="lastWrite"/> (local time) dates every entry, which fixes
+    /// Zips the published app into <paramref name="zipPath"/> under each of <paramref name="folders"/>
+    /// ("api" when none is given, "" = archive root). <paramref name="lastWrite"/> (local time) dates every entry, which fixes
     /// the package's version stamp; otherwise the files' own times are kept.
     /// </summary>
-    public static string CreateZip(string zipPath, DateTime? lastWrite = null, string folder = "api")
+    public static string CreateZip(string zipPath, DateTime? lastWrite = null, params string[] folders)
     {
-        var prefix = folder.Length == 0 ? string.Empty : folder.TrimEnd('/') + "/";
         using var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create);
+        foreach (var prefix in (folders.Length == 0 ? ["api"] : folders).Select(f => f.Length == 0 ? string.Empty : f.TrimEnd('/') + "/"))
         foreach (var file in Directory.EnumerateFiles(PublishDirectory, "*", SearchOption.AllDirectories))
         {
             var entry = zip.CreateEntry(prefix + Path.GetRelativePath(PublishDirectory, file).Replace('\\', '/'));

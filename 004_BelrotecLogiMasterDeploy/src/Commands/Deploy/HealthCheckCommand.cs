@@ -10,7 +10,7 @@ namespace Belrotec.LogiMaster.Deploy.Commands.Deploy;
 
 /// <summary>
 /// 探测组件的健康接口。<b>这一步失败会中止整轮部署</b>，并由
-/// <see cref="RollbackCommand"/>（流水线的补偿）把本轮切过指针的组件退回上一版——这是原项目
+/// <see cref="RollbackCommand"/> 把所有组件退回上一版——这是原项目
 /// "健康接口通不过 → 回滚" 那条经验的落点。
 /// </summary>
 public class HealthCheckCommand : DeployCommandBase
