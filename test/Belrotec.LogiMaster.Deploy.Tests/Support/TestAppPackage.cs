@@ -22,14 +22,17 @@ public static class TestAppPackage
     public static string CreateZip(string zipPath, DateTime? lastWrite = null, params string[] folders)
     {
         using var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create);
-        foreach (var prefix in (folders.Length == 0 ? ["api"] : folders).Select(f => f.Length == 0 ? string.Empty : f.TrimEnd('/') + "/"))
-        foreach (var file in Directory.EnumerateFiles(PublishDirectory, "*", SearchOption.AllDirectories))
+        foreach (var folder in folders.Length == 0 ? ["api"] : folders)
         {
-            var entry = zip.CreateEntry(prefix + Path.GetRelativePath(PublishDirectory, file).Replace('\\', '/'));
-            entry.LastWriteTime = lastWrite ?? File.GetLastWriteTime(file);
-            using var source = File.OpenRead(file);
-            using var target = entry.Open();
-            source.CopyTo(target);
+            var prefix = folder.Length == 0 ? string.Empty : folder.TrimEnd('/') + "/";
+            foreach (var file in Directory.EnumerateFiles(PublishDirectory, "*", SearchOption.AllDirectories))
+            {
+                var entry = zip.CreateEntry(prefix + Path.GetRelativePath(PublishDirectory, file).Replace('\\', '/'));
+                entry.LastWriteTime = lastWrite ?? File.GetLastWriteTime(file);
+                using var source = File.OpenRead(file);
+                using var target = entry.Open();
+                source.CopyTo(target);
+            }
         }
 
         return zipPath;
