@@ -81,9 +81,11 @@ public class KnownHostsStore : ISingletonDependency
                   ?? new Dictionary<string, string>()
                 : new Dictionary<string, string>();
         }
-        catch
+        catch (Exception ex)
         {
-            _entries = new Dictionary<string, string>(); // Malformed store: behaves like first-use.
+            // An unreadable or malformed store is not taken as empty: nothing is cached, the
+            // connection is refused and the file is left as it is for the next attempt.
+            throw new IOException($"The known hosts file {_paths.KnownHostsFile} cannot be read", ex);
         }
 
         return _entries;

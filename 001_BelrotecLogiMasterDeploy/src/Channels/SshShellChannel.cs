@@ -54,13 +54,19 @@ public class SshShellChannel : IShellChannel
         var info = BuildConnectionInfo();
         try
         {
+            // Clients left from a dropped link or a failed connect are closed before new ones
+            // take their place.
+            await DisposeAsync();
             _ssh = new SshSharpClient(info);
             // The handler is attached before connecting because the host key is checked during the
             // handshake. Setting CanTrust to false makes SSH.NET abort the connection.
             _ssh.HostKeyReceived += OnHostKeyReceived;
             await _ssh.ConnectAsync(cancellationToken);
 
+            // The file transfer connection is a handshake of its own, so its host key is checked
+            // against the same pin.
             _sftp = new SftpSharpClient(info);
+            _sftp.HostKeyReceived += OnHostKeyReceived;
             await _sftp.ConnectAsync(cancellationToken);
         }
         catch (ChannelHostKeyMismatchException)
@@ -315,17 +321,15 @@ public class SshShellChannel : IShellChannel
         CancellationToken cancellationToken = default)
     {
         EnsureConnected();
-        return Task.Run(() =>
+        return Task.Run(async () =>
         {
             var total = new FileInfo(localPath).Length;
             using var localStream = File.OpenRead(localPath);
-            _sftp.UploadFile(localStream, SftpPath(remotePath), canOverride: true, uploadCallback: uploaded =>
-            {
-                SafeReport(progress, new TransferProgress((long)uploaded, total));
-                // Throwing inside the callback aborts a transfer already in progress. The Task.Run
-                // token only prevents the task from starting.
-                cancellationToken.ThrowIfCancellationRequested();
-            });
+            // The library watches the token and stops a transfer already in progress with an
+            // OperationCanceledException; progress is reported from the thread pool.
+            await _sftp.UploadFileAsync(localStream, SftpPath(remotePath), canOverride: true,
+                new Progress<UploadFileProgressReport>(r => SafeReport(progress, new TransferProgress((long)r.TotalBytesUploaded, total))),
+                cancellationToken);
         }, cancellationToken);
     }
 
@@ -352,19 +356,17 @@ public class SshShellChannel : IShellChannel
         CancellationToken cancellationToken = default)
     {
         EnsureConnected();
-        return Task.Run(() =>
+        return Task.Run(async () =>
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(localPath));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(localPath)));
             var attributes = _sftp.GetAttributes(SftpPath(remotePath));
             var total = attributes.Size;
 
             // An existing local file is truncated and overwritten.
             using var localStream = File.Create(localPath);
-            _sftp.DownloadFile(SftpPath(remotePath), localStream, downloaded =>
-            {
-                SafeReport(progress, new TransferProgress((long)downloaded, total));
-                cancellationToken.ThrowIfCancellationRequested();
-            });
+            await _sftp.DownloadFileAsync(SftpPath(remotePath), localStream,
+                new Progress<DownloadFileProgressReport>(r => SafeReport(progress, new TransferProgress((long)r.TotalBytesDownloaded, total))),
+                cancellationToken);
         }, cancellationToken);
     }
 

@@ -38,6 +38,20 @@ public class ShellChannelTests(LocalSshServer sshd) : DeployTestBase
         var entry = Assert.Single(await channel.ListAsync(server.DeployRoot), e => !e.IsDirectory);
         Assert.Equal(("a.txt", remote, 6L), (entry.Name, entry.FullPath, entry.Size));
         Assert.Equal(new[] { remote }, Directory.GetFiles(server.DeployRoot, "*", SearchOption.AllDirectories));
+
+        // Cancelling while a file is on its way stops the transfer with the cancellation, in both directions.
+        var big = Path.Combine(folder, "big.bin");
+        await File.WriteAllBytesAsync(big, new byte[32 * 1024 * 1024]);
+        using (var cancel = new CancellationTokenSource())
+        {
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => channel.UploadAsync(big, remote, new CancelOnReport(cancel), cancel.Token));
+        }
+
+        await channel.UploadAsync(big, remote);
+        using (var cancel = new CancellationTokenSource())
+        {
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => channel.DownloadAsync(remote, Path.Combine(folder, "big.back"), new CancelOnReport(cancel), cancel.Token));
+        }
     }
 
     [Fact]
@@ -57,6 +71,13 @@ public class ShellChannelTests(LocalSshServer sshd) : DeployTestBase
         await using var second = await factory.CreateAsync(sshd.CreateServer());
         await Assert.ThrowsAsync<ChannelHostKeyMismatchException>(() => second.ConnectAsync());
         Assert.False(second.IsConnected);
+
+        // A pin file that cannot be read refuses the connection and stays as it is.
+        File.WriteAllText(Paths.KnownHostsFile, "{ not json");
+        factory = ActivatorUtilities.CreateInstance<ShellChannelFactory>(Services, new KnownHostsStore(Paths));
+        await using var third = await factory.CreateAsync(sshd.CreateServer());
+        await Assert.ThrowsAsync<ChannelConnectFailedException>(() => third.ConnectAsync());
+        Assert.Equal("{ not json", File.ReadAllText(Paths.KnownHostsFile));
     }
 
     [Theory]
@@ -77,6 +98,12 @@ public class ShellChannelTests(LocalSshServer sshd) : DeployTestBase
         await using var channel = await Get<IShellChannelFactory>().CreateAsync(server);
         var error = await Assert.ThrowsAsync<ChannelConnectFailedException>(() => channel.ConnectAsync());
         Assert.Equal("127.0.0.1", error.Data["Host"]);
+    }
+
+    /// <summary>Cancels the transfer at its first progress report.</summary>
+    private sealed class CancelOnReport(CancellationTokenSource cancel) : IProgress<TransferProgress>
+    {
+        public void Report(TransferProgress value) => cancel.Cancel();
     }
 
     /// <summary>A fresh folder inside the server's, removed with it.</summary>
