@@ -108,7 +108,7 @@ public partial class DeployTabViewModel(
         // Needs both a successful analysis and a selected server.
         if (!HasAnalysis || page.SelectedServer is null)
         {
-            log.Report(CommandOutput.Warning(L["Env.NoServer"]));
+            log.Report(CommandOutput.Warning(L[HasAnalysis ? "Env.NoServer" : "Deploy.NoAnalysis"]));
             return;
         }
 

@@ -83,8 +83,8 @@ public partial class InstallWizardViewModel : ViewModelBase
     public ObservableCollection<PackageChoice> Packages { get; } = new();
     public ObservableCollection<InstallOptionRow> Options { get; } = new();
 
-    [ObservableProperty] private PackageChoice? _selectedPackage;
-    [ObservableProperty] private bool _isBusy;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(CanInstall))] private PackageChoice? _selectedPackage;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(CanInstall))] private bool _isBusy;
     [ObservableProperty] private string _result = string.Empty;
 
     /// <summary>Turns the result notice red when it failed.</summary>
@@ -109,9 +109,16 @@ public partial class InstallWizardViewModel : ViewModelBase
         // This is null when there are no packages, which keeps CanInstall false.
         SelectedPackage = Packages.FirstOrDefault();
 
+        // Each entered value may lock or unlock the Install button, and so may the new rows.
         Options.Clear();
         foreach (var option in plan.Options)
-            Options.Add(new InstallOptionRow(option, this.L[option.LabelKey]));
+        {
+            var row = new InstallOptionRow(option, this.L[option.LabelKey]);
+            row.PropertyChanged += (_, _) => OnPropertyChanged(nameof(CanInstall));
+            Options.Add(row);
+        }
+
+        OnPropertyChanged(nameof(CanInstall));
     }
 
     /// <summary>The Install button activates once a package exists and every required option is entered.</summary>
