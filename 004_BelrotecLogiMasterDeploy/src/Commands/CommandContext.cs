@@ -35,10 +35,10 @@ public sealed class CommandContext
     public T? Get<T>(string key) => Items.TryGetValue(key, out var value) && value is T typed ? typed : default;
 
     /// <summary>
-    /// For a value type, default is not null, so Require&lt;int&gt; on a missing key returns 0
-    /// instead of throwing.
+    /// A missing key, a null value or a value of another type throws, for value types too, so a
+    /// Require&lt;int&gt; never stands in 0 for an item that was not set.
     /// </summary>
-    public T Require<T>(string key) => Get<T>(key) ?? throw new InvalidOperationException($"Context item '{key}' has not been set");
+    public T Require<T>(string key) => Items.TryGetValue(key, out var value) && value is T typed ? typed : throw new InvalidOperationException($"Context item '{key}' has not been set");
 
     public void Set(string key, object? value) => Items[key] = value;
 }

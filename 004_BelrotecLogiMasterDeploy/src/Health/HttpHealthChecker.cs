@@ -41,7 +41,7 @@ public class HttpHealthChecker : IHealthChecker, ITransientDependency
         CommandContext context,
         ComponentDefinition component,
         TimeSpan timeout,
-        IProgress<CommandOutput> progress,
+        IProgress<CommandOutput>? progress,
         CancellationToken cancellationToken)
     {
         var url = BuildUrl(context, component);
@@ -64,7 +64,7 @@ public class HttpHealthChecker : IHealthChecker, ITransientDependency
                 var ready = strict ? code == 200 : code < 500;
                 if (ready)
                 {
-                    progress.Report(CommandOutput.Info($"健康检查通过：{url} → {code}（第 {attempts} 次）", "HealthCheck"));
+                    progress?.Report(CommandOutput.Info($"健康检查通过：{url} → {code}（第 {attempts} 次）", "HealthCheck"));
                     return new HealthResult(true, url, code, attempts, response.ReasonPhrase ?? string.Empty);
                 }
 
@@ -88,7 +88,7 @@ public class HttpHealthChecker : IHealthChecker, ITransientDependency
                 var localReady = strict ? localCode == 200 : localCode is > 0 and < 500;
                 if (localReady)
                 {
-                    progress.Report(CommandOutput.Warning(
+                    progress?.Report(CommandOutput.Warning(
                         $"服务器本机 {localUrl} → {localCode}，但从本机访问 {url} 失败（{detail}）：应用在跑，请检查云安全组或防火墙是否放行端口",
                         "HealthCheck"));
                     return new HealthResult(true, localUrl, localCode, attempts, "server-side ok; remote unreachable: " + detail);
@@ -105,7 +105,7 @@ public class HttpHealthChecker : IHealthChecker, ITransientDependency
             await Task.Delay(3000, cancellationToken);
         }
 
-        progress.Report(CommandOutput.Error($"健康检查失败：{url}（{detail}，共 {attempts} 次）", "HealthCheck"));
+        progress?.Report(CommandOutput.Error($"健康检查失败：{url}（{detail}，共 {attempts} 次）", "HealthCheck"));
         // StatusCode is always null on failure, even when the last response had a code; that code
         // survives only in Detail.
         return new HealthResult(false, url, null, attempts, detail);

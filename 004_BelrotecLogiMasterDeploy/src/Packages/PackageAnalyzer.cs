@@ -204,8 +204,8 @@ public class PackageAnalyzer : IPackageAnalyzer, ITransientDependency
             // 单独保留子组件会让它被重复部署两次（spec §6.3）
             components = components
                 .Where(c => !components.Any(
-                    o => o != c && c.RelativeDir.StartsWith(
-                        o.RelativeDir + "/", StringComparison.OrdinalIgnoreCase)))
+                    o => o != c && (o.RelativeDir.Length == 0 ? c.RelativeDir.Length > 0 : c.RelativeDir.StartsWith(
+                        o.RelativeDir + "/", StringComparison.OrdinalIgnoreCase))))
                 .OrderBy(c => c.RelativeDir, StringComparer.OrdinalIgnoreCase)
                 .ToList();
 

@@ -30,6 +30,11 @@ public class PackageAppServiceTests : DeployTestBase
             (component.RelativeDir, component.EntryDll, component.Kind, component.FrameworkName, component.FrameworkVersion));
         Assert.Empty(component.Warnings);
         Assert.Equal(project.Components.Single(c => c.Name == "api").Id, component.SuggestedComponentId);
+
+        // An app at the archive root holds the one in its subfolder, which is not deployed a second time.
+        var nested = TestAppPackage.CreateZip(Path.Combine(Paths.BaseDirectory, "nested.zip"), null, "", "api");
+        var root = Assert.Single((await Get<IPackageAppService>().AnalyzeAsync(project.Id, new AnalyzePackageInput { Paths = [nested] })).Components);
+        Assert.Equal("", root.RelativeDir);
     }
 
     [Fact]

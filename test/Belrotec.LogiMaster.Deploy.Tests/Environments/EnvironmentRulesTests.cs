@@ -119,10 +119,10 @@ public class EnvironmentRulesTests : DeployTestBase
 
         var mysql = await Run(new MySqlZipInstaller(), new(), new()
         {
-            ["Password"] = "p'w", ["Port"] = "3307", ["InstallDir"] = "E:/mysql/", ["DataDir"] = "E:/mydata", ["LowerCaseTableNames"] = "2", ["OpenFirewall"] = "false",
+            ["Password"] = @"p'w\""$x", ["Port"] = "3307", ["InstallDir"] = "E:/mysql/", ["DataDir"] = "E:/mydata", ["LowerCaseTableNames"] = "2", ["OpenFirewall"] = "false",
         });
         Assert.All(new[] { "E:/mysql/my.ini <- [mysqld]\r\nbasedir=E:/mysql\r\ndatadir=E:/mydata\r\nport=3307\r\n", "lower_case_table_names=2\r\n",
-            @"-xf 'C:\apps\shop\_staging\setup.exe'", @"--defaults-file='E:\mysql\my.ini' --initialize-insecure", "IDENTIFIED BY 'p''w'", "--port=3307" },
+            @"-xf 'C:\apps\shop\_staging\setup.exe'", @"--defaults-file='E:\mysql\my.ini' --initialize-insecure", @"IDENTIFIED BY ''p''''w\\\\\""$x''", @"$env:MYSQL_PWD = 'p''w\""$x'", "--port=3307" },
             s => Assert.Contains(s, mysql));
         Assert.DoesNotContain("Firewall", mysql);
 

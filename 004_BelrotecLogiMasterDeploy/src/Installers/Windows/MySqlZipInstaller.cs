@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using Belrotec.LogiMaster.Deploy.Channels;
 using Belrotec.LogiMaster.Deploy.Commands;
 using Belrotec.LogiMaster.Deploy.Commands.Install;
@@ -32,9 +33,10 @@ public class MySqlZipInstaller : IPrerequisiteInstaller, ITransientDependency
         // For example, "C:/mysql/" becomes "C:/mysql".
         var installDir = request.Option("InstallDir", "C:/mysql").TrimEnd('/');
         var dataDir = request.Option("DataDir", "D:/mysqldata").TrimEnd('/');
-        // Single quotes are doubled because the password is placed inside single-quoted literals
-        // in SetRootPassword. For example, a'b becomes a''b.
-        var password = request.Option("Password").Replace("'", "''");
+        // Backslashes and single quotes are doubled because the password is placed inside the
+        // single-quoted SQL literals of SetRootPassword, where MySQL reads a backslash as an escape.
+        // For example, a'b\c becomes a''b\\c.
+        var password = request.Option("Password").Replace("\\", "\\\\").Replace("'", "''");
         // This value is written into my.ini on every run. InitializeData skips a data directory
         // that already exists, so a changed value reaches the config but not data that is already
         // initialized.
@@ -83,12 +85,17 @@ public class MySqlZipInstaller : IPrerequisiteInstaller, ITransientDependency
                 {
                     // Root has no password yet after `--initialize-insecure`, so connect with `--skip-password`, retrying
                     // while the service is still coming up. If that never succeeds, check whether the password is already set.
+                    // The SQL is a PowerShell single-quoted literal, so $ and ` stay as they are; powershell.exe hands it to
+                    // mysql.exe in double quotes, so each double quote (and the backslashes before it) is escaped for
+                    // mysql.exe's command-line parser. The check reads the password from MYSQL_PWD, off the command line.
+                    var sql = $"ALTER USER 'root'@'localhost' IDENTIFIED BY '{password}'; CREATE USER IF NOT EXISTS 'root'@'%' IDENTIFIED BY '{password}'; GRANT ALL ON *.* TO 'root'@'%' WITH GRANT OPTION; FLUSH PRIVILEGES;";
                     return "$ok = $false; for ($i = 0; $i -lt 10 -and -not $ok; $i++) { Start-Sleep -Seconds 3; "
                          + WinScript.Native(c, bin + "/mysql.exe",
-                             $"-uroot --skip-password --port={port} -e \"ALTER USER 'root'@'localhost' IDENTIFIED BY '{password}'; CREATE USER IF NOT EXISTS 'root'@'%' IDENTIFIED BY '{password}'; GRANT ALL ON *.* TO 'root'@'%' WITH GRANT OPTION; FLUSH PRIVILEGES;\"")
+                             $"-uroot --skip-password --port={port} -e {c.Platform.Quote(Regex.Replace(sql, "(\\\\*)\"", "$1$1\\\""))}")
                          + "; if ($LASTEXITCODE -eq 0) { $ok = $true } }; if ($ok) { Write-Output 'root password set'; exit 0 }; "
+                         + "$env:MYSQL_PWD = " + c.Platform.Quote(request.Option("Password")) + "; "
                          + WinScript.Native(c, bin + "/mysql.exe",
-                             $"-uroot -p'{password}' --port={port} -e \"SELECT 1\"")
+                             $"-uroot --port={port} -e \"SELECT 1\"")
                          + "; if ($LASTEXITCODE -eq 0) { Write-Output 'root password already set'; exit 0 } else { Write-Error 'cannot connect to MySQL to set the root password'; exit 1 }";
                 }),
         };

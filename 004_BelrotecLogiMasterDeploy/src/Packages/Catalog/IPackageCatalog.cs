@@ -15,9 +15,10 @@ public interface IPackageCatalog : ISingletonDependency
     IReadOnlyList<PackageCatalogEntry> For(Prerequisite prerequisite, OsFamily os, string arch = "x64");
 
     /// <summary>
-    /// It returns null when no entry has this id.
+    /// An id that no entry has throws <see cref="PackageCatalogEntryNotFoundException"/>, which
+    /// callers let through as the error they report.
     /// </summary>
-    PackageCatalogEntry? Get(string id);
+    PackageCatalogEntry Get(string id);
 
     /// <summary>
     /// The catalog is a singleton, so Reload changes what Entries and For return for every caller.
