@@ -5,8 +5,6 @@ using Renci.SshNet;
 using Renci.SshNet.Common;
 using Belrotec.LogiMaster.Deploy.Platforms;
 using Belrotec.LogiMaster.Deploy.Projects;
-using SshSharpClient = Renci.SshNet.SshClient;
-using SftpSharpClient = Renci.SshNet.SftpClient;
 
 namespace Belrotec.LogiMaster.Deploy.Channels;
 
@@ -21,8 +19,8 @@ public class SshShellChannel : IShellChannel
     private readonly DeployOptions _options;
     private readonly ILogger _logger;
 
-    private SshSharpClient _ssh;
-    private SftpSharpClient _sftp;
+    private SshClient _ssh;
+    private SftpClient _sftp;
 
     public SshShellChannel(ServerEntry server, IPlatform platform, KnownHostsStore knownHosts,
         DeployOptions options, ILogger logger)
@@ -57,7 +55,7 @@ public class SshShellChannel : IShellChannel
             // Clients left from a dropped link or a failed connect are closed before new ones
             // take their place.
             await DisposeAsync();
-            _ssh = new SshSharpClient(info);
+            _ssh = new SshClient(info);
             // The handler is attached before connecting because the host key is checked during the
             // handshake. Setting CanTrust to false makes SSH.NET abort the connection.
             _ssh.HostKeyReceived += OnHostKeyReceived;
@@ -65,7 +63,7 @@ public class SshShellChannel : IShellChannel
 
             // The file transfer connection is a handshake of its own, so its host key is checked
             // against the same pin.
-            _sftp = new SftpSharpClient(info);
+            _sftp = new SftpClient(info);
             _sftp.HostKeyReceived += OnHostKeyReceived;
             await _sftp.ConnectAsync(cancellationToken);
         }
