@@ -133,9 +133,9 @@ public class SshShellChannel : IShellChannel
         // file under DeployRoot/_staging and run from that file.
         if (invocation.CommandLine.Length > _platform.MaxInlineCommandLength)
         {
-            tempScriptPath = _platform.Join(_server.DeployRoot, "_staging", $"run-{Guid.NewGuid():N}{_platform.ScriptFileExtension}");
+            tempScriptPath = _platform.Join(_server.DeployRoot, DeployConsts.StagingDirName, $"run-{Guid.NewGuid():N}{_platform.ScriptFileExtension}");
             // The staging directory must exist before the upload. It is created without elevation.
-            await RunSimpleAsync(_platform.WrapScript(_platform.MkdirScript(_platform.Join(_server.DeployRoot, "_staging")), false), cancellationToken);
+            await RunSimpleAsync(_platform.WrapScript(_platform.MkdirScript(_platform.Join(_server.DeployRoot, DeployConsts.StagingDirName)), false), cancellationToken);
 
             // The leading U+FEFF makes the Windows script file begin with a UTF-8 byte order mark.
             // UploadTextAsync writes no mark of its own.
