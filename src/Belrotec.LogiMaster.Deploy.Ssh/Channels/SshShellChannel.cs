@@ -73,7 +73,7 @@ public class SshShellChannel : IShellChannel
             // plain connect failure.
             throw;
         }
-        catch (Renci.SshNet.Common.SshConnectionException ex) when (ex.Message.Contains("host key", StringComparison.OrdinalIgnoreCase))
+        catch (SshConnectionException ex) when (ex.Message.Contains("host key", StringComparison.OrdinalIgnoreCase))
         {
             throw new ChannelHostKeyMismatchException(_server.Host);
         }
@@ -84,7 +84,7 @@ public class SshShellChannel : IShellChannel
         }
     }
 
-    private void OnHostKeyReceived(object sender, Renci.SshNet.Common.HostKeyEventArgs e)
+    private void OnHostKeyReceived(object sender, HostKeyEventArgs e)
     {
         e.CanTrust = _knownHosts.CheckAndRemember(_server.Host, _server.Port, e.FingerPrintSHA256);
         if (!e.CanTrust)
@@ -206,7 +206,7 @@ public class SshShellChannel : IShellChannel
             {
                 await execution;
             }
-            catch (Renci.SshNet.Common.SshOperationTimeoutException)
+            catch (SshOperationTimeoutException)
             {
                 // Fractional seconds are truncated, so a 90.7 s timeout is reported as 90.
                 throw new ChannelCommandTimeoutException((int)timeout.TotalSeconds);
@@ -234,7 +234,7 @@ public class SshShellChannel : IShellChannel
     /// <summary>
     /// Poll the output stream and emit complete lines as soon as they arrive.
     /// </summary>
-    private static async Task PumpAsync(System.IO.Stream stream, Task execution, Action<string> onLine)
+    private static async Task PumpAsync(Stream stream, Task execution, Action<string> onLine)
     {
         var byteBuffer = new byte[8192];
         var pending = new StringBuilder();
