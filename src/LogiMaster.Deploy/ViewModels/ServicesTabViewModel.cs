@@ -11,7 +11,7 @@ using Belrotec.LogiMaster.Deploy.Services;
 namespace Belrotec.LogiMaster.Deploy.ViewModels;
 
 /// <summary>
-/// 要求 §3.5：服务控制页。所有动作作用于页面选中的单个目标机，且一次只控制选中的一个服务。
+/// 服务控制页。所有动作作用于页面选中的单个目标机，且一次只控制选中的一个服务。
 /// </summary>
 public partial class ServicesTabViewModel : ViewModelBase
 {
