@@ -104,10 +104,10 @@ public partial class ServerLogsTabViewModel : ViewModelBase
         {
             return null;
         }
-        var a = from.Date;
-        var b = to.Date;
+        var fromDate = from.Date;
+        var toDate = to.Date;
         // Reversed input is swapped, so From 10th and To 5th still covers the 5th to the 10th.
-        return a <= b ? (a, b) : (b, a);
+        return fromDate <= toDate ? (fromDate, toDate) : (toDate, fromDate);
     }
 
     private bool InRange(ServerLogRow row)
