@@ -133,9 +133,9 @@ public partial class ServerLogsTabViewModel : ViewModelBase
         SelectedRow = selected is not null && Rows.Contains(selected) ? selected : Rows.FirstOrDefault();
 
         // The summary always counts the date range, even when the list shows all files.
-        var range = _all.Where(InRange).ToList();
-        Summary = string.Format(L["ServerLogs.Summary"], _all.Count, range.Count,
-            range.Sum(r => r.Dto.SizeBytes) / 1048576.0);
+        var inRange = _all.Where(InRange).ToList();
+        Summary = string.Format(L["ServerLogs.Summary"], _all.Count, inRange.Count,
+            inRange.Sum(r => r.Dto.SizeBytes) / 1048576.0);
     }
 
     [RelayCommand]
