@@ -156,7 +156,7 @@ public partial class InstallWizardViewModel : ViewModelBase
         _log.Begin(string.Format(this.L["Install.Installing"], Prerequisite));
         try
         {
-            var r = await _service.InstallAsync(
+            var result = await _service.InstallAsync(
                 _projectId,
                 _serverId,
                 new InstallInput
@@ -167,11 +167,11 @@ public partial class InstallWizardViewModel : ViewModelBase
                 },
                 _log);
 
-            ResultIsError = !r.IsSuccess;
-            Succeeded = r.IsSuccess;
-            Result = r.IsSuccess
-                ? string.Format(this.L["Install.Succeeded"], Prerequisite, r.Version, r.DurationSeconds)
-                : string.Format(this.L["Install.Failed"], r.FailedStep, r.Error);
+            ResultIsError = !result.IsSuccess;
+            Succeeded = result.IsSuccess;
+            Result = result.IsSuccess
+                ? string.Format(this.L["Install.Succeeded"], Prerequisite, result.Version, result.DurationSeconds)
+                : string.Format(this.L["Install.Failed"], result.FailedStep, result.Error);
         }
         catch (System.Exception e)
         {
