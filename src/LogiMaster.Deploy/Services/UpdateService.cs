@@ -47,10 +47,10 @@ public class UpdateService : ITransientDependency
             if (informational != null)
             {
                 // Strip build metadata (+sha) before parsing.
-                var core = informational.IndexOf('+');
-                // With "1.4.2+abc123", core is 5 and "1.4.2" is parsed. A missing '+' (-1) or a
+                var plusIndex = informational.IndexOf('+');
+                // With "1.4.2+abc123", plusIndex is 5 and "1.4.2" is parsed. A missing '+' (-1) or a
                 // leading '+' (0) parses the whole string.
-                if (Version.TryParse(core > 0 ? informational[..core] : informational, out var parsed))
+                if (Version.TryParse(plusIndex > 0 ? informational[..plusIndex] : informational, out var parsed))
                     return parsed;
             }
 
