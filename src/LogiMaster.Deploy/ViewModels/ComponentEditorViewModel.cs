@@ -60,7 +60,7 @@ public partial class ComponentEditorViewModel : ViewModelBase
         {
             ServiceName = CarryDefault(ServiceName, ComponentConventions.DefaultServiceName(Kind, _projectCode), overwrite);
             Urls = CarryDefault(Urls, ComponentConventions.DefaultUrls(Kind), overwrite);
-            HealthPath = CarryDefault(HealthPath, "/health-status", overwrite);
+            HealthPath = CarryDefault(HealthPath, ComponentConventions.DefaultHealthPath, overwrite);
             if (overwrite) IsHealthPathEnabled = true;
         }
         else

@@ -132,7 +132,7 @@ public partial class ServerEditorViewModel : ViewModelBase
     private string _host = string.Empty;
 
     [ObservableProperty]
-    private int _port = 22;
+    private int _port = DeployConsts.DefaultSshPort;
 
     [ObservableProperty]
     private string _userName = "root";
