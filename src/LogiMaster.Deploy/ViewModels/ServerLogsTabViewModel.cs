@@ -104,10 +104,10 @@ public partial class ServerLogsTabViewModel : ViewModelBase
         {
             return null;
         }
-        var a = from.Date;
-        var b = to.Date;
+        var fromDate = from.Date;
+        var toDate = to.Date;
         // Reversed input is swapped, so From 10th and To 5th still covers the 5th to the 10th.
-        return a <= b ? (a, b) : (b, a);
+        return fromDate <= toDate ? (fromDate, toDate) : (toDate, fromDate);
     }
 
     private bool InRange(ServerLogRow row)
@@ -133,9 +133,9 @@ public partial class ServerLogsTabViewModel : ViewModelBase
         SelectedRow = selected is not null && Rows.Contains(selected) ? selected : Rows.FirstOrDefault();
 
         // The summary always counts the date range, even when the list shows all files.
-        var range = _all.Where(InRange).ToList();
-        Summary = string.Format(L["ServerLogs.Summary"], _all.Count, range.Count,
-            range.Sum(r => r.Dto.SizeBytes) / 1048576.0);
+        var inRange = _all.Where(InRange).ToList();
+        Summary = string.Format(L["ServerLogs.Summary"], _all.Count, inRange.Count,
+            inRange.Sum(r => r.Dto.SizeBytes) / 1048576.0);
     }
 
     [RelayCommand]

@@ -1,54 +1,154 @@
-using System.Windows;
+using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Extensions.Localization;
+using Belrotec.LogiMaster.Deploy.Channels;
 using Belrotec.LogiMaster.Deploy.Localization;
+using Belrotec.LogiMaster.Deploy.Services;
 using Belrotec.LogiMaster.Deploy.Versions;
 
 namespace Belrotec.LogiMaster.Deploy.ViewModels;
 
-/// <summary>Строка списка версий компонента.</summary>
-public sealed class VersionRow(ComponentVersionsDto component, VersionDto dto, ComponentKind kind)
+public partial class VersionsTabViewModel : ViewModelBase
 {
-    public Guid ComponentId { get; } = component.ComponentId;
-    public string Component { get; } = component.Component;
-    public VersionDto Dto { get; } = dto;
+    private readonly ProjectPageViewModel _page;
+    private readonly IVersionAppService _versions;
+    private readonly DialogService _dialogs;
+    private readonly ErrorPresenter _errors;
+    private readonly LogPaneViewModel _log;
 
-    public ComponentKind ComponentKind { get; } = kind;
+    public ObservableCollection<VersionRow> Rows { get; } = new();
+    public ObservableCollection<HistoryRow> History { get; } = new();
 
-    /// <summary>Кнопка отката выключена для текущей версии и для мигратора БД.</summary>
-    public bool CanRollback => !Dto.IsCurrent && ComponentKind != ComponentKind.DbMigrator;
+    [ObservableProperty] private VersionRow? _selectedRow;
+    [ObservableProperty] private string _lastResult = string.Empty;
+    [ObservableProperty] private bool _lastResultIsError;
 
-    public string Stamp => Dto.Stamp;
+    public VersionsTabViewModel(
+        ProjectPageViewModel page, IVersionAppService versions, DialogService dialogs,
+        ErrorPresenter errors, LogPaneViewModel log, Loc loc) : base(loc)
+    {
+        _page = page;
+        _versions = versions;
+        _dialogs = dialogs;
+        _errors = errors;
+        _log = log;
+    }
+
     /// <summary>
-    /// When both flags are set, "current" takes precedence over "previous".
+    /// Runs a command only when a server is selected; otherwise it posts a warning and does
+    /// nothing. The log pane's busy state is always closed, and exceptions are shown in a dialog
+    /// instead of reaching the command.
     /// </summary>
-    public string Marker => Dto.IsCurrent ? "current" : Dto.IsPrevious ? "previous" : string.Empty;
-    public string Status => Dto.Status?.ToString() ?? "-";
-    public string Kind => Dto.IsPatch ? "patch" : "full";
-    /// <summary>
-    /// An unknown size leaves the cell blank; 5242880 bytes shows as "5.0 MB".
-    /// </summary>
-    public string Size => Dto.SizeBytes is { } bytes ? $"{bytes / 1048576.0:F1} MB" : string.Empty;
-    public string FinishedAt => Dto.FinishedAtUtc?.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss") ?? string.Empty;
-    public string DeployedBy => Dto.DeployedBy ?? string.Empty;
-    /// <summary>
-    /// A failed step shows as "step: error" and hides the migration marker; rows without either
-    /// flag stay blank.
-    /// </summary>
-    public string Note => Dto.FailedStep is { } step ? $"{step}: {Dto.Error}"
-        : Dto.MigrationRan ? "migrated" : string.Empty;
-}
+    private async Task GuardAsync(string busy, Func<Task> action)
+    {
+        if (_page.SelectedServer is null)
+        {
+            _log.Report(CommandOutput.Warning(L["Env.NoServer"]));
+            return;
+        }
 
-/// <summary>Строка истории: одно событие.</summary>
-public sealed class HistoryRow(HistoryEventDto dto)
-{
-    public HistoryEventDto Dto { get; } = dto;
-    public string Time => Dto.Timestamp.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
-    public string Operation => Dto.Operation;
-    public string Component => Dto.Component ?? string.Empty;
-    public string Stamp => Dto.Stamp ?? string.Empty;
-    public string Result => Dto.Result;
-    public string Operator => Dto.Operator;
-    public string Message => Dto.Message;
+        _log.Begin(busy);
+        try { await action(); }
+        catch (Exception ex) { _errors.Show(ex); }
+        finally { _log.End(); }
+    }
+
+    [RelayCommand]
+    private Task RefreshAsync() => GuardAsync(L["Versions.Refreshing"], async () =>
+    {
+        // The null-forgiving access relies on GuardAsync having checked SelectedServer before
+        // running this body.
+        var components = await _versions.GetListAsync(_page.Project.Id, _page.SelectedServer!.Id);
+        Rows.Clear();
+        // Flattens every component's versions into one list, newest stamp first by ordinal string
+        // order, so stamps must sort correctly as plain text. Equal stamps keep the service's
+        // component order.
+        foreach (var row in components
+            .SelectMany((component, order) => component.Versions.Select(v =>
+                {
+                    // Components that are missing from the page's list take the kind the server
+                    // reports for them.
+                    var kind = _page.Components.FirstOrDefault(c => c.Id == component.ComponentId)
+                        ?.Kind ?? component.Kind;
+                    return (order, row: new VersionRow(component, v, kind));
+                }))
+            .OrderByDescending(x => x.row.Stamp, StringComparer.Ordinal)
+            .ThenBy(x => x.order)
+            .Select(x => x.row))
+            Rows.Add(row);
+
+        var history = await _versions.GetHistoryAsync(_page.Project.Id, _page.SelectedServer.Id);
+        History.Clear();
+        foreach (var entry in history) History.Add(new HistoryRow(entry));
+
+        // Selects the newest row, or clears the selection when the list is empty.
+        SelectedRow = Rows.FirstOrDefault();
+    });
+
+    [RelayCommand]
+    private Task RollbackAsync(VersionRow? row) => GuardAsync(L["Versions.RollingBack"], async () =>
+    {
+        // An explicit command parameter wins over the grid selection.
+        row ??= SelectedRow;
+        if (row is null) return;
+        if (row.Dto.IsCurrent)
+        {
+            _log.Report(CommandOutput.Warning(L["Versions.AlreadyCurrent"]));
+            return;
+        }
+        if (!row.CanRollback)
+        {
+            _log.Report(CommandOutput.Warning(L["Versions.MigratorNoRollback"]));
+            return;
+        }
+        if (!_dialogs.Confirm(string.Format(L["Versions.RollbackConfirm"], row.Component, row.Stamp)))
+            return;
+
+        // Targets whose deployment ended in Failed need a second confirmation. Declining it cancels
+        // the whole rollback.
+        var allowFailedTarget = false;
+        if (row.Dto.Status == DeployStatus.Failed)
+        {
+            allowFailedTarget = _dialogs.Confirm(
+                string.Format(L["Versions.RollbackFailedTargetConfirm"], row.Stamp));
+            if (!allowFailedTarget) return;
+        }
+
+        var result = await _versions.RollbackAsync(
+            _page.Project.Id, _page.SelectedServer!.Id,
+            new RollbackInput
+            {
+                ComponentId = row.ComponentId,
+                TargetStamp = row.Stamp,
+                AllowFailedTarget = allowFailedTarget
+            }, _log);
+
+        LastResultIsError = !result.IsSuccess;
+        LastResult = result.IsSuccess
+            ? string.Format(L["Versions.RollbackSucceeded"], row.Component, row.Stamp, result.DurationSeconds)
+            : string.Format(L["Versions.OperationFailed"], result.FailedStep, result.Error);
+        // Reloads after both success and failure so the rows and history match the server. This
+        // runs its own guard and busy message inside the current one.
+        await RefreshAsync();
+    });
+
+    [RelayCommand]
+    private Task CleanupAsync() => GuardAsync(L["Versions.CleaningUp"], async () =>
+    {
+        // Shown in the confirmation before anything is deleted, so the user sees how many releases
+        // are kept.
+        var keep = _page.Project.Settings.RetentionCount;
+        if (!_dialogs.Confirm(string.Format(L["Versions.CleanupConfirm"], keep))) return;
+
+        var result = await _versions.CleanupAsync(
+            _page.Project.Id, _page.SelectedServer!.Id,
+            new CleanupInput { KeepCount = keep }, _log);
+
+        LastResultIsError = !result.IsSuccess;
+        LastResult = result.IsSuccess
+            ? string.Format(L["Versions.CleanupSucceeded"], result.Deleted.Count,
+                string.Join(", ", result.Deleted))
+            : string.Format(L["Versions.OperationFailed"], result.FailedStep, result.Error);
+        await RefreshAsync();
+    });
 }
