@@ -3,8 +3,8 @@ using Volo.Abp.Modularity;
 namespace Belrotec.LogiMaster.Deploy;
 
 /// <summary>
-/// The application contracts: app-service interfaces, DTOs and inputs shared by the UI (002) and the
-/// application services (003). They live beside their implementations; this module only carries the
+/// The application contracts: app-service interfaces, DTOs and inputs shared by the UI and the
+/// application services. They live beside their implementations; this module only carries the
 /// dependency on the shared vocabulary.
 /// </summary>
 [DependsOn(typeof(LogiMasterDeployDomainSharedModule))]
