@@ -187,7 +187,7 @@ public static class ServerInputMapper
         // keep only the first entry per Kind. An empty prerequisite password becomes null, but a
         // whitespace one is kept as sent. ComponentUrls keys become case-insensitive, so "Api" and
         // "api" both in the input make the constructor throw.
-        var entity = new ServerEntry
+        return new ServerEntry
         {
             Id = input.Id ?? Guid.Empty,
             Name = input.Name.Trim(),
@@ -221,7 +221,6 @@ public static class ServerInputMapper
             ComponentUrls = new Dictionary<string, string>(input.ComponentUrls, StringComparer.OrdinalIgnoreCase),
             Containers = new Dictionary<Prerequisite, string>(input.Containers),
         };
-        return entity;
     }
 
     private static string? Trim(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
