@@ -24,7 +24,7 @@ public class PackageAppService(IPackageAnalyzer analyzer) : DeployAppServiceBase
     {
         // Patch packages are not mapped, so every part gets no suggestion and a score of 0.
         var mappings = analysis.IsPatch ? [] : ComponentMapper.Map(analysis, project);
-        var dto = new PackageAnalysisDto
+        return new PackageAnalysisDto
         {
             SourcePath = analysis.SourcePath,
             Sha256 = analysis.Sha256,
@@ -58,6 +58,5 @@ public class PackageAppService(IPackageAnalyzer analyzer) : DeployAppServiceBase
                 LastWrite = f.LastWrite,
             }).ToList(),
         };
-        return dto;
     }
 }
