@@ -126,7 +126,7 @@ public class ServiceControlAppService : DeployAppServiceBase, IServiceControlApp
             PreviousStamp = pointer.Previous,
             EntryDll = entryDll,
             CurrentStatus = record?.Status,
-            State = Deploy.ServiceState.NotInstalled
+            State = ServiceState.NotInstalled
         };
         if (component.IsService)
         {
