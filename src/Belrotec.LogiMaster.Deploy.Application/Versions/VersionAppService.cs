@@ -3,7 +3,6 @@ using Belrotec.LogiMaster.Deploy.Commands;
 using Belrotec.LogiMaster.Deploy.Pipelines;
 using Belrotec.LogiMaster.Deploy.Platforms;
 using Belrotec.LogiMaster.Deploy.Projects;
-using Belrotec.LogiMaster.Deploy.Versions;
 
 namespace Belrotec.LogiMaster.Deploy.Versions;
 
