@@ -101,7 +101,7 @@ public class VersionAppService : DeployAppServiceBase, IVersionAppService
         var server = GetServer(project, serverId);
         // An unknown component id fails here, before any channel is opened.
         var component = project.FindComponent(input.ComponentId) ?? throw new ProjectNoComponentException();
-        // Version migrator components are refused outright, before any connection or run log is
+        // Database migrator components are refused outright, before any connection or run log is
         // created.
         if (component.Kind == ComponentKind.DbMigrator)
             throw new Commands.Versioning.VersionMigratorRollbackException(component.Name);
