@@ -3,7 +3,6 @@ using Belrotec.LogiMaster.Deploy.Commands;
 using Belrotec.LogiMaster.Deploy.Pipelines;
 using Belrotec.LogiMaster.Deploy.Platforms;
 using Belrotec.LogiMaster.Deploy.Projects;
-using Belrotec.LogiMaster.Deploy.Versions;
 
 namespace Belrotec.LogiMaster.Deploy.Versions;
 
@@ -102,7 +101,7 @@ public class VersionAppService : DeployAppServiceBase, IVersionAppService
         var server = GetServer(project, serverId);
         // An unknown component id fails here, before any channel is opened.
         var component = project.FindComponent(input.ComponentId) ?? throw new ProjectNoComponentException();
-        // Version migrator components are refused outright, before any connection or run log is
+        // Database migrator components are refused outright, before any connection or run log is
         // created.
         if (component.Kind == ComponentKind.DbMigrator)
             throw new Commands.Versioning.VersionMigratorRollbackException(component.Name);
