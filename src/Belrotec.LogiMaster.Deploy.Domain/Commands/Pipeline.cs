@@ -27,7 +27,7 @@ public sealed record PipelineResult(
 }
 
 /// <summary>
-/// 流水线引擎（决策 11/15 §已修正：死磁盘失败模型 + 补偿）：按序执行步骤；某步失败则停机，
+/// 流水线引擎（死磁盘失败模型 + 补偿）：按序执行步骤；某步失败则停机，
 /// 由调用方提供的补偿回调恢复远端指针；无论成功失败，<see cref="Finally"/> 中的清理步骤始终执行。
 /// 本类只在内存中保存结果，不读写任何部署状态文件。
 /// </summary>
@@ -48,7 +48,7 @@ public sealed class Pipeline
         FormatMessage = formatMessage ?? (ex => ex.Message);
     }
 
-    /// <summary>错误消息格式化（决策 15）：注入 UI 层的"简述 + 建议"解读，核心库不直接依赖 UI。</summary>
+    /// <summary>错误消息格式化：注入 UI 层的"简述 + 建议"解读，核心库不直接依赖 UI。</summary>
     public Func<Exception, string> FormatMessage { get; }
 
     public string Name { get; }
@@ -81,7 +81,7 @@ public sealed class Pipeline
             }
             catch (Exception ex)
             {
-                // 已包装的异常保留真实的 StepName（部署核心 §记忆 #9：不统一贴同一个标题）
+                // 已包装的异常保留真实的 StepName（不统一贴同一个标题）
                 var innerName = ex is DeployStepException dse ? dse.StepName : step.Name;
                 // A wrapped failure is reported under the wrapper's step name, but the stored
                 // error is the inner exception, so callers see the original cause rather than the
@@ -90,7 +90,7 @@ public sealed class Pipeline
                 results.Add(new StepResult(innerName, false, sw.Elapsed, cause));
                 error = cause;
                 failedStep = innerName;
-                // 决策 15：失败时报告已识别的典型错误简述 + 建议（可重试等），而非一句短句
+                // 失败时报告已识别的典型错误简述 + 建议（可重试等），而非一句短句
                 progress.Report(CommandOutput.Error($"xx {innerName} 失败：" + FormatMessage(cause), innerName));
                 // Stop at the first failure: later steps never run and get no entry in the
                 // results. A cancellation lands here as an ordinary step failure.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Belrotec.LogiMaster.Deploy.Packages;
 
 /// <summary>
-/// 组件识别（spec §4.3）。消歧顺序固定：先认三类按名字识别的组件，
+/// 组件识别。消歧顺序固定：先认三类按名字识别的组件，
 /// 再认带 Blazor 启动文件的 WebAssembly 宿主，再认 Blazor 服务端宿主，仍未识别则按 Web 处理并给出警告。
 /// </summary>
 public static class ComponentClassifier
@@ -35,13 +35,13 @@ public static class ComponentClassifier
             return ComponentKind.HttpApiHost;
         }
 
-        // 带 Blazor 启动文件即为 WebAssembly 宿主（spec §4.3）
+        // 带 Blazor 启动文件即为 WebAssembly 宿主
         if (hasBlazorBoot)
         {
             return ComponentKind.BlazorWebAssemblyHost;
         }
 
-        // .Blazor / .Blazor.Server.Host / .Blazor.Server：不带 wwwroot/_framework/ 的服务端宿主（spec §4.3 ③）
+        // .Blazor / .Blazor.Server.Host / .Blazor.Server：不带 wwwroot/_framework/ 的服务端宿主
         if (!hasFrameworkDir
             && (baseName.EndsWith(".Blazor", StringComparison.OrdinalIgnoreCase)
                 || baseName.EndsWith(".Blazor.Server.Host", StringComparison.OrdinalIgnoreCase)
@@ -57,7 +57,7 @@ public static class ComponentClassifier
         return ComponentKind.Unknown;
     }
 
-    /// <summary>合并部署的补丁顺序键（spec §3.2）：Migrator &lt; Auth &lt; WebApi &lt; Blazor &lt; Web。</summary>
+    /// <summary>合并部署的补丁顺序键：Migrator &lt; Auth &lt; WebApi &lt; Blazor &lt; Web。</summary>
     public static int DeployOrder(ComponentKind kind) => kind switch
     {
         ComponentKind.DbMigrator => 0,

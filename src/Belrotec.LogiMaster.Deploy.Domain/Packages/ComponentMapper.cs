@@ -47,7 +47,7 @@ public static class ComponentMapper
         return mappings;
     }
 
-    /// <summary>评分（计划 §4.2）：入口模式匹配 +3，种类一致 +2，目录名互含 +1。</summary>
+    /// <summary>评分：入口模式匹配 +3，种类一致 +2，目录名互含 +1。</summary>
     public static int Score(PackageComponent component, ComponentDefinition definition)
     {
         int score = 0;

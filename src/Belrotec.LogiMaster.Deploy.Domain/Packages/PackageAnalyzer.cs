@@ -47,7 +47,7 @@ public class PackageAnalyzer : IPackageAnalyzer, ITransientDependency
             var file = new FileInfo(path);
             if (!file.Exists)
             {
-                // 非文件项一票否决，绝不静默跳过（spec §4.4）
+                // 非文件项一票否决，绝不静默跳过
                 throw new PackageNotZipException(Path.GetFileName(path));
             }
 
@@ -73,7 +73,7 @@ public class PackageAnalyzer : IPackageAnalyzer, ITransientDependency
             newestTimestamp);
     }
 
-    /// <summary>ZIP：按入口清单识别每一个可部署组件（spec §4.3）；解析失败一票否决。</summary>
+    /// <summary>ZIP：按入口清单识别每一个可部署组件；解析失败一票否决。</summary>
     protected virtual PackageAnalysis AnalyzeZip(string zipPath, IProgress<CommandOutput> progress)
     {
         ZipArchive archive;
@@ -171,7 +171,7 @@ public class PackageAnalyzer : IPackageAnalyzer, ITransientDependency
                 }
 
                 // 发布器自动复制的同名文件：部署时会被受保护的服务器 shared 文件覆盖
-                // （spec §4.3、§6.2），这是包里配置项不生效的常见原因
+                // 这是包里配置项不生效的常见原因
                 if (dirEntries.Any(e => e.Name.Equals(
                         "appsettings.Production.json", StringComparison.OrdinalIgnoreCase)))
                 {
@@ -201,7 +201,7 @@ public class PackageAnalyzer : IPackageAnalyzer, ITransientDependency
             }
 
             // 父组件的文件树覆盖其子组件：子目录的补丁文件已经含在父组件的文件树里，
-            // 单独保留子组件会让它被重复部署两次（spec §6.3）
+            // 单独保留子组件会让它被重复部署两次
             components = components
                 .Where(c => !components.Any(
                     o => o != c && (o.RelativeDir.Length == 0 ? c.RelativeDir.Length > 0 : c.RelativeDir.StartsWith(
@@ -212,7 +212,6 @@ public class PackageAnalyzer : IPackageAnalyzer, ITransientDependency
             var archiveSha256 = Sha256Of(zipPath);
             var archiveSizeBytes = new FileInfo(zipPath).Length;
             // 有入口程序集却缺少 .deps.json 的目录，且没有识别出任何组件时，报告第一个这样的程序集
-            // （spec §4.3⑤）
             if (components.Count == 0 && unsupportedDirs.Count > 0)
             {
                 throw new PackageEntryDllMissingDepsException(unsupportedDirs[0]);
@@ -220,7 +219,7 @@ public class PackageAnalyzer : IPackageAnalyzer, ITransientDependency
 
             if (components.Count == 0)
             {
-                // 没有任何入口清单 → 回退为单补丁包导入（spec §4.3 末段）
+                // 没有任何入口清单 → 回退为单补丁包导入
                 var patchFiles = fileEntries
                     .Select(e => new PatchFile(
                         e.Name, zipPath + "::" + e.FullName, e.Length, e.LastWriteTime))

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text.Json;
 namespace Belrotec.LogiMaster.Deploy.Packages;
 
-/// <summary>从 *.runtimeconfig.json 读取该组件面向的共享框架（spec §4.3）。</summary>
+/// <summary>从 *.runtimeconfig.json 读取该组件面向的共享框架。</summary>
 public static class RuntimeConfigReader
 {
     public static (string Name, Version Version) Read(ZipArchiveEntry entry)
@@ -39,7 +39,7 @@ public static class RuntimeConfigReader
             frameworks.Add(ReadOne(single));
         }
 
-        // ASP.NET Core 框架优先，否则取第一个框架（spec §4.3 ④）
+        // ASP.NET Core 框架优先，否则取第一个框架
         var aspnet = frameworks.FirstOrDefault(f => f.Name == "Microsoft.AspNetCore.App");
         // The default tuple has a null Name, so this tests whether a match was found.
         if (aspnet.Name is not null)

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 namespace Belrotec.LogiMaster.Deploy.Packages;
 
 /// <summary>
-/// 版本戳生成（spec §2 版本标识，§4.5）：以时间戳定版本，版本列表里便能按时间定位打包。
+/// 版本戳生成：以时间戳定版本，版本列表里便能按时间定位打包。
 /// </summary>
 public static class VersionStampFactory
 {
@@ -11,7 +11,7 @@ public static class VersionStampFactory
     public static string Create(DateTimeOffset time) =>
         time.ToLocalTime().ToString("yyyyMMdd-HHmmss");
 
-    /// <summary>循环 -2 / -3…直到不撞库 (spec §4.5)。</summary>
+    /// <summary>循环 -2 / -3…直到不撞库。</summary>
     public static async Task<string> UniqueAsync(string stamp, Func<string, Task<bool>> existsAsync)
     {
         // Suffixes start at 2: stamp S tries S, then S-2, then S-3.

@@ -5,10 +5,10 @@ using Belrotec.LogiMaster.Deploy.Projects;
 
 namespace Belrotec.LogiMaster.Deploy.Parsing;
 
-/// <summary>数据库连接字符串键值对解析器（计划 §10.11）。</summary>
+/// <summary>数据库连接字符串键值对解析器。</summary>
 /// <remarks>
 /// 只做解析，不做网络探测 —— 探测属于 ExternalServiceChecker 的职责边界。
-/// 为方便测试下沉到 Domain 纯静态工具，见计划 §10.11 的要求。
+/// 为方便测试下沉到 Domain 纯静态工具。
 /// </remarks>
 public static class ConnectionStringParser
 {
@@ -44,7 +44,7 @@ public static class ConnectionStringParser
     /// </summary>
     public static int DefaultPort(DatabaseKind kind) => kind == DatabaseKind.MySql ? 3306 : 5432;
 
-    /// <summary>是否看起来是该类型的连接字符串（迁移启用关键词检测，计划 §10.11）。</summary>
+    /// <summary>是否看起来是该类型的连接字符串（迁移启用关键词检测）。</summary>
     public static bool LooksLike(string connectionString, DatabaseKind kind)
     {
         var keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 namespace Belrotec.LogiMaster.Deploy.Parsing;
 
 /// <summary>
-/// `dotnet --list-runtimes` 输出的纯解析器（计划 §1.7）。
+/// `dotnet --list-runtimes` 输出的纯解析器。
 /// 按 dotnet SDK 的实际输出格式，例如：
 /// <code>
 /// Microsoft.NETCore.App 8.0.5 [C:\Program Files\dotnet\shared\Microsoft.NETCore.App]

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 
 namespace Belrotec.LogiMaster.Deploy.Parsing;
 
-/// <summary>nssm 标准输出清理器（计划 §1.7、§10.2）。</summary>
+/// <summary>nssm 标准输出清理器。</summary>
 /// <remarks>
 /// nssm 输出 UTF-16 LE，读为 UTF-8 后每个 ASCII 字符之间夹杂 NUL；
 /// 可能带 BOM。只要输出中存在 `Version X.Y.Z` 形式即可提取版本号。

@@ -132,7 +132,7 @@ public class DeployPipelineBuilder : IPipelineBuilder<DeployPlan>, ITransientDep
         })];
     }
 
-    // 失败时给已暂存的组件写一条 failed 决策记录（版本页才有据可看）。
+    // 失败时给已暂存的组件写一条 failed 部署记录（版本页才有据可看）。
     private async Task OnFailure(CommandContext context, Exception error, string failedStep)
     {
         // The failure is recorded before the per-component writes, so history still sees it if

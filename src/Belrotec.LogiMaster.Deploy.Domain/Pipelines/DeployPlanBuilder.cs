@@ -9,7 +9,7 @@ namespace Belrotec.LogiMaster.Deploy.Pipelines;
 
 /// <summary>
 /// 将解析好的包分析结果与用户选择组合为可执行的
-/// <see cref="DeployPlan"/> —— 纯领域构建器（计划 §1.7、§1.8、§8.2）。
+/// <see cref="DeployPlan"/> —— 纯领域构建器。
 /// </summary>
 /// <remarks>
 /// <para>

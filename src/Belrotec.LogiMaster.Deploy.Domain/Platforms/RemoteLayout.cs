@@ -2,7 +2,7 @@ namespace Belrotec.LogiMaster.Deploy.Platforms;
 
 /// <summary>远程机目录规划，整库唯一的路径规则来源。
 ///
-/// <para>与约定 §5 一致：<c>{deployRoot}/{projectCode}/{component}/...</c>，共享产物放 <c>{projectCode}/shared/{component}/</c>
+/// <para><c>{deployRoot}/{projectCode}/{component}/...</c>，共享产物放 <c>{projectCode}/shared/{component}/</c>
 /// 下、由全部 component 引用同一份。之前每个命令自己拼路径，类型易错，现在全部走 <see cref="RemoteLayout"/>。</para></summary>
 public sealed class RemoteLayout
 {

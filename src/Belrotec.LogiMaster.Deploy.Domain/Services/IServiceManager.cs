@@ -1,7 +1,7 @@
 namespace Belrotec.LogiMaster.Deploy.Services;
 
 /// <summary>
-/// Runs a service under one OS family and host kind (§5.3, §5.5, §13). Resolved by
+/// Runs a service under one OS family and host kind. Resolved by
 /// <see cref="ServiceManagerResolver"/> on (family, host).
 /// </summary>
 public interface IServiceManager

@@ -5,7 +5,7 @@ using Belrotec.LogiMaster.Deploy.Projects;
 namespace Belrotec.LogiMaster.Deploy.Services;
 
 /// <summary>
-/// Everything a service manager (§5.3) needs to register one service via a service host (<see cref="ServiceHostKind"/>). Built by
+/// Everything a service manager needs to register one service via a service host (<see cref="ServiceHostKind"/>). Built by
 /// <see cref="ServiceDefinitionFactory.Create"/> from the server context and the component; each <see cref="IServiceManager"/> turns
 /// this record into its own host's service definition.
 /// </summary>
@@ -29,9 +29,9 @@ public sealed record ServiceDefinition(
 }
 
 /// <summary>
-/// Derives a <see cref="ServiceDefinition"/> from a server context (§5.3, §6.2). A container host runs plain <c>dotnet</c>; every other
+/// Derives a <see cref="ServiceDefinition"/> from a server context. A container host runs plain <c>dotnet</c>; every other
 /// host uses the platform's dotnet executable. A native Linux host gets globalization invariant mode when ICU is known to be missing,
-/// and <c>DOTNET_ROOT</c> when the host's .NET folder is known — a container host sets neither (§13.2).
+/// and <c>DOTNET_ROOT</c> when the host's .NET folder is known — a container host sets neither.
 /// </summary>
 public static class ServiceDefinitionFactory
 {

@@ -3,7 +3,7 @@ using Belrotec.LogiMaster.Deploy.Commands;
 
 namespace Belrotec.LogiMaster.Deploy.Services;
 
-/// <summary>Resolves the <see cref="IServiceManager"/> for an OS family and host kind (§5.5, §13).</summary>
+/// <summary>Resolves the <see cref="IServiceManager"/> for an OS family and host kind.</summary>
 public class ServiceManagerResolver : IServiceManagerResolver, ISingletonDependency
 {
     private readonly Dictionary<(OsFamily Family, ServiceHostKind Host), IServiceManager> _managers;

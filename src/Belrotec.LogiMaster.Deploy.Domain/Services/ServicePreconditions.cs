@@ -2,7 +2,7 @@ using Volo.Abp;
 
 namespace Belrotec.LogiMaster.Deploy.Services;
 
-/// <summary>Thrown when a service did not come up after start (§5.3). Distinct from a stop timeout — catch this
+/// <summary>Thrown when a service did not come up after start. Distinct from a stop timeout — catch this
 /// and <see cref="ServiceStopTimeoutException"/> separately.</summary>
 public class ServiceStartFailedException : BusinessException
 {
@@ -17,7 +17,7 @@ public class ServiceStartFailedException : BusinessException
     }
 }
 
-/// <summary>Thrown when a service did not stop within its stop timeout (§5.3, §10 — fail-safe). Catch separately
+/// <summary>Thrown when a service did not stop within its stop timeout (a fail-safe). Catch separately
 /// from a failed start; the caller must not start an overlapping replica.</summary>
 public class ServiceStopTimeoutException : BusinessException
 {
@@ -30,7 +30,7 @@ public class ServiceStopTimeoutException : BusinessException
     }
 }
 
-/// <summary>Thrown when the app does not pass its health check after start (§10).</summary>
+/// <summary>Thrown when the app does not pass its health check after start.</summary>
 public class ServiceHealthCheckFailedException : BusinessException
 {
     public ServiceHealthCheckFailedException(string url, string detail) : base("Deploy:Service:0003")
@@ -42,7 +42,7 @@ public class ServiceHealthCheckFailedException : BusinessException
 }
 
 /// <summary>Thrown when no runtime image has been configured for the resolved host .NET version that a
-/// container host's service requires (§5.3 preconditions).</summary>
+/// container host's service requires.</summary>
 public class ServiceRuntimeImageNotConfiguredException : BusinessException
 {
     /// <summary>
@@ -54,7 +54,7 @@ public class ServiceRuntimeImageNotConfiguredException : BusinessException
     }
 }
 
-/// <summary>Thrown when a container host's runtime can't be reached (§5.3).</summary>
+/// <summary>Thrown when a container host's runtime can't be reached.</summary>
 public class ServiceDockerUnavailableException : BusinessException
 {
     public ServiceDockerUnavailableException(string detail) : base("Deploy:Service:0005")
