@@ -29,7 +29,7 @@ public class CleanupPipelineBuilder(
         return new HistoryEvent
         {
             Result = ctx.Get<string>("FailedStep") == null ? "success" : "failed",
-            Message = string.Join(",", ctx.Get<List<string>>("Cleanup:Deleted") ?? new List<string>())
+            Message = string.Join(",", ctx.Get<List<string>>(VersionKeys.Deleted) ?? new List<string>())
         };
     }
 

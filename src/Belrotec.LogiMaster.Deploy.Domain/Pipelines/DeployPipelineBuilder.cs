@@ -116,7 +116,7 @@ public class DeployPipelineBuilder : IPipelineBuilder<DeployPlan>, ITransientDep
         // decimal, for example 83.27 s becomes 83.3.
         return [new AppendHistoryCommand(_versions, operation, ctx =>
         {
-            var current = ctx.Get<DeployPlan>("DeployPlan");
+            var current = ctx.Get<DeployPlan>(DeployContextKeys.Plan);
             var failedStep = ctx.Get<string>("FailedStep");
             return new HistoryEvent
             {
@@ -140,7 +140,7 @@ public class DeployPipelineBuilder : IPipelineBuilder<DeployPlan>, ITransientDep
         context.Set("FailedStep", failedStep);
         context.Set("FailedError", _messages.Localize(error));
 
-        var plan = context.Get<DeployPlan>("DeployPlan");
+        var plan = context.Get<DeployPlan>(DeployContextKeys.Plan);
         if (plan is null)
         {
             return;
@@ -165,7 +165,7 @@ public class DeployPipelineBuilder : IPipelineBuilder<DeployPlan>, ITransientDep
     private IReadOnlyList<IDeployCommand> ActivationSteps(CommandContext ctx)
     {
         // The plan must already be in the context when activation steps are built.
-        var plan = ctx.Require<DeployPlan>("DeployPlan");
+        var plan = ctx.Require<DeployPlan>(DeployContextKeys.Plan);
         var steps = new List<IDeployCommand>();
         AddActivationSteps(steps, plan, ctx);
         return steps;

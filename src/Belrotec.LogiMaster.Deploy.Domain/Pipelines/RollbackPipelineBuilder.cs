@@ -43,7 +43,7 @@ public class RollbackPipelineBuilder(
         {
             Component = request.Component.Name,
             Stamp = request.TargetStamp,
-            Previous = ctx.Get<string>("Rollback:From")
+            Previous = ctx.Get<string>(VersionKeys.RollbackFrom)
         };
         // Success is judged only by the absence of "FailedStep", which OnStepFailed sets.
         history.Result = ctx.Get<string>("FailedStep") == null ? "success" : "failed";

@@ -65,6 +65,6 @@ public class DownloadBackupCommand : DeployCommandBase
         }
         // Files that finished earlier in the loop were added to locals, but the list is stored
         // only after every file has downloaded and verified.
-        context.Set("Backup:LocalFiles", locals);
+        context.Set(BackupKeys.LocalFiles, locals);
     }
 }

@@ -34,7 +34,7 @@ public class ConnectAndProbeOsCommand : DeployCommandBase
             progress, cancellationToken, null, false, true);
 
         var info = OsInfo.Parse(result.Stdout);
-        context.Set("OsInfo", info);
+        context.Set(ContextKeys.OsInfo, info);
 
         progress.Report(CommandOutput.Info(
             $"{info.Name} {info.Version} ({info.Arch}) @ {info.Hostname}, 用户 {info.User}",
@@ -46,7 +46,7 @@ public class ConnectAndProbeOsCommand : DeployCommandBase
             // Positive means the server is ahead. For example, if the server is 330 seconds ahead,
             // skew is +330 and the warning fires. The value is rounded to whole seconds.
             var skew = Math.Round((serverTime - DateTimeOffset.Now).TotalSeconds);
-            context.Set("ClockSkewSeconds", skew);
+            context.Set(ContextKeys.ClockSkewSeconds, skew);
             if (Math.Abs(skew) > ClockSkewWarningSeconds)
             {
                 progress.Report(CommandOutput.Warning(

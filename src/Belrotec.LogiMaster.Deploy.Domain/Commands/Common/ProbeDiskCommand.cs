@@ -22,7 +22,7 @@ public class ProbeDiskCommand : DeployCommandBase
         // leaves DiskFreeBytes unset.
         if (result.IsSuccess && long.TryParse(result.Stdout.Trim(), out var bytes))
         {
-            context.Set("DiskFreeBytes", bytes);
+            context.Set(ContextKeys.DiskFreeBytes, bytes);
             // A GB is 1024^3 bytes here, so 53687091200 bytes prints as 50.0 GB.
             progress.Report(CommandOutput.Info(
                 $"部署盘剩余 {bytes / 1024.0 / 1024 / 1024:F1} GB", Name));

@@ -28,7 +28,7 @@ public class ApplySiteAppSettingsCommand(string component, string? stamp = null)
 
         // An explicit stamp takes precedence, which lets this run without a DeployPlan in the
         // context.
-        var plan = stamp ?? context.Require<DeployPlan>("DeployPlan").Stamp;
+        var plan = stamp ?? context.Require<DeployPlan>(DeployContextKeys.Plan).Stamp;
         var versionDir = context.Layout.VersionDir(component, plan);
         // An EffectiveAppSettingsName of "SiteA" gives appsettings.SiteA.json.
         var siteFile = FileName(context.Server.EffectiveAppSettingsName);

@@ -15,7 +15,7 @@ public class ExtractPackageCommand(ComponentDeployment component) : DeployComman
 
     public override async Task ExecuteAsync(CommandContext context, IProgress<CommandOutput> progress, CancellationToken cancellationToken)
     {
-        var plan = context.Require<DeployPlan>("DeployPlan");
+        var plan = context.Require<DeployPlan>(DeployContextKeys.Plan);
         // This is the same per-stamp directory that preflight required to be absent for every
         // component.
         var target = context.Layout.VersionDir(component.Name, plan.Stamp);
@@ -39,7 +39,7 @@ public class ExtractPackageCommand(ComponentDeployment component) : DeployComman
             return;
         }
 
-        var plan = context.Require<DeployPlan>("DeployPlan");
+        var plan = context.Require<DeployPlan>(DeployContextKeys.Plan);
         await context.Channel.DeleteAsync(context.Layout.VersionDir(component.Name, plan.Stamp), recursive: true, cancellationToken);
     }
 }

@@ -37,7 +37,7 @@ public class HealthCheckCommand : DeployCommandBase
             context, _component.Definition, timeout, progress, cancellationToken);
         // The result is stored before the verdict, so an unhealthy result can still be read under
         // "Health:<component>" after the throw.
-        context.Set("Health:" + _component.Name, result);
+        context.Set(DeployContextKeys.HealthPrefix + _component.Name, result);
 
         if (!result.IsHealthy)
         {

@@ -10,7 +10,7 @@ public class OverlaySharedConfigCommand(ComponentDeployment component) : DeployC
 
     public override async Task ExecuteAsync(CommandContext context, IProgress<CommandOutput> progress, CancellationToken cancellationToken)
     {
-        var plan = context.Require<DeployPlan>("DeployPlan");
+        var plan = context.Require<DeployPlan>(DeployContextKeys.Plan);
         var shared = context.Layout.SharedComponentDir(component.Name);
         // A missing shared directory is a warning, not a failure, and the packaged config is used
         // unchanged.

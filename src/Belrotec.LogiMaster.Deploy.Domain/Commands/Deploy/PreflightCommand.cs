@@ -16,9 +16,9 @@ public class PreflightCommand(IPrerequisiteRegistry registry) : DeployCommandBas
 
     public override async Task ExecuteAsync(CommandContext context, IProgress<CommandOutput> progress, CancellationToken cancellationToken)
     {
-        var plan = context.Require<DeployPlan>("DeployPlan");
+        var plan = context.Require<DeployPlan>(DeployContextKeys.Plan);
 
-        var freeObj = context.Get<long?>("DiskFreeBytes");
+        var freeObj = context.Get<long?>(ContextKeys.DiskFreeBytes);
         // The check is skipped when DiskFreeBytes is absent. Otherwise free space must be at least
         // three times the package size; a 200 MB package needs 600 MB free.
         if (freeObj is long free && free < plan.SizeBytes * 3)

@@ -15,7 +15,7 @@ public class PreparePackageCommand(
 
     public override async Task ExecuteAsync(CommandContext context, IProgress<CommandOutput> progress, CancellationToken cancellationToken)
     {
-        var plan = context.Require<DeployPlan>("DeployPlan");
+        var plan = context.Require<DeployPlan>(DeployContextKeys.Plan);
         // The work directory is keyed by RunId, so separate runs never share files.
         var workDir = Path.Combine(Path.GetTempPath(), "logimaster-deploy", context.RunId);
 

@@ -30,7 +30,7 @@ public class RunMigratorCommand : DeployCommandBase
 
     public override async Task ExecuteAsync(CommandContext context, IProgress<CommandOutput> progress, CancellationToken cancellationToken)
     {
-        var plan = context.Require<DeployPlan>("DeployPlan");
+        var plan = context.Require<DeployPlan>(DeployContextKeys.Plan);
         var migrator = plan.Migrator;
         // A plan with no migrator, or a migrator without an entry dll, only warns. In that case
         // _beforeMigration never runs.
@@ -78,7 +78,7 @@ public class RunMigratorCommand : DeployCommandBase
 
         // The exit code is stored before the success check, so it is recorded even when the
         // migration fails.
-        context.Set("MigrationExitCode", result.ExitCode);
+        context.Set(DeployContextKeys.MigrationExitCode, result.ExitCode);
         if (!result.IsSuccess)
         {
             throw new ChannelCommandFailedException(

@@ -26,7 +26,7 @@ public class SwitchPointerCommand : DeployCommandBase
 
     public override async Task ExecuteAsync(CommandContext context, IProgress<CommandOutput> progress, CancellationToken cancellationToken)
     {
-        var plan = context.Require<DeployPlan>("DeployPlan");
+        var plan = context.Require<DeployPlan>(DeployContextKeys.Plan);
         // The pointer implementation is chosen by OS family, so the same step works on every
         // platform.
         var pointer = _pointers.Get(context.Platform.Family);

@@ -12,7 +12,7 @@ public class UploadPackageCommand(ComponentDeployment component) : DeployCommand
 
     public override async Task ExecuteAsync(CommandContext context, IProgress<CommandOutput> progress, CancellationToken cancellationToken)
     {
-        var plan = context.Require<DeployPlan>("DeployPlan");
+        var plan = context.Require<DeployPlan>(DeployContextKeys.Plan);
         var archive = component.Archive ?? throw new InvalidOperationException("Package not prepared");
 
         // The remote name is stamp, component and extension; stamp S1 with component api and

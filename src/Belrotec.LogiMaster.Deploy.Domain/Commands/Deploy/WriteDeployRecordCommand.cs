@@ -47,7 +47,7 @@ public class WriteDeployRecordCommand(
         string? error,
         CancellationToken cancellationToken)
     {
-        var plan = context.Require<DeployPlan>("DeployPlan");
+        var plan = context.Require<DeployPlan>(DeployContextKeys.Plan);
         // An existing record for this stamp is reused, so the fields set at the first write, such
         // as start time and package details, survive later writes. A patch version starts as a copy
         // of current, whose deploy.json names the base stamp; that one is not reused.
@@ -93,13 +93,13 @@ public class WriteDeployRecordCommand(
 
         // A migration entry is made whenever the key exists. The exit code is null when the stored
         // value is not an int.
-        if (context.Get<int?>("MigrationExitCode").HasValue || context.Items.ContainsKey("MigrationExitCode"))
+        if (context.Get<int?>(DeployContextKeys.MigrationExitCode).HasValue || context.Items.ContainsKey(DeployContextKeys.MigrationExitCode))
         {
             record.Migration = new DeployRecord.MigrationRef
             {
                 Ran = true,
                 MigratorStamp = plan.Stamp,
-                ExitCode = context.Items.TryGetValue("MigrationExitCode", out var v) && v is int code ? code : null
+                ExitCode = context.Items.TryGetValue(DeployContextKeys.MigrationExitCode, out var v) && v is int code ? code : null
             };
         }
 
@@ -110,7 +110,7 @@ public class WriteDeployRecordCommand(
             record.BackupFile = string.Join(", ", backup);
         }
 
-        var health = context.Get<Belrotec.LogiMaster.Deploy.Health.HealthResult>("Health:" + component.Name);
+        var health = context.Get<Belrotec.LogiMaster.Deploy.Health.HealthResult>(DeployContextKeys.HealthPrefix + component.Name);
         if (health is not null)
         {
             record.HealthCheck = new DeployRecord.HealthRef

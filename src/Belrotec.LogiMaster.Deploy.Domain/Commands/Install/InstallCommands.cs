@@ -101,7 +101,7 @@ public class DownloadPackageCommand : DeployCommandBase
     {
         // UploadToStagingCommand requires this key and the per-helper keys set below; both sides
         // derive the helper list from the same request and installer.
-        context.Set("Install:LocalFile", await _downloader.EnsureLocalAsync(_request.Package, progress, cancellationToken));
+        context.Set(InstallKeys.LocalFile, await _downloader.EnsureLocalAsync(_request.Package, progress, cancellationToken));
 
         foreach (var helperId in _request.HelperCatalogIds(_installer))
         {
@@ -139,13 +139,13 @@ public class UploadToStagingCommand : DeployCommandBase
         await RunScriptAsync(context, context.Platform.MkdirScript(context.Layout.StagingDir), progress, cancellationToken,
             useElevation: true);
 
-        var localFile = context.Require<string>("Install:LocalFile");
+        var localFile = context.Require<string>(InstallKeys.LocalFile);
         // RemoteStagingName, when set, overrides the package file name on the host.
         var remote = context.Platform.Join(context.Layout.StagingDir, _request.Package.RemoteStagingName ?? _request.Package.FileName);
         await UploadIfNeededAsync(context, localFile, remote, progress, cancellationToken);
         // This key is set only after a verified upload or skip, so compensation has nothing to
         // delete if the upload itself failed.
-        context.Set("Install:RemoteFile", remote);
+        context.Set(InstallKeys.RemoteFile, remote);
 
         foreach (var helperId in _request.HelperCatalogIds(_installer))
         {
@@ -194,7 +194,7 @@ public class UploadToStagingCommand : DeployCommandBase
     public override Task CompensateAsync(CommandContext context, IProgress<CommandOutput> progress, CancellationToken cancellationToken)
     {
         // Compensation removes only the main package; helper uploads stay in staging.
-        if (context.Get<string>("Install:RemoteFile") is { } remote)
+        if (context.Get<string>(InstallKeys.RemoteFile) is { } remote)
             return context.Channel.DeleteAsync(remote, recursive: false, cancellationToken);
         return Task.CompletedTask;
     }
@@ -259,7 +259,7 @@ public class CleanupStagingCommand : DeployCommandBase
     public override async Task ExecuteAsync(CommandContext context, IProgress<CommandOutput> progress, CancellationToken cancellationToken)
     {
         // Best effort: a leftover installer on disk is not worth failing a successful deploy over.
-        foreach (var key in context.Items.Keys.Where(k => k == "Install:RemoteFile" || (k.StartsWith("Install:Helper:", StringComparison.Ordinal) && k.EndsWith(":Remote", StringComparison.Ordinal))).ToList())
+        foreach (var key in context.Items.Keys.Where(k => k == InstallKeys.RemoteFile || (k.StartsWith("Install:Helper:", StringComparison.Ordinal) && k.EndsWith(":Remote", StringComparison.Ordinal))).ToList())
         {
             // Keys holding a non-string or null value are skipped.
             if (context.Items[key] is not string remote) continue;

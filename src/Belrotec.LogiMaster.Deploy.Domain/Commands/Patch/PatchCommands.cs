@@ -112,7 +112,7 @@ public class ResolvePatchTargetsCommand : DeployCommandBase
         });
 
         // ApplyPatchFilesCommand reads the plan back under this key.
-        context.Set("DeployPlan", plan);
+        context.Set(DeployContextKeys.Plan, plan);
         progress.Report(CommandOutput.Info(
             $"补丁版本戳 {plan.Stamp}，目标组件：{string.Join(", ", plan.Components.Select(c => c.Name))}", Name));
     }
@@ -136,7 +136,7 @@ public class ApplyPatchFilesCommand : DeployCommandBase
     public override async Task ExecuteAsync(CommandContext context, IProgress<CommandOutput> progress,
         CancellationToken cancellationToken)
     {
-        var plan = context.Require<DeployPlan>("DeployPlan");
+        var plan = context.Require<DeployPlan>(DeployContextKeys.Plan);
         // The per-run temp directory holds only entries extracted from zips; plain local paths are
         // uploaded from where they are.
         var temp = Path.Combine(Path.GetTempPath(), "logimaster-deploy", context.RunId);

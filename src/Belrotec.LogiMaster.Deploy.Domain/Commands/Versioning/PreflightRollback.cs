@@ -39,9 +39,9 @@ public class PreflightRollbackCommand(
         // Fills EntryDll only when the caller has not set it.
         component.EntryDll ??= record.EntryDll;
         var pointer = await pointers.Get(context.Platform.Family).ReadAsync(context, component.Name, cancellationToken);
-        context.Set("Rollback:Target", targetStamp);
+        context.Set(VersionKeys.RollbackTarget, targetStamp);
         // An empty string stands for no current version.
-        context.Set("Rollback:From", pointer.Current ?? string.Empty);
+        context.Set(VersionKeys.RollbackFrom, pointer.Current ?? string.Empty);
         progress.Report(CommandOutput.Info($"{component.Name}: {pointer.Current ?? "(无)"} → {targetStamp}（{record.EntryDll}）", Name));
     }
 }
@@ -136,7 +136,7 @@ public class CleanupVersionsCommand(IRemoteVersionStore versions, int keepCount)
             }
         }
 
-        context.Set("Cleanup:Deleted", deleted);
+        context.Set(VersionKeys.Deleted, deleted);
         var deletedPackages = new List<string>();
         foreach (var entry in await context.Channel.ListAsync(context.Layout.PackagesDir, cancellationToken))
         {
@@ -166,7 +166,7 @@ public class CleanupVersionsCommand(IRemoteVersionStore versions, int keepCount)
             }
         }
 
-        context.Set("Cleanup:DeletedPackages", deletedPackages);
+        context.Set(VersionKeys.DeletedPackages, deletedPackages);
         progress.Report(CommandOutput.Info($"清理完成：删除 {deleted.Count} 个版本目录、{deletedPackages.Count} 个孤儿包", Name));
     }
 }

@@ -39,7 +39,7 @@ public abstract class ContainerInstallerBase : IPrerequisiteInstaller
         var steps = new List<IDeployCommand>
         {
             new ScriptCommand("DockerLoad",
-                c => "docker load -i " + q(c.Require<string>("Install:RemoteFile")),
+                c => "docker load -i " + q(c.Require<string>(InstallKeys.RemoteFile)),
                 timeout: TimeSpan.FromMinutes(10), useElevation: true),
             new ScriptCommand("DockerRun",
                 _ => $"mkdir -p {q(dataDir)}\n" +

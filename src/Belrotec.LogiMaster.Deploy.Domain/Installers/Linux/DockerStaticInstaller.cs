@@ -25,7 +25,7 @@ public class DockerStaticInstaller : IPrerequisiteInstaller, ITransientDependenc
         [
             new ScriptCommand("ExtractDockerBinaries",
                 context => "tmp=$(mktemp -d) && tar -xzf "
-                           + context.Platform.Quote(context.Require<string>("Install:RemoteFile"))
+                           + context.Platform.Quote(context.Require<string>(InstallKeys.RemoteFile))
                            + " -C \"$tmp\" && cp \"$tmp\"/docker/* /usr/bin/ && rm -rf \"$tmp\" && /usr/bin/docker --version",
                 timeout: TimeSpan.FromMinutes(10), useElevation: true),
             new WriteRemoteTextCommand("WriteContainerdUnit", "/etc/systemd/system/containerd.service",

@@ -32,7 +32,7 @@ public class DotnetRuntimeDockerInstaller : IPrerequisiteInstaller, ITransientDe
                     string Q(string value) => c.Platform.Quote(value);
                     // The doubled braces render as '{{.Id}}'. As the last command, the inspect
                     // fails when the loaded archive did not provide this tag.
-                    return $"docker load -i {Q(c.Require<string>("Install:RemoteFile"))}\n" +
+                    return $"docker load -i {Q(c.Require<string>(InstallKeys.RemoteFile))}\n" +
                            $"docker image inspect --format '{{{{.Id}}}}' {Q(image)}";
                 }, TimeSpan.FromMinutes(10)),
         };

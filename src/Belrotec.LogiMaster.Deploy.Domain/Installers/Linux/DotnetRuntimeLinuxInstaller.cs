@@ -56,7 +56,7 @@ public class DotnetRuntimeLinuxInstaller : IPrerequisiteInstaller, ITransientDep
                 // login.
                 var dotnet = installDir + "/dotnet";
                 // The profile.d file and the symlink are overwritten, so re-running is harmless.
-                return $"mkdir -p {Q(installDir)} && tar -xzf {Q(c.Require<string>("Install:RemoteFile"))} -C {Q(installDir)} && " +
+                return $"mkdir -p {Q(installDir)} && tar -xzf {Q(c.Require<string>(InstallKeys.RemoteFile))} -C {Q(installDir)} && " +
                        $"ln -sfn {Q(dotnet)} {Q("/usr/bin/dotnet")} && " +
                        $"printf 'export DOTNET_ROOT=%s\\nexport PATH=$PATH:$DOTNET_ROOT\\n' {Q(installDir)} > /etc/profile.d/dotnet.sh && chmod 644 /etc/profile.d/dotnet.sh && {Q(dotnet)} --list-runtimes";
             }, TimeSpan.FromMinutes(10)),

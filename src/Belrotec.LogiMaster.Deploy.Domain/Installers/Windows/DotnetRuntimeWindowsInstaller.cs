@@ -59,7 +59,7 @@ public class DotnetRuntimeWindowsInstaller : IPrerequisiteInstaller, ITransientD
         // with them.
         list.Add(new ScriptCommand(
             "RunRuntimeInstaller",
-            c => WinScript.RunInstaller(c, c.Require<string>("Install:RemoteFile"),
+            c => WinScript.RunInstaller(c, c.Require<string>(InstallKeys.RemoteFile),
                 request.Package.Args.Count > 0 ? request.Package.Args : DefaultArgs,
                 request.Package.SuccessExitCodes.Count > 0 ? request.Package.SuccessExitCodes : DefaultExitCodes),
             TimeSpan.FromMinutes(15)));

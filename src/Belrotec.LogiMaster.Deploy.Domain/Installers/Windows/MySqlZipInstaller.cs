@@ -66,7 +66,7 @@ public class MySqlZipInstaller : IPrerequisiteInstaller, ITransientDependency
                 c => $"if (Test-Path -LiteralPath {WinScript.Q(c, bin + "/mysqld.exe")}) {{ Write-Output 'already extracted'; exit 0 }}; " +
                      $"$tmp = Join-Path $env:TEMP ('mysql-' + [guid]::NewGuid().ToString('N')); New-Item -ItemType Directory -Force -Path $tmp | Out-Null; " +
                      // Windows' bundled tar.exe extracts the zip into a temp folder; its single root folder becomes the install dir.
-                     $"$tar = Join-Path $env:SystemRoot 'System32\\tar.exe'; & $tar -xf {WinScript.Q(c, c.Require<string>("Install:RemoteFile"))} -C $tmp; if ($LASTEXITCODE -ne 0) {{ exit $LASTEXITCODE }}; " +
+                     $"$tar = Join-Path $env:SystemRoot 'System32\\tar.exe'; & $tar -xf {WinScript.Q(c, c.Require<string>(InstallKeys.RemoteFile))} -C $tmp; if ($LASTEXITCODE -ne 0) {{ exit $LASTEXITCODE }}; " +
                      $"$root = Get-ChildItem -Path $tmp -Directory | Select-Object -First 1; New-Item -ItemType Directory -Force -Path {WinScript.Q(c, Path.GetDirectoryName(installDir.Replace('/', '\\')) ?? "C:\\")} | Out-Null; " +
                      $"Move-Item -Path $root.FullName -Destination {WinScript.Q(c, installDir)}; Remove-Item $tmp -Recurse -Force -ErrorAction SilentlyContinue",
                 TimeSpan.FromMinutes(10)),

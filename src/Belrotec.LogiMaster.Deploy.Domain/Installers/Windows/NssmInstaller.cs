@@ -35,7 +35,7 @@ public class NssmInstaller : IPrerequisiteInstaller, ITransientDependency
         public override async System.Threading.Tasks.Task ExecuteAsync(CommandContext context, IProgress<CommandOutput> progress, System.Threading.CancellationToken cancellationToken)
         {
             // The local file is the downloaded bundle; pull out the executable first.
-            var downloaded = context.Require<string>("Install:LocalFile");
+            var downloaded = context.Require<string>(InstallKeys.LocalFile);
             // Only the extracted executable is uploaded, never the whole bundle. It is extracted
             // into a fixed subfolder of the local temp directory.
             var local = NssmPackageHelper.ExtractExecutable(downloaded, Path.Combine(Path.GetTempPath(), "logimaster-deploy", "nssm"));

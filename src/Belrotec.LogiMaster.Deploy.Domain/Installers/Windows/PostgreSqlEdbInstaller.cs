@@ -51,7 +51,7 @@ public class PostgreSqlEdbInstaller : IPrerequisiteInstaller, ITransientDependen
                     // Only exit code 0 counts as success, and package arguments are not used. The
                     // service name passed here is also the one restarted in
                     // AllowRemoteConnections.
-                    return step + WinScript.RunInstaller(c, c.Require<string>("Install:RemoteFile"),
+                    return step + WinScript.RunInstaller(c, c.Require<string>(InstallKeys.RemoteFile),
                         new[]
                         {
                             "--mode", "unattended", "--unattendedmodeui", "none",

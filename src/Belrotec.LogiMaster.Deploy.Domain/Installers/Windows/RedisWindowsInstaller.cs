@@ -46,7 +46,7 @@ public class RedisWindowsInstaller : IPrerequisiteInstaller, ITransientDependenc
         {
             new ScriptCommand("ExtractRedis",
                 c => $"New-Item -ItemType Directory -Force -Path {WinScript.Q(c, installDir + "/data")} | Out-Null; " +
-                     $"$tar = Join-Path $env:SystemRoot 'System32\\tar.exe'; & $tar -xf {WinScript.Q(c, c.Require<string>("Install:RemoteFile"))} -C {WinScript.Q(c, installDir)}; exit $LASTEXITCODE"),
+                     $"$tar = Join-Path $env:SystemRoot 'System32\\tar.exe'; & $tar -xf {WinScript.Q(c, c.Require<string>(InstallKeys.RemoteFile))} -C {WinScript.Q(c, installDir)}; exit $LASTEXITCODE"),
             new WriteRemoteTextCommand("WriteRedisConf", installDir + "/redis.service.conf", c => RedisConf(), "644"),
             new ScriptCommand("RegisterService",
                 // The service is only installed when it doesn't exist yet, so a re-run doesn't fail on "already exists".
