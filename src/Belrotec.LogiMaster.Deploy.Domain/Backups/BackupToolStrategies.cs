@@ -76,7 +76,7 @@ public class PostgreSqlLinuxBackup : IDatabaseBackupStrategy, ITransientDependen
     public string FileExtension => ".dump";
 
     /// <summary>
-    /// It uses the same container name, pattern, globs and supportsFC as BackupScript, so the check
+    /// It uses the same container name, pattern, globs and includeKube as BackupScript, so the check
     /// reports the tool the backup will actually pick.
     /// </summary>
     public string ToolCheckScript(CommandContext context) =>
@@ -183,14 +183,14 @@ public class MySqlLinuxBackup : IDatabaseBackupStrategy, ITransientDependency
         static string Q(string s) => BackupScriptHelpers.ShQuote(s);
         // These flags are shared by both variants. -u is attached to the user, and the password
         // sits in one token with -p.
-        var base_ = $"-u{Q(c.User)} {Q("-p" + (c.Password ?? string.Empty))} --single-transaction --routines --triggers {Q(c.Database)}";
+        var commonArgs = $"-u{Q(c.User)} {Q("-p" + (c.Password ?? string.Empty))} --single-transaction --routines --triggers {Q(c.Database)}";
         // 回环地址在容器内一律用 127.0.0.1:3306
         var (host, port) = BackupScriptHelpers.IsLoopback(c.Host) ? ("127.0.0.1", 3306) : (c.Host, c.Port);
 
         // Only the docker variant applies the loopback mapping. gzip runs on the host side of the
         // pipe.
-        var docker = $"docker exec \"${{tool#docker:}}\" mysqldump -h {Q(host)} -P {port} {base_} | gzip > {Q(outputPath)}";
-        var native = $"\"$tool\" -h {Q(c.Host)} -P {c.Port} {base_} | gzip > {Q(outputPath)}";
+        var docker = $"docker exec \"${{tool#docker:}}\" mysqldump -h {Q(host)} -P {port} {commonArgs} | gzip > {Q(outputPath)}";
+        var native = $"\"$tool\" -h {Q(c.Host)} -P {c.Port} {commonArgs} | gzip > {Q(outputPath)}";
 
         // Only docker and host commands are supplied here, with no kubectl variant.
         return BackupScriptHelpers.ResolveLinuxTool(context.Server.ContainerName(Prerequisite.MySql), ImagePattern, "mysqldump", Globs, includeKube: false)

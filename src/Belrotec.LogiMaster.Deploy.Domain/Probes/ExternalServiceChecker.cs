@@ -185,7 +185,7 @@ public class ExternalServiceChecker : ITransientDependency
         };
         // For Redis, the output must also contain redis_version; a zero exit code alone is not
         // taken as success.
-        var failed = prerequisite == Prerequisite.Redis
+        var succeeded = prerequisite == Prerequisite.Redis
             ? "($LASTEXITCODE -eq 0 -and $out -match 'redis_version')"
             : "($LASTEXITCODE -eq 0)";
         // With 'Continue', native stderr arrives as error records, which are turned into message
@@ -194,7 +194,7 @@ public class ExternalServiceChecker : ITransientDependency
             + "$exe = " + locate + "; if (-not $exe) { Write-Output 'NOCLIENT'; exit 0 }; "
             + environment
             + "$out = (& $exe.FullName " + arguments + " 2>&1 | ForEach-Object { if ($_ -is [System.Management.Automation.ErrorRecord]) { $_.Exception.Message } else { $_ } } | Out-String).Replace([string][char]0, '').Trim(); "
-            + "if " + failed + " { Write-Output ('AUTH_OK|VERSION=' + ($out -split \"`n\" | Where-Object { $_ -match '\\d+\\.\\d+' } | Select-Object -First 1)) } "
+            + "if " + succeeded + " { Write-Output ('AUTH_OK|VERSION=' + ($out -split \"`n\" | Where-Object { $_ -match '\\d+\\.\\d+' } | Select-Object -First 1)) } "
             + "else { Write-Output ('AUTH_FAIL|' + ($out -split \"`n\" | Select-Object -First 1)) }; exit 0";
     }
 

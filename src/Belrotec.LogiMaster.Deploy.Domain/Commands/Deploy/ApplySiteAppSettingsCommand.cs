@@ -28,8 +28,8 @@ public class ApplySiteAppSettingsCommand(string component, string? stamp = null)
 
         // An explicit stamp takes precedence, which lets this run without a DeployPlan in the
         // context.
-        var plan = stamp ?? context.Require<DeployPlan>(DeployContextKeys.Plan).Stamp;
-        var versionDir = context.Layout.VersionDir(component, plan);
+        var targetStamp = stamp ?? context.Require<DeployPlan>(DeployContextKeys.Plan).Stamp;
+        var versionDir = context.Layout.VersionDir(component, targetStamp);
         // An EffectiveAppSettingsName of "SiteA" gives appsettings.SiteA.json.
         var siteFile = FileName(context.Server.EffectiveAppSettingsName);
         var source = context.Platform.Join(versionDir, siteFile);

@@ -18,10 +18,10 @@ public class PreflightCommand(IPrerequisiteRegistry registry) : DeployCommandBas
     {
         var plan = context.Require<DeployPlan>(DeployContextKeys.Plan);
 
-        var freeObj = context.Get<long?>(ContextKeys.DiskFreeBytes);
+        var freeBytes = context.Get<long?>(ContextKeys.DiskFreeBytes);
         // The check is skipped when DiskFreeBytes is absent. Otherwise free space must be at least
         // three times the package size; a 200 MB package needs 600 MB free.
-        if (freeObj is long free && free < plan.SizeBytes * 3)
+        if (freeBytes is long free && free < plan.SizeBytes * 3)
         {
             throw new ChannelCommandFailedException(-1, $"磁盘剩余 {free / 1024 / 1024} MB，不足包大小的 3 倍");
         }

@@ -11,14 +11,14 @@ public class VerifyRemoteChecksumCommand(ComponentDeployment component) : Deploy
 
     public override async Task ExecuteAsync(CommandContext context, IProgress<CommandOutput> progress, CancellationToken cancellationToken)
     {
-        var r = await RunScriptAsync(
+        var result = await RunScriptAsync(
             context,
             context.Platform.Sha256Script(component.RemotePackagePath!),
             progress, cancellationToken, null, false);
 
         // Only the remote output is trimmed and lowercased. The stored Sha256 is compared as-is,
         // so it must already be lowercase hex.
-        var actual = r.Stdout.Trim().ToLowerInvariant();
+        var actual = result.Stdout.Trim().ToLowerInvariant();
         if (actual != component.Archive!.Sha256)
         {
             throw new PackageChecksumMismatchException(Path.GetFileName(component.RemotePackagePath!));
