@@ -146,12 +146,11 @@ public class MySqlWindowsBackup : IDatabaseBackupStrategy, ITransientDependency
         // --single-transaction dumps a consistent snapshot of transactional tables. --result-file
         // lets mysqldump write the file itself instead of going through PowerShell redirection,
         // which can change the text encoding.
-        var body = string.Concat(
+        return string.Concat(
             find,
             check,
             call,
             $"--single-transaction --routines --triggers --result-file={BackupScriptHelpers.PsQuote(outputPath.Replace('/', '\\'))} {BackupScriptHelpers.PsQuote(c.Database)}; exit $LASTEXITCODE");
-        return body;
     }
 }
 

@@ -217,8 +217,7 @@ public class DockerServiceManager(DockerRuntimeImageResolver images) : IServiceM
                      "elif docker info >/dev/null 2>&1; then echo NOTINSTALLED; else echo NODAEMON; fi";
         var result = await context.Channel.RunAsync(new ShellRequest(script,
             Timeout: TimeSpan.FromSeconds(60), UseElevation: context.Server.UseSudo, "ServiceStatus"), null, cancellationToken);
-        var state = result.Stdout.Trim();
-        return DockerContainerState.Parse(state);
+        return DockerContainerState.Parse(result.Stdout.Trim());
     }
 
     /// <summary>docker 容器状态 → 服务状态（纯映射，便于单测）。</summary>

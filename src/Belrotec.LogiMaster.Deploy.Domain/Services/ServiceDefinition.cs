@@ -25,7 +25,7 @@ public sealed record ServiceDefinition(
     string? ComponentName = null)
 {
     /// <summary>The entry dll's command-line arguments; the environment is always <c>Production</c>.</summary>
-    public string Arguments => $"{EntryDll} --urls={Urls} --environment={"Production"}";
+    public string Arguments => $"{EntryDll} --urls={Urls} --environment=Production";
 }
 
 /// <summary>

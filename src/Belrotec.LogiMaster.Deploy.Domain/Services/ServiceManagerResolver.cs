@@ -14,7 +14,7 @@ public class ServiceManagerResolver : IServiceManagerResolver, ISingletonDepende
     /// </summary>
     public ServiceManagerResolver(IEnumerable<IServiceManager> managers) =>
         _managers = managers.ToDictionary(
-            m => ((OsFamily Family, ServiceHostKind Host))(m.Family, m.Host));
+            m => (m.Family, m.Host));
 
     /// <summary>
     /// Shorthand that always resolves the native manager for the family, whatever host the server

@@ -44,9 +44,7 @@ public class MySqlZipInstaller : IPrerequisiteInstaller, ITransientDependency
         // Lines end in CRLF. max_connections is fixed at 500 and is not an option.
         string MyIni()
         {
-            var basedir = installDir;
-            var datadir = dataDir;
-            return $"[mysqld]\r\nbasedir={basedir}\r\ndatadir={datadir}\r\nport={port}\r\n" +
+            return $"[mysqld]\r\nbasedir={installDir}\r\ndatadir={dataDir}\r\nport={port}\r\n" +
                    $"character-set-server=utf8mb4\r\ncollation-server=utf8mb4_unicode_ci\r\nlower_case_table_names={lctn}\r\nmax_connections=500\r\n" +
                    $"[client]\r\nport={port}\r\n";
         }

@@ -47,11 +47,10 @@ public class PostgreSqlEdbInstaller : IPrerequisiteInstaller, ITransientDependen
                 c =>
                 {
                     // Pin USERDOMAIN to the domain part of the current identity before the installer reads it.
-                    var step = "$env:USERDOMAIN = ([Security.Principal.WindowsIdentity]::GetCurrent().Name -split '\\\\', 2)[0]; Write-Output \"USERDOMAIN=$env:USERDOMAIN\"; ";
                     // Only exit code 0 counts as success, and package arguments are not used. The
                     // service name passed here is also the one restarted in
                     // AllowRemoteConnections.
-                    return step + WinScript.RunInstaller(c, c.Require<string>(InstallKeys.RemoteFile),
+                    return WinScript.FixUserDomainScript + WinScript.RunInstaller(c, c.Require<string>(InstallKeys.RemoteFile),
                         new[]
                         {
                             "--mode", "unattended", "--unattendedmodeui", "none",
