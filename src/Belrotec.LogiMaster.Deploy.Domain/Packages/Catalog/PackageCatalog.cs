@@ -159,7 +159,7 @@ public static class PackageCatalogExtensions
         }
 
         var wantsImage = server.EffectiveServiceHost == ServiceHostKind.Docker;
-        // Image-hosted servers get only HyperVVmFixed entries. All other servers get every entry
+        // Image-hosted servers get only DockerImage entries. All other servers get every entry
         // except those.
         return all.Where(e => (e.InstallKind == InstallKind.DockerImage) == wantsImage).ToList();
     }
