@@ -104,7 +104,7 @@ public class PackageAnalyzer : IPackageAnalyzer, ITransientDependency
                     g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
 
             var components = new List<PackageComponent>();
-            var unsupportedDirs = new List<string>();
+            var entryDllsWithoutDeps = new List<string>();
             foreach (var entry in fileEntries.Where(
                          e => e.Name.EndsWith(
                              ".runtimeconfig.json", StringComparison.OrdinalIgnoreCase)))
@@ -139,7 +139,7 @@ public class PackageAnalyzer : IPackageAnalyzer, ITransientDependency
                 {
                     // This is recorded only. It becomes an error only if no component is found at
                     // all.
-                    unsupportedDirs.Add(assemblyEntry.Name);
+                    entryDllsWithoutDeps.Add(assemblyEntry.Name);
                     continue;
                 }
 
@@ -212,9 +212,9 @@ public class PackageAnalyzer : IPackageAnalyzer, ITransientDependency
             var archiveSha256 = Sha256Of(zipPath);
             var archiveSizeBytes = new FileInfo(zipPath).Length;
             // 有入口程序集却缺少 .deps.json 的目录，且没有识别出任何组件时，报告第一个这样的程序集
-            if (components.Count == 0 && unsupportedDirs.Count > 0)
+            if (components.Count == 0 && entryDllsWithoutDeps.Count > 0)
             {
-                throw new PackageEntryDllMissingDepsException(unsupportedDirs[0]);
+                throw new PackageEntryDllMissingDepsException(entryDllsWithoutDeps[0]);
             }
 
             if (components.Count == 0)
