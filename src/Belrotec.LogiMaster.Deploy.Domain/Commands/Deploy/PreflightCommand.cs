@@ -98,8 +98,8 @@ public class PreflightCommand(IPrerequisiteRegistry registry) : DeployCommandBas
     /// 8.0.11 [path]" yields (Microsoft.NETCore.App, 8.0.11). A suffix such as "-preview.1" is
     /// dropped.
     /// </summary>
-    private static List<RuntimeInfo> ParseRuntimes(string detail) => System
-        .Text.RegularExpressions.Regex.Matches(detail, @"(Microsoft\.[A-Za-z.]+App)\s+(\d+\.\d+\.\d+)")
+    private static List<RuntimeInfo> ParseRuntimes(string detail) => System.Text.RegularExpressions.Regex
+        .Matches(detail, @"(Microsoft\.[A-Za-z.]+App)\s+(\d+\.\d+\.\d+)")
         .Select(m => new RuntimeInfo(m.Groups[1].Value, Version.Parse(m.Groups[2].Value), string.Empty))
         .ToList();
 }
