@@ -116,7 +116,7 @@ public class DeployPipelineBuilder : IPipelineBuilder<DeployPlan>, ITransientDep
         // decimal, for example 83.27 s becomes 83.3.
         return [new AppendHistoryCommand(_versions, operation, ctx =>
         {
-            var current = ctx.Get<DeployPlan>("DeployPlan");
+            var current = ctx.Get<DeployPlan>(DeployContextKeys.Plan);
             var failedStep = ctx.Get<string>("FailedStep");
             return new HistoryEvent
             {
@@ -132,7 +132,7 @@ public class DeployPipelineBuilder : IPipelineBuilder<DeployPlan>, ITransientDep
         })];
     }
 
-    // 失败时给已暂存的组件写一条 failed 决策记录（版本页才有据可看）。
+    // 失败时给已暂存的组件写一条 failed 部署记录（版本页才有据可看）。
     private async Task OnFailure(CommandContext context, Exception error, string failedStep)
     {
         // The failure is recorded before the per-component writes, so history still sees it if
@@ -140,7 +140,7 @@ public class DeployPipelineBuilder : IPipelineBuilder<DeployPlan>, ITransientDep
         context.Set("FailedStep", failedStep);
         context.Set("FailedError", _messages.Localize(error));
 
-        var plan = context.Get<DeployPlan>("DeployPlan");
+        var plan = context.Get<DeployPlan>(DeployContextKeys.Plan);
         if (plan is null)
         {
             return;
@@ -165,7 +165,7 @@ public class DeployPipelineBuilder : IPipelineBuilder<DeployPlan>, ITransientDep
     private IReadOnlyList<IDeployCommand> ActivationSteps(CommandContext ctx)
     {
         // The plan must already be in the context when activation steps are built.
-        var plan = ctx.Require<DeployPlan>("DeployPlan");
+        var plan = ctx.Require<DeployPlan>(DeployContextKeys.Plan);
         var steps = new List<IDeployCommand>();
         AddActivationSteps(steps, plan, ctx);
         return steps;

@@ -3,7 +3,7 @@ using Belrotec.LogiMaster.Deploy.Commands;
 
 namespace Belrotec.LogiMaster.Deploy.Services;
 
-/// <summary>Resolves the <see cref="IServiceManager"/> for an OS family and host kind (§5.5, §13).</summary>
+/// <summary>Resolves the <see cref="IServiceManager"/> for an OS family and host kind.</summary>
 public class ServiceManagerResolver : IServiceManagerResolver, ISingletonDependency
 {
     private readonly Dictionary<(OsFamily Family, ServiceHostKind Host), IServiceManager> _managers;
@@ -14,7 +14,7 @@ public class ServiceManagerResolver : IServiceManagerResolver, ISingletonDepende
     /// </summary>
     public ServiceManagerResolver(IEnumerable<IServiceManager> managers) =>
         _managers = managers.ToDictionary(
-            m => ((OsFamily Family, ServiceHostKind Host))(m.Family, m.Host));
+            m => (m.Family, m.Host));
 
     /// <summary>
     /// Shorthand that always resolves the native manager for the family, whatever host the server

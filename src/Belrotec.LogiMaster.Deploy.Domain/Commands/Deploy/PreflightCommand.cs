@@ -16,12 +16,12 @@ public class PreflightCommand(IPrerequisiteRegistry registry) : DeployCommandBas
 
     public override async Task ExecuteAsync(CommandContext context, IProgress<CommandOutput> progress, CancellationToken cancellationToken)
     {
-        var plan = context.Require<DeployPlan>("DeployPlan");
+        var plan = context.Require<DeployPlan>(DeployContextKeys.Plan);
 
-        var freeObj = context.Get<long?>("DiskFreeBytes");
+        var freeBytes = context.Get<long?>(ContextKeys.DiskFreeBytes);
         // The check is skipped when DiskFreeBytes is absent. Otherwise free space must be at least
         // three times the package size; a 200 MB package needs 600 MB free.
-        if (freeObj is long free && free < plan.SizeBytes * 3)
+        if (freeBytes is long free && free < plan.SizeBytes * 3)
         {
             throw new ChannelCommandFailedException(-1, $"磁盘剩余 {free / 1024 / 1024} MB，不足包大小的 3 倍");
         }
@@ -98,8 +98,8 @@ public class PreflightCommand(IPrerequisiteRegistry registry) : DeployCommandBas
     /// 8.0.11 [path]" yields (Microsoft.NETCore.App, 8.0.11). A suffix such as "-preview.1" is
     /// dropped.
     /// </summary>
-    private static List<RuntimeInfo> ParseRuntimes(string detail) => System
-        .Text.RegularExpressions.Regex.Matches(detail, @"(Microsoft\.[A-Za-z.]+App)\s+(\d+\.\d+\.\d+)")
+    private static List<RuntimeInfo> ParseRuntimes(string detail) => System.Text.RegularExpressions.Regex
+        .Matches(detail, @"(Microsoft\.[A-Za-z.]+App)\s+(\d+\.\d+\.\d+)")
         .Select(m => new RuntimeInfo(m.Groups[1].Value, Version.Parse(m.Groups[2].Value), string.Empty))
         .ToList();
 }

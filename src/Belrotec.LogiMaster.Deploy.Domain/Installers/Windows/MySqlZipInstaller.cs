@@ -44,9 +44,7 @@ public class MySqlZipInstaller : IPrerequisiteInstaller, ITransientDependency
         // Lines end in CRLF. max_connections is fixed at 500 and is not an option.
         string MyIni()
         {
-            var basedir = installDir;
-            var datadir = dataDir;
-            return $"[mysqld]\r\nbasedir={basedir}\r\ndatadir={datadir}\r\nport={port}\r\n" +
+            return $"[mysqld]\r\nbasedir={installDir}\r\ndatadir={dataDir}\r\nport={port}\r\n" +
                    $"character-set-server=utf8mb4\r\ncollation-server=utf8mb4_unicode_ci\r\nlower_case_table_names={lctn}\r\nmax_connections=500\r\n" +
                    $"[client]\r\nport={port}\r\n";
         }
@@ -66,7 +64,7 @@ public class MySqlZipInstaller : IPrerequisiteInstaller, ITransientDependency
                 c => $"if (Test-Path -LiteralPath {WinScript.Q(c, bin + "/mysqld.exe")}) {{ Write-Output 'already extracted'; exit 0 }}; " +
                      $"$tmp = Join-Path $env:TEMP ('mysql-' + [guid]::NewGuid().ToString('N')); New-Item -ItemType Directory -Force -Path $tmp | Out-Null; " +
                      // Windows' bundled tar.exe extracts the zip into a temp folder; its single root folder becomes the install dir.
-                     $"$tar = Join-Path $env:SystemRoot 'System32\\tar.exe'; & $tar -xf {WinScript.Q(c, c.Require<string>("Install:RemoteFile"))} -C $tmp; if ($LASTEXITCODE -ne 0) {{ exit $LASTEXITCODE }}; " +
+                     $"$tar = Join-Path $env:SystemRoot 'System32\\tar.exe'; & $tar -xf {WinScript.Q(c, c.Require<string>(InstallKeys.RemoteFile))} -C $tmp; if ($LASTEXITCODE -ne 0) {{ exit $LASTEXITCODE }}; " +
                      $"$root = Get-ChildItem -Path $tmp -Directory | Select-Object -First 1; New-Item -ItemType Directory -Force -Path {WinScript.Q(c, Path.GetDirectoryName(installDir.Replace('/', '\\')) ?? "C:\\")} | Out-Null; " +
                      $"Move-Item -Path $root.FullName -Destination {WinScript.Q(c, installDir)}; Remove-Item $tmp -Recurse -Force -ErrorAction SilentlyContinue",
                 TimeSpan.FromMinutes(10)),
