@@ -79,7 +79,7 @@ public class PackageAnalyzer : IPackageAnalyzer, ITransientDependency
         ZipArchive archive;
         try
         {
-            archive = PackageZip.OpenRead(zipPath);
+            archive = LegacyZip.OpenRead(zipPath);
         }
         catch (Exception)
         {
@@ -92,7 +92,7 @@ public class PackageAnalyzer : IPackageAnalyzer, ITransientDependency
         {
             // This check must run before grouping, because entry names become directory keys and
             // relative paths.
-            PackageZip.EnsureReadableNames(Path.GetFileName(zipPath), archive.Entries);
+            LegacyZip.EnsureReadableNames(Path.GetFileName(zipPath), archive.Entries);
 
             // Entries ending in "/" are directory records, not files.
             var fileEntries = archive.Entries.Where(e => !e.FullName.EndsWith("/")).ToList();

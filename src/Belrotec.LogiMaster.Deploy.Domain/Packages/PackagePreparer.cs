@@ -21,7 +21,7 @@ public class PackagePreparer : ITransientDependency
             // The trailing slash stops "api" from also matching "api2/…". For example,
             // "api/bin/x.dll" becomes "bin/x.dll". An empty RelativeDir keeps every file.
             var prefix = component.RelativeDir.Length == 0 ? string.Empty : component.RelativeDir + "/";
-            using var source = PackageZip.OpenRead(zipPath);
+            using var source = LegacyZip.OpenRead(zipPath);
             // Directory entries are dropped. If nothing matches, an empty archive is still written
             // and returned.
             var entries = source.Entries
@@ -29,7 +29,7 @@ public class PackagePreparer : ITransientDependency
                 .Where(e => prefix.Length == 0 || e.FullName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                 .ToList();
             // This runs before any output file is created.
-            PackageZip.EnsureReadableNames(Path.GetFileName(zipPath), entries);
+            LegacyZip.EnsureReadableNames(Path.GetFileName(zipPath), entries);
 
             if (format == PackageTransportFormat.Zip)
                 WriteZip(output, entries, prefix, cancellationToken);

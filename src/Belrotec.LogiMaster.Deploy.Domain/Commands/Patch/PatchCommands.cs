@@ -204,7 +204,7 @@ public class ApplyPatchFilesCommand : DeployCommandBase
         var entryName = file.LocalPath[(sep + 2)..];
         var target = Path.Combine(temp, file.FileName);
 
-        using var archive = PackageZip.OpenRead(zip);
+        using var archive = LegacyZip.OpenRead(zip);
         archive.GetEntry(entryName)!.ExtractToFile(target, overwrite: true);
         return target;
     }

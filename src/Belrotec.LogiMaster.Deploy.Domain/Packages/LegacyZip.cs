@@ -13,7 +13,7 @@ namespace Belrotec.LogiMaster.Deploy.Packages;
 /// 条目名会推导出结构分析用的目录分组键，并作为补丁包根下的相对路径创建文件，
 /// 任何一处写下替换字符都会破坏后续路径语义。历史兼容推断失败即报错。
 /// </summary>
-public static class PackageZip
+public static class LegacyZip
 {
     /// <summary>
     /// The lenient UTF-8 fallback leaves this character behind. Its presence in an entry name means
